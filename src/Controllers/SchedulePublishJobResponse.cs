@@ -1,0 +1,20 @@
+using System.Collections.Concurrent;
+using System.Security.Claims;
+using Jiaowu.Api.Data;
+using Jiaowu.Api.Domain.Academic;
+using Jiaowu.Api.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jiaowu.Api.Controllers;
+
+/// <summary>
+/// Progress snapshot of one schedule publish job; CurrentStep, ErrorMessage, StartedAt and
+/// CompletedAt may be null.
+/// </summary>
+public sealed record SchedulePublishJobResponse(
+    Guid Id, Guid SchedulePlanId,
+    SchedulePublishJobStatus Status, int TotalSteps, int CompletedSteps,
+    string? CurrentStep, string? ErrorMessage,
+    DateTime CreatedAt, DateTime? StartedAt, DateTime? CompletedAt);

@@ -1,0 +1,458 @@
+using System.Linq.Expressions;
+using Jiaowu.Api.Data;
+using Jiaowu.Api.Domain.Academic;
+using Jiaowu.Api.Services.Caching;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jiaowu.Api.Controllers;
+
+/// <summary>
+/// 教务统计与分析 API。
+/// 提供专业课占比统计、学分修读情况、课程覆盖率等核心指标。
+/// 所有统计查询均在数据库端聚合，严禁将全量行拉取到应用层。
+/// </summary>
+[ApiController]
+[Authorize(Roles = $"{RoleNames.SuperAdmin},{RoleNames.AcademicAdmin},{RoleNames.CollegeAdmin},{RoleNames.Leader}")]
+[Route("api/statistics")]
+public sealed class StatisticsController(
+    AppDbContext dbContext,
+    ApplicationMemoryCache memoryCache) : ControllerBase
+{
+    /// <summary>
+    /// 按学院/专业分组统计课程性质比例（专业课占比）。
+    /// "CoreRatio" 指 <see cref="CourseNature.Required"/> 占比 — 教务统计习惯把必修课
+    /// 命名为“核心专业课”，因此本接口字段名沿用历史 wire 契约（与前端对齐）。
+    /// </summary>
+    [HttpGet("course-nature-ratio")]
+    public async Task<ActionResult<object>> GetCourseNatureRatio(
+        [FromQuery] Guid? collegeId,
+        [FromQuery] Guid? categoryId,
+        [FromQuery] CourseNature? nature,
+        [FromQuery] bool useCache = true,
+        CancellationToken cancellationToken = default)
+    {
+        var query = dbContext.Courses
+            .AsNoTracking()
+            .Where(C => C.IsActive);
+
+        if (collegeId.HasValue)
+        {
+            query = query.Where(C => C.CollegeId == collegeId.Value);
+        }
+
+        if (categoryId.HasValue)
+        {
+            query = query.Where(C => C.CategoryId == categoryId.Value);
+        }
+
+        if (nature.HasValue)
+        {
+            query = query.Where(C => C.Nature == nature.Value);
+        }
+
+        // Courses without a college survive the LEFT JOIN and are merged into one row under a
+        // fixed placeholder id and name. Nature is compared with the stored integers 0 and 1, so
+        // these counts depend on the enum keeping those values.
+        const string rowSql = """
+            SELECT
+                COALESCE(c."CollegeId", '00000000-0000-0000-0000-000000000000'::uuid) AS "CollegeId",
+                COALESCE(col."Name", '未分配学院') AS "CollegeName",
+                COUNT(*)::int AS "TotalCount",
+                SUM(CASE WHEN c."Nature" = 0 THEN 1 ELSE 0 END)::int AS "CoreCount",
+                SUM(CASE WHEN c."Nature" = 1 THEN 1 ELSE 0 END)::int AS "ElectiveCount"
+            FROM "Courses" c
+            LEFT JOIN "Colleges" col ON c."CollegeId" = col."Id"
+            WHERE c."IsActive" = true
+            GROUP BY c."CollegeId", col."Name"
+            ORDER BY "TotalCount" DESC;
+            """;
+
+        // The same local function serves both the cached and the uncached path, so both run
+        // identical SQL.
+        Task<List<lc<Guid, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lc<Guid, string, int>>(rowSql, ct);
+
+        // TenantId is part of the key so that cached rows are never shared across tenants. Each
+        // filter combination gets its own entry.
+        var rows = useCache
+            ? await memoryCache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:course-nature-ratio", new
+                  {
+                      dbContext.TenantId,
+                      CollegeId = collegeId,
+                      CategoryId = categoryId,
+                      Nature = nature
+                  }),
+                  ct => RowQuery(ct),
+                  slidingExpiration: CacheDefaults.List.Sliding,
+                  absoluteExpiration: CacheDefaults.List.Absolute,
+                  cancellationToken: cancellationToken)
+            : await RowQuery(cancellationToken);
+
+        var items = rows.Select(R =>
+        {
+            var total = R.TotalCount;
+            // A zero total yields 0 and avoids dividing by zero. For example, 3 core out of 8
+            // gives 0.375, which is returned as 37.50.
+            var coreRatio = total > 0 ? (decimal)R.CoreCount / total : 0m;
+            return new
+            {
+                collegeId = R.CollegeId,
+                collegeName = R.CollegeName,
+                totalCourses = total,
+                coreCourses = R.CoreCount,
+                electiveCourses = R.ElectiveCount,
+                coreRatio = Math.Round(coreRatio * 100, 2)
+            };
+        }).ToList();
+
+        // The summary's electiveCourses is total minus core, so it counts every non-core course.
+        // Each row's electiveCourses counts only Nature 1.
+        var overallTotal = items.Sum(I => I.totalCourses);
+        var overallCore = items.Sum(I => I.coreCourses);
+        // For example, 12 core out of 40 overall gives 30.00.
+        var overallRatio = overallTotal > 0 ? Math.Round((decimal)overallCore / overallTotal * 100, 2) : 0m;
+
+        return Ok(new
+        {
+            items,
+            summary = new
+            {
+                totalCourses = overallTotal,
+                coreCourses = overallCore,
+                electiveCourses = overallTotal - overallCore,
+                coreRatio = overallRatio
+            }
+        });
+    }
+
+    /// <summary>
+    /// 按学院分组统计课程总门数与覆盖率。
+    /// </summary>
+    [HttpGet("course-coverage")]
+    public async Task<ActionResult<object>> GetCourseCoverage(
+        [FromQuery] Guid? collegeId,
+        [FromQuery] bool useCache = true,
+        CancellationToken cancellationToken = default)
+    {
+        var query = dbContext.Courses
+            .AsNoTracking()
+            .Where(C => C.IsActive);
+
+        if (collegeId.HasValue)
+        {
+            query = query.Where(C => C.CollegeId == collegeId.Value);
+        }
+
+        // There is no COALESCE here, so courses without a college form a row with a null id and a
+        // null name. The nullable Guid argument allows for that.
+        const string rowSql = """
+            SELECT
+                c."CollegeId" AS "CollegeId",
+                col."Name" AS "CollegeName",
+                COUNT(*)::int AS "CourseCount"
+            FROM "Courses" c
+            LEFT JOIN "Colleges" col ON c."CollegeId" = col."Id"
+            WHERE c."IsActive" = true
+            GROUP BY c."CollegeId", col."Name"
+            ORDER BY "CourseCount" DESC;
+            """;
+
+        Task<List<lo<Guid?, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lo<Guid?, string, int>>(rowSql, ct);
+
+        var rows = useCache
+            ? await memoryCache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:course-coverage", new { dbContext.TenantId, CollegeId = collegeId }),
+                  ct => RowQuery(ct),
+                  slidingExpiration: CacheDefaults.List.Sliding,
+                  absoluteExpiration: CacheDefaults.List.Absolute,
+                  cancellationToken: cancellationToken)
+            : await RowQuery(cancellationToken);
+
+        // Each row comes from GROUP BY, so its CourseCount is at least 1. With 5 rows the rate is
+        // 5 / 5 * 100 = 100.00, and with no rows it is 0.
+        var totalCourses = rows.Sum(R => R.CourseCount);
+        var collegesWithCourses = rows.Count(R => R.CourseCount > 0);
+        var coverageRate = collegesWithCourses > 0 ? Math.Round((decimal)collegesWithCourses / Math.Max(rows.Count, 1) * 100, 2) : 0m;
+
+        return Ok(new
+        {
+            totalCourses,
+            collegesWithCourses,
+            coverageRate,
+            breakdown = rows.Select(R => new
+            {
+                collegeId = R.CollegeId,
+                collegeName = R.CollegeName,
+                courseCount = R.CourseCount
+            }).ToList()
+        });
+    }
+
+    /// <summary>
+    /// 学分修读情况统计（按专业类别分组，平均值）。
+    /// </summary>
+    [HttpGet("credit-completion")]
+    public async Task<ActionResult<object>> GetCreditCompletion(
+        [FromQuery] Guid? majorInfoId,
+        [FromQuery] bool useCache = true,
+        CancellationToken cancellationToken = default)
+    {
+        var query = dbContext.MajorInfoCourses
+            .AsNoTracking()
+            .AsQueryable();
+
+        if (majorInfoId.HasValue)
+        {
+            query = query.Where(Mic => Mic.MajorInfoId == majorInfoId.Value);
+        }
+
+        // CourseCount uses DISTINCT, but AVG and SUM run over every plan link. A 4-credit course
+        // in two plans counts once, yet it adds 8 to TotalCredits. The INNER JOIN drops courses
+        // that have no category.
+        const string rowSql = """
+            SELECT
+                ct."Id" AS "CategoryId",
+                ct."Name" AS "CategoryName",
+                ct."Code" AS "CategoryCode",
+                COUNT(DISTINCT mic."CourseId")::int AS "CourseCount",
+                COALESCE(AVG(c."Credits"), 0)::NUMERIC(10,2) AS "AverageCredit",
+                COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
+            FROM "MajorInfoCourses" mic
+            INNER JOIN "Courses" c ON mic."CourseId" = c."Id"
+            INNER JOIN "Categories" ct ON c."CategoryId" = ct."Id"
+            WHERE c."IsActive" = true
+            GROUP BY ct."Id", ct."Name", ct."Code"
+            ORDER BY ct."DisplayOrder";
+            """;
+
+        Task<List<lp<string, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lp<string, string, int>>(rowSql, ct);
+
+        var rows = useCache
+            ? await memoryCache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:credit-completion", new
+                  {
+                      dbContext.TenantId,
+                      MajorInfoId = majorInfoId
+                  }),
+                  ct => RowQuery(ct),
+                  slidingExpiration: CacheDefaults.List.Sliding,
+                  absoluteExpiration: CacheDefaults.List.Absolute,
+                  cancellationToken: cancellationToken)
+            : await RowQuery(cancellationToken);
+
+        return Ok(new
+        {
+            items = rows.Select(R => new
+            {
+                categoryId = R.CategoryId,
+                categoryName = R.CategoryName,
+                categoryCode = R.CategoryCode,
+                courseCount = R.CourseCount,
+                averageCredit = R.AverageCredit,
+                totalCredits = R.TotalCredits
+            }).ToList()
+        });
+    }
+
+    /// <summary>
+    /// 按类别统计课程分布。
+    /// </summary>
+    [HttpGet("category-distribution")]
+    public async Task<ActionResult<object>> GetCategoryDistribution(
+        [FromQuery] Guid? collegeId,
+        [FromQuery] bool useCache = true,
+        CancellationToken cancellationToken = default)
+    {
+        var query = dbContext.Courses
+            .AsNoTracking()
+            .Where(C => C.IsActive);
+
+        if (collegeId.HasValue)
+        {
+            query = query.Where(C => C.CollegeId == collegeId.Value);
+        }
+
+        // The IsActive test sits in the ON clause rather than WHERE. This keeps categories with no
+        // active course in the result, because a WHERE test on c would turn the LEFT JOIN into an
+        // inner join.
+        var rowSql = """
+            SELECT
+                ct."Id" AS "CategoryId",
+                ct."Name" AS "CategoryName",
+                ct."Code" AS "CategoryCode",
+                COUNT(*)::int AS "CourseCount",
+                SUM(CASE WHEN c."Nature" = 0 THEN 1 ELSE 0 END)::int AS "CoreCount",
+                SUM(CASE WHEN c."Nature" = 1 THEN 1 ELSE 0 END)::int AS "ElectiveCount",
+                COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
+            FROM "Categories" ct
+            LEFT JOIN "Courses" c ON ct."Id" = c."CategoryId" AND c."IsActive" = true
+        """;
+        // With no college filter the SQL contains no {0} placeholder, so no parameters are passed.
+        var sqlParameters = Array.Empty<object>();
+        if (collegeId.HasValue)
+        {
+            // This is appended before the WHERE text so that it extends the ON condition. It
+            // narrows the joined courses without dropping categories. {0} is bound as a parameter
+            // by FromSqlRaw, not spliced into the text.
+            rowSql += "\n  AND c.\"CollegeId\" = {0}";
+            sqlParameters = [collegeId.Value];
+        }
+        // This must follow the optional ON extension. Moving it earlier would attach the college
+        // test to WHERE instead.
+        rowSql += "\n" + """
+            WHERE ct."IsActive" = true
+            GROUP BY ct."Id", ct."Name", ct."Code"
+            ORDER BY ct."DisplayOrder";
+        """;
+
+        Task<List<lq<string, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lq<string, string, int>>(rowSql, ct, sqlParameters);
+
+        var rows = useCache
+            ? await memoryCache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:category-distribution", new { dbContext.TenantId, CollegeId = collegeId }),
+                  ct => RowQuery(ct),
+                  slidingExpiration: CacheDefaults.List.Sliding,
+                  absoluteExpiration: CacheDefaults.List.Absolute,
+                  cancellationToken: cancellationToken)
+            : await RowQuery(cancellationToken);
+
+        return Ok(new
+        {
+            items = rows.Select(R => new
+            {
+                categoryId = R.CategoryId,
+                categoryName = R.CategoryName,
+                categoryCode = R.CategoryCode,
+                courseCount = R.CourseCount,
+                coreCourses = R.CoreCount,
+                electiveCourses = R.ElectiveCount,
+                totalCredits = R.TotalCredits
+            }).ToList()
+        });
+    }
+
+    /// <summary>
+    /// 聚合统计（专业课占比 + 学分修读 + 课程覆盖率）。
+    /// </summary>
+    [HttpGet("aggregate")]
+    public async Task<ActionResult<object>> GetAggregateStatistics(
+        [FromQuery] Guid? collegeId,
+        [FromQuery] Guid? majorInfoId,
+        [FromQuery] bool useCache = true,
+        CancellationToken cancellationToken = default)
+    {
+        // Scalar subqueries without an outer FROM always return exactly one row, with 0 counts
+        // when no course matches. Courses with a null CollegeId are excluded from
+        // CollegesWithCourses.
+        const string courseSql = """
+            SELECT
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true) AS "TotalCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND "Nature" = 0) AS "CoreCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND "Nature" = 1) AS "ElectiveCourses",
+                (SELECT COUNT(DISTINCT "CollegeId")::int FROM "Courses" WHERE "IsActive" = true AND "CollegeId" IS NOT NULL) AS "CollegesWithCourses";
+        """;
+
+        // An aggregate without GROUP BY returns one row even when no plan link exists. COALESCE
+        // then turns the null AVG and SUM into 0.
+        const string creditSql = """
+            SELECT
+                COUNT(DISTINCT mic."CourseId")::int AS "CoursesInPlan",
+                COALESCE(AVG(c."Credits"), 0)::NUMERIC(10,2) AS "AverageCredit",
+                COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
+            FROM "MajorInfoCourses" mic
+            INNER JOIN "Courses" c ON mic."CourseId" = c."Id"
+            WHERE c."IsActive" = true;
+        """;
+
+        Task<List<lr<int, int, int, int>>> CourseRowsQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lr<int, int, int, int>>(courseSql, ct);
+
+        Task<List<lr<int, decimal, decimal>>> CreditRowsQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<lr<int, decimal, decimal>>(creditSql, ct);
+
+        lr<int, int, int, int>[] courseRows;
+        lr<int, decimal, decimal>[] creditRows;
+        if (useCache)
+        {
+            // The ":courses" and ":credits" suffixes give the two result lists separate entries
+            // under one filter-specific base key.
+            var aggregateKey = CacheKeyBuilder.Query("statistics:aggregate", new
+            {
+                dbContext.TenantId,
+                CollegeId = collegeId,
+                MajorInfoId = majorInfoId
+            }) + ":rows";
+            // Both cache lookups are started before either one is awaited.
+            var courseRowsTask = memoryCache.GetOrCreateAsync(
+                aggregateKey + ":courses",
+                ct => CourseRowsQuery(ct),
+                slidingExpiration: CacheDefaults.List.Sliding,
+                absoluteExpiration: CacheDefaults.List.Absolute,
+                cancellationToken: cancellationToken);
+            var creditRowsTask = memoryCache.GetOrCreateAsync(
+                aggregateKey + ":credits",
+                ct => CreditRowsQuery(ct),
+                slidingExpiration: CacheDefaults.List.Sliding,
+                absoluteExpiration: CacheDefaults.List.Absolute,
+                cancellationToken: cancellationToken);
+            var courseResults = await courseRowsTask;
+            var creditResults = await creditRowsTask;
+            courseRows = courseResults.ToArray();
+            creditRows = creditResults.ToArray();
+        }
+        else
+        {
+            // On the uncached path the two queries run one after the other on the same context.
+            var courseResults = await CourseRowsQuery(cancellationToken);
+            var creditResults = await CreditRowsQuery(cancellationToken);
+            courseRows = courseResults.ToArray();
+            creditRows = creditResults.ToArray();
+        }
+        // Both SQL texts always produce one row, so FirstOrDefault returns a row here.
+        var courseRow = courseRows.FirstOrDefault();
+        var creditRow = creditRows.FirstOrDefault();
+
+        var totalCourses = courseRow.TotalCourses;
+        var coreCourses = courseRow.CoreCourses;
+        var electiveCourses = courseRow.ElectiveCourses;
+        var collegesWithCourses = courseRow.CollegesWithCourses;
+        // For example, 150 core out of 200 courses gives 75.00.
+        var coreRatio = totalCourses > 0 ? Math.Round((decimal)coreCourses / totalCourses * 100, 2) : 0m;
+
+        return Ok(new
+        {
+            courseStats = new
+            {
+                totalCourses,
+                coreCourses,
+                electiveCourses,
+                coreRatio,
+                collegesWithCourses
+            },
+            creditStats = new
+            {
+                coursesInPlan = creditRow.CoursesInPlan,
+                averageCredit = creditRow.AverageCredit,
+                totalCredits = creditRow.TotalCredits
+            }
+        });
+    }
+
+    /// <summary>
+    /// Results are materialised through Set&lt;T&gt;(), so the column aliases in each SQL text must
+    /// match the property names mapped for T. Placeholders like {0} in the SQL are bound to the
+    /// values in parameters.
+    /// </summary>
+    private async Task<List<T>> FetchStatisticsRowsAsync<T>(string sql, CancellationToken cancellationToken, params object[] parameters)
+        where T : class
+        => await dbContext.Set<T>()
+            .FromSqlRaw(sql, parameters)
+            .AsNoTracking()
+            .ToListAsync(cancellationToken);
+}

@@ -1,0 +1,14 @@
+using Jiaowu.Api.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Jiaowu.Api.Infrastructure.Persistence.Migrations.MySql
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20260726180000_CourseSelectionGradeLimits")]
+    public partial class CourseSelectionGradeLimits : Migration
+    {
+    }
+}
