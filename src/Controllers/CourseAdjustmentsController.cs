@@ -6,8 +6,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-public sealed partial class CourseAdjustmentsController : ControllerBase
+public sealed partial class CourseAdjustmentsController(AppDbContext db) : ControllerBase
 {
+    private readonly AppDbContext _db = db;
+
     /// <summary>
     /// Built as an expression tree so EF Core can turn it into SQL, and an instance member because
     /// it reads _db. Primary teachers are listed first. The source room is looked up by id and

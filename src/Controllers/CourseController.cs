@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.Auth;
+using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +13,7 @@ namespace Jiaowu.Api.Controllers;
 [Route("api/v1/courses")]
 [Produces("application/json")]
 [Tags("Academic")]
-public sealed class CourseController(JiaowuDbContext db) : ControllerBase
+public sealed class CourseController(AppDbContext db) : ControllerBase
 {
     [HttpGet]
     public async Task<ActionResult<PageResult<CourseResponse>>> GetAll(CancellationToken ct)

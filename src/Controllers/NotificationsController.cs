@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Jiaowu.Api.Controllers;
 
-public sealed partial class NotificationsController
+public sealed partial class NotificationsController : ControllerBase
 {
     private static readonly RoleOption[] RoleOptions =
     [

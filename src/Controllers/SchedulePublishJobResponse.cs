@@ -1,11 +1,4 @@
-using System.Collections.Concurrent;
-using System.Security.Claims;
-using Jiaowu.Api.Data;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Services;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 

@@ -1,0 +1,11 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class AttendanceRecord
+{
+    public Guid Id { get; set; }
+    public Guid AttendanceSheetId { get; set; }
+    public AttendanceSheet AttendanceSheet { get; set; } = null!;
+    public Guid StudentId { get; set; }
+    public Student Student { get; set; } = null!;
+    public AttendanceAppealStatus AppealStatus { get; set; }
+}

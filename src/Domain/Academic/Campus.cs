@@ -1,0 +1,7 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class Campus
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+}

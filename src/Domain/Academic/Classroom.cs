@@ -1,0 +1,9 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class Classroom
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public Guid BuildingId { get; set; }
+    public Building Building { get; set; } = null!;
+}

@@ -1,0 +1,9 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class CourseEnrollment
+{
+    public Guid Id { get; set; }
+    public Guid CourseSelectionOfferingId { get; set; }
+    public CourseSelectionOffering CourseSelectionOffering { get; set; } = null!;
+    public CourseEnrollmentStatus Status { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class CourseSelectionOffering
+{
+    public Guid Id { get; set; }
+    public Guid CourseSelectionRoundId { get; set; }
+    public CourseSelectionRound CourseSelectionRound { get; set; } = null!;
+    public Guid TeachingTaskId { get; set; }
+    public TeachingTask TeachingTask { get; set; } = null!;
+}

@@ -1,0 +1,8 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class GradeRecord
+{
+    public Guid Id { get; set; }
+    public Guid GradeSheetId { get; set; }
+    public GradeSheet GradeSheet { get; set; } = null!;
+}

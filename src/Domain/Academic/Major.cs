@@ -1,0 +1,8 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class Major
+{
+    public Guid Id { get; set; }
+    public Guid CollegeId { get; set; }
+    public College College { get; set; } = null!;
+}

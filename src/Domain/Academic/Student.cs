@@ -1,0 +1,9 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class Student
+{
+    public Guid Id { get; set; }
+    public Guid AdministrativeClassId { get; set; }
+    public AdministrativeClass AdministrativeClass { get; set; } = null!;
+    public StudentStatus Status { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class Teacher
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public Guid CollegeId { get; set; }
+    public College College { get; set; } = null!;
+    public TeacherStatus Status { get; set; }
+}

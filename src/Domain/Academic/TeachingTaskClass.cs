@@ -1,0 +1,9 @@
+namespace Jiaowu.Api.Domain.Academic;
+
+public sealed class TeachingTaskClass
+{
+    public Guid Id { get; set; }
+    public Guid TeachingTaskId { get; set; }
+    public Guid AdministrativeClassId { get; set; }
+    public AdministrativeClass AdministrativeClass { get; set; } = null!;
+}

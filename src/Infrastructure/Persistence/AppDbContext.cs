@@ -1,0 +1,74 @@
+using Jiaowu.Api.Domain.Academic;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jiaowu.Api.Infrastructure.Persistence;
+
+/// <summary>
+/// The one database context. The schema comes from this model (EnsureCreated at start).
+/// </summary>
+public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(options)
+{
+    public DbSet<AcademicTerm> AcademicTerms => Set<AcademicTerm>();
+    public DbSet<AdministrativeClass> AdministrativeClasses => Set<AdministrativeClass>();
+    public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
+    public DbSet<AttendanceSheet> AttendanceSheets => Set<AttendanceSheet>();
+    public DbSet<Building> Buildings => Set<Building>();
+    public DbSet<Campus> Campuses => Set<Campus>();
+    public DbSet<Classroom> Classrooms => Set<Classroom>();
+    public DbSet<ClassroomReservation> ClassroomReservations => Set<ClassroomReservation>();
+    public DbSet<College> Colleges => Set<College>();
+    public DbSet<Course> Courses => Set<Course>();
+    public DbSet<CourseAdjustment> CourseAdjustments => Set<CourseAdjustment>();
+    public DbSet<CourseCategory> CourseCategories => Set<CourseCategory>();
+    public DbSet<CourseEnrollment> CourseEnrollments => Set<CourseEnrollment>();
+    public DbSet<CourseExemption> CourseExemptions => Set<CourseExemption>();
+    public DbSet<CoursePrerequisite> CoursePrerequisites => Set<CoursePrerequisite>();
+    public DbSet<CourseSelectionOffering> CourseSelectionOfferings => Set<CourseSelectionOffering>();
+    public DbSet<CourseSelectionRound> CourseSelectionRounds => Set<CourseSelectionRound>();
+    public DbSet<CourseSubstitution> CourseSubstitutions => Set<CourseSubstitution>();
+    public DbSet<DeferredExam> DeferredExams => Set<DeferredExam>();
+    public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
+    public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
+    public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
+    public DbSet<Major> Majors => Set<Major>();
+    public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
+    public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
+    public DbSet<Student> Students => Set<Student>();
+    public DbSet<StudentStatusChange> StudentStatusChanges => Set<StudentStatusChange>();
+    public DbSet<Teacher> Teachers => Set<Teacher>();
+    public DbSet<TeacherCourseApplication> TeacherCourseApplications => Set<TeacherCourseApplication>();
+    public DbSet<TeachingTask> TeachingTasks => Set<TeachingTask>();
+    public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
+    public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // Course has two links to CoursePrerequisite: its own list, and being named as a prerequisite.
+        modelBuilder.Entity<Course>().HasMany(x => x.PrerequisiteLinks).WithOne().HasForeignKey(x => x.CourseId);
+        modelBuilder.Entity<CoursePrerequisite>().HasOne(x => x.Prerequisite).WithMany()
+            .HasForeignKey(x => x.PrerequisiteCourseId).OnDelete(DeleteBehavior.Restrict);
+    }
+
+    /// <summary>
+    /// Stamps CreatedAt on new rows and UpdatedAt on new and changed rows of every entity that has
+    /// them, as DateTime or DateTimeOffset in UTC.
+    /// </summary>
+    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var entry in ChangeTracker.Entries().Where(x => x.State is EntityState.Added or EntityState.Modified))
+        {
+            string[] names = entry.State == EntityState.Added ? ["CreatedAt", "UpdatedAt"] : ["UpdatedAt"];
+            foreach (var name in names)
+            {
+                var property = entry.Metadata.FindProperty(name);
+                if (property is not null)
+                {
+                    entry.Property(name).CurrentValue = property.ClrType == typeof(DateTime) ? now.UtcDateTime : (object)now;
+                }
+            }
+        }
+
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+    }
+}
