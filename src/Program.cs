@@ -1,8 +1,13 @@
 using System.Text;
 using System.Text.Json.Serialization;
+using Jiaowu.Api.Application.Academic;
+using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Diagnostics;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 
@@ -33,6 +38,7 @@ builder.Services.AddAuthorization();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<CurrentUserScope>();
 builder.Services.AddScoped<ICurrentUserDataScope>(services => services.GetRequiredService<CurrentUserScope>());
+builder.Services.AddScoped<CurriculumService>();
 
 var app = builder.Build();
 
@@ -41,6 +47,17 @@ using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
 }
 
+// A service's ProblemException becomes ProblemDetails with its status code and message; any other
+// exception is a 500 without details.
+app.UseExceptionHandler(errors => errors.Run(async context =>
+{
+    var problem = context.Features.Get<IExceptionHandlerFeature>()?.Error as ProblemException;
+    var status = problem?.StatusCode ?? StatusCodes.Status500InternalServerError;
+    context.Response.StatusCode = status;
+    await context.Response.WriteAsJsonAsync(
+        new ProblemDetails { Title = ReasonPhrases.GetReasonPhrase(status), Detail = problem?.Message, Status = status },
+        options: null, contentType: "application/problem+json");
+}));
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
