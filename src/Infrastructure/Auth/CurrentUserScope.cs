@@ -6,6 +6,8 @@ namespace Jiaowu.Api.Infrastructure.Auth;
 public interface ICurrentUserDataScope
 {
     CurrentUserScope Current { get; }
+
+    Guid UserId { get; }
 }
 
 /// <summary>
@@ -18,7 +20,17 @@ public sealed class CurrentUserScope(IHttpContextAccessor httpContextAccessor) :
 
     public CurrentUserScope Current => this;
 
+    /// <summary>
+    /// The token's "sub"; Guid.Empty when there is none.
+    /// </summary>
+    public Guid UserId => Guid.TryParse(User.FindFirstValue("sub"), out var id) ? id : Guid.Empty;
+
     public Guid? CollegeId => Guid.TryParse(User.FindFirstValue("college_id"), out var id) ? id : null;
+
+    /// <summary>
+    /// The college a college-scoped user is held to: the same claim as CollegeId.
+    /// </summary>
+    public Guid? RestrictedCollegeId => CollegeId;
 
     public DataScope Scope => User.FindAll("role").Select(x => x.Value switch
     {

@@ -1,0 +1,6 @@
+namespace Jiaowu.Api.Domain.Time;
+
+public interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+}
