@@ -2,10 +2,12 @@ using System.Text;
 using System.Text.Json.Serialization;
 using Jiaowu.Api.Application.Academic;
 using Jiaowu.Api.Application.Common;
+using Jiaowu.Api.Authorization;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
+using Jiaowu.Api.Services;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
@@ -44,6 +46,8 @@ builder.Services.AddSingleton<SystemClock>();
 builder.Services.AddSingleton<IClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddScoped<CurriculumService>();
+builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
+builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 
 var app = builder.Build();
 

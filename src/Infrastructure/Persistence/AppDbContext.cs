@@ -8,6 +8,7 @@ namespace Jiaowu.Api.Infrastructure.Persistence;
 /// </summary>
 public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(options)
 {
+    public DbSet<AcademicPlanCourse> AcademicPlanCourses => Set<AcademicPlanCourse>();
     public DbSet<AcademicTerm> AcademicTerms => Set<AcademicTerm>();
     public DbSet<AdministrativeClass> AdministrativeClasses => Set<AdministrativeClass>();
     public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
