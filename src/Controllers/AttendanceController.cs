@@ -7,15 +7,12 @@ using System.Text.Json.Serialization;
 
 using Jiaowu.Api.Domain.Academic;
 
-using Jiaowu.Api.Domain.Common;
 
 using Jiaowu.Api.Domain.Identity;
 
 using Jiaowu.Api.Infrastructure.Persistence;
 
-using Jiaowu.Api.Options;
 
-using Jiaowu.Api.Services;
 
 using Microsoft.AspNetCore.Authorization;
 
@@ -156,7 +153,7 @@ public sealed partial class AttendanceController : ControllerBase
 
             .Where(e => e.TeachingTaskId == sheet.TeachingTaskId
 
-                && e.Status == RequestStatus.Approved)
+                && e.Status == ApprovalStatus.Approved)
 
             .Select(e => e.StudentId)
 
@@ -168,7 +165,7 @@ public sealed partial class AttendanceController : ControllerBase
 
             .Where(e => e.TeachingTaskId == sheet.TeachingTaskId
 
-                && e.Status == RequestStatus.Approved)
+                && e.Status == ApprovalStatus.Approved)
 
             .Select(e => e.StudentId)
 

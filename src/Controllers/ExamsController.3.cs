@@ -1,8 +1,4 @@
 using System.Security.Claims;
-using ClosedXML.Excel;
-using Jiaowu.Api.Auth;
-using Jiaowu.Api.Data;
-using Jiaowu.Api.Data.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;

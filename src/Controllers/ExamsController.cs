@@ -32,7 +32,7 @@ public sealed partial class ExamsController : ControllerBase
         var isManager = IsManager();
         var plan = await db.ExamPlans
             .AsNoTracking()
-            .Where(x => x.Id == id && (isManager || x.Status == ExamPlanStatus.Open))
+            .Where(x => x.Id == id && (isManager || x.Status == ExamPlanStatus.Published))
             .Select(x => new
             {
                 x.Id,

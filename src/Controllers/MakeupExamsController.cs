@@ -31,7 +31,7 @@ public sealed partial class MakeupExamsController : ControllerBase
 
             var rows = await dbContext.MakeupExamEnrollments
                 .AsNoTracking()
-                .Where(x => x.StudentId == studentId && x.MakeupExamSession.MakeupExamPlan.Status == MakeupExamStatus.Published)
+                .Where(x => x.StudentId == studentId && x.MakeupExamSession.MakeupExamPlan.Status == MakeupExamPlanStatus.Published)
                 .OrderBy(x => x.MakeupExamSession.ExamDate)
                 .ThenBy(x => x.MakeupExamSession.StartPeriod)
                 .Select(x => new
@@ -65,7 +65,7 @@ public sealed partial class MakeupExamsController : ControllerBase
             // depends on the student's rank among everyone in the sitting.
             var seatRows = await dbContext.MakeupExamEnrollments
                 .AsNoTracking()
-                .WhereIn(x => x.MakeupExamSessionId, sessionIds)
+                .WhereIn(sessionIds, x => x.MakeupExamSessionId)
                 .OrderBy(x => x.Student.StudentNumber)
                 .Select(x => new
                 {
@@ -118,7 +118,7 @@ public sealed partial class MakeupExamsController : ControllerBase
             // students.
             var rows = await dbContext.MakeupExamSessions
                 .AsNoTracking()
-                .Where(x => x.MakeupExamPlan.Status == MakeupExamStatus.Published && x.Invigilators.Any(i => i.Teacher.UserId == scope.UserId))
+                .Where(x => x.MakeupExamPlan.Status == MakeupExamPlanStatus.Published && x.Invigilators.Any(i => i.Teacher.UserId == scope.UserId))
                 .OrderBy(x => x.ExamDate)
                 .ThenBy(x => x.StartPeriod)
                 .Select(x => new

@@ -52,7 +52,7 @@ public sealed class DashboardTests(ApiFactory api) : IClassFixture<ApiFactory>
                      (oldOffering.Id, CourseEnrollmentStatus.Enrolled)
                  })
         {
-            await api.Add(new CourseEnrollment { CourseSelectionOfferingId = offeringId, Status = status });
+            await api.Add(new CourseEnrollment { CourseSelectionOfferingId = offeringId, StudentId = studentA.Id, Status = status });
         }
 
         // Pending items: school admins review college-approved changes, college admins the earlier stage.
@@ -70,15 +70,16 @@ public sealed class DashboardTests(ApiFactory api) : IClassFixture<ApiFactory>
         await api.Add(new GradeModification { GradeRecordId = recordA.Id, Status = GradeModificationStatus.TeacherSubmitted });
         await api.Add(new GradeModification { GradeRecordId = recordA.Id, Status = GradeModificationStatus.CollegeApproved });
         await api.Add(new GradeModification { GradeRecordId = recordB.Id, Status = GradeModificationStatus.CollegeApproved });
-        await api.Add(new ClassroomReservation { ApplicantCollegeId = a.Id, Status = ClassroomReservationStatus.Submitted });
-        await api.Add(new ClassroomReservation { ApplicantCollegeId = a.Id, Status = ClassroomReservationStatus.Approved });
-        await api.Add(new ClassroomReservation { ApplicantCollegeId = b.Id, Status = ClassroomReservationStatus.Submitted });
-        await api.Add(new CourseExemption { TeachingTaskId = taskA.Id, Status = ApprovalStatus.Submitted });
-        await api.Add(new CourseExemption { TeachingTaskId = taskB.Id, Status = ApprovalStatus.Submitted });
-        await api.Add(new DeferredExam { TeachingTaskId = taskA.Id, Status = ApprovalStatus.Submitted });
-        await api.Add(new DeferredExam { TeachingTaskId = taskA.Id, Status = ApprovalStatus.Approved });
+        var room = await api.Add(new Classroom { Building = new Building { Campus = new Campus() } });
+        await api.Add(new ClassroomReservation { AcademicTermId = term.Id, ClassroomId = room.Id, ApplicantCollegeId = a.Id, Status = ClassroomReservationStatus.Submitted });
+        await api.Add(new ClassroomReservation { AcademicTermId = term.Id, ClassroomId = room.Id, ApplicantCollegeId = a.Id, Status = ClassroomReservationStatus.Approved });
+        await api.Add(new ClassroomReservation { AcademicTermId = term.Id, ClassroomId = room.Id, ApplicantCollegeId = b.Id, Status = ClassroomReservationStatus.Submitted });
+        await api.Add(new CourseExemption { StudentId = studentA.Id, TeachingTaskId = taskA.Id, Status = ApprovalStatus.Submitted });
+        await api.Add(new CourseExemption { StudentId = studentA.Id, TeachingTaskId = taskB.Id, Status = ApprovalStatus.Submitted });
+        await api.Add(new DeferredExam { StudentId = studentA.Id, TeachingTaskId = taskA.Id, Status = ApprovalStatus.Submitted });
+        await api.Add(new DeferredExam { StudentId = studentA.Id, TeachingTaskId = taskA.Id, Status = ApprovalStatus.Approved });
         await api.Add(new CourseSubstitution { StudentId = studentA.Id, Status = ApprovalStatus.Submitted });
-        var attendance = await api.Add(new AttendanceSheet());
+        var attendance = await api.Add(new AttendanceSheet { TeachingTaskId = taskA.Id });
         foreach (var (studentId, appeal) in new[]
                  {
                      (studentA.Id, AttendanceAppealStatus.Pending), (studentA.Id, AttendanceAppealStatus.None),

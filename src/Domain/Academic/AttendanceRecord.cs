@@ -8,4 +8,10 @@ public sealed class AttendanceRecord
     public Guid StudentId { get; set; }
     public Student Student { get; set; } = null!;
     public AttendanceAppealStatus AppealStatus { get; set; }
+    public AttendanceStatus Status { get; set; }
+    public string? Notes { get; set; }
+    public DateTime? CheckInAt { get; set; }
+    public AttendanceCheckInMethod? CheckedInMethod { get; set; }
+    public double? CheckInAccuracyMeters { get; set; }
+    public double? CheckInDistanceMeters { get; set; }
 }

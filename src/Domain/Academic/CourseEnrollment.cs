@@ -6,4 +6,6 @@ public sealed class CourseEnrollment
     public Guid CourseSelectionOfferingId { get; set; }
     public CourseSelectionOffering CourseSelectionOffering { get; set; } = null!;
     public CourseEnrollmentStatus Status { get; set; }
+    public Guid StudentId { get; set; }
+    public Student Student { get; set; } = null!;
 }

@@ -10,6 +10,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
 {
     public DbSet<AcademicTerm> AcademicTerms => Set<AcademicTerm>();
     public DbSet<AdministrativeClass> AdministrativeClasses => Set<AdministrativeClass>();
+    public DbSet<AttendanceCheckInAttempt> AttendanceCheckInAttempts => Set<AttendanceCheckInAttempt>();
     public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
     public DbSet<AttendanceSheet> AttendanceSheets => Set<AttendanceSheet>();
     public DbSet<Building> Buildings => Set<Building>();
@@ -30,10 +31,18 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<CurriculumModule> CurriculumModules => Set<CurriculumModule>();
     public DbSet<CurriculumPlan> CurriculumPlans => Set<CurriculumPlan>();
     public DbSet<DeferredExam> DeferredExams => Set<DeferredExam>();
+    public DbSet<ExamPlan> ExamPlans => Set<ExamPlan>();
+    public DbSet<ExamRoom> ExamRooms => Set<ExamRoom>();
+    public DbSet<ExamRoomInvigilator> ExamRoomInvigilators => Set<ExamRoomInvigilator>();
+    public DbSet<ExamRoomSession> ExamRoomSessions => Set<ExamRoomSession>();
+    public DbSet<ExamSession> ExamSessions => Set<ExamSession>();
+    public DbSet<ExperimentSession> ExperimentSessions => Set<ExperimentSession>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
     public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
     public DbSet<Major> Majors => Set<Major>();
+    public DbSet<MakeupExamEnrollment> MakeupExamEnrollments => Set<MakeupExamEnrollment>();
+    public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
     public DbSet<Student> Students => Set<Student>();
