@@ -1,5 +1,4 @@
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Common;
 using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Mvc;
@@ -20,7 +19,7 @@ public sealed partial class CourseSelectionsController
             return ProfileNotFound();
         }
 
-        var round = await db.CourseSelectionRounds
+        var round = await dbContext.CourseSelectionRounds
             .AsNoTracking()
             .Include(x => x.EligibleGrades)
             .FirstOrDefaultAsync(x => x.Id == roundId, cancellationToken);
@@ -46,7 +45,7 @@ public sealed partial class CourseSelectionsController
         // enum's default value. Earlier enrolment counts only enrolled or waitlisted rows for the
         // same course in a round of another term. Timetable rows come only from a published plan
         // in this round's term. The final null is the waitlist position, filled in below.
-        var offerings = await db.CourseSelectionOfferings
+        var offerings = await dbContext.CourseSelectionOfferings
             .AsNoTracking()
             .Where(x =>
                 x.CourseSelectionRoundId == roundId &&
@@ -72,13 +71,13 @@ public sealed partial class CourseSelectionsController
                     .Where(item => item.StudentId == student.Id)
                     .Select(item => (CourseEnrollmentStatus?)item.Status)
                     .FirstOrDefault(),
-                x.TeachingTask.SchedulingMode == TeachingTaskSchedulingMode.Manual,
-                db.CourseEnrollments.Any(e =>
+                x.TeachingTask.SchedulingMode == TeachingTaskSchedulingMode.Flexible,
+                dbContext.CourseEnrollments.Any(e =>
                     e.StudentId == student.Id &&
                     (e.Status == CourseEnrollmentStatus.Enrolled || e.Status == CourseEnrollmentStatus.Waitlisted) &&
                     e.CourseSelectionOffering.TeachingTask.CourseId == x.TeachingTask.CourseId &&
                     e.CourseSelectionOffering.CourseSelectionRound.AcademicTermId != round.AcademicTermId),
-                db.ScheduleEntries
+                dbContext.ScheduleEntries
                     .Where(entry =>
                         entry.TeachingTaskId == x.TeachingTaskId &&
                         entry.SchedulePlan.AcademicTermId == round.AcademicTermId &&
@@ -107,7 +106,7 @@ public sealed partial class CourseSelectionsController
         {
             // All waitlisted rows of those offerings are loaded, not just the student's, because a
             // position depends on everyone ahead.
-            var waitlistEntries = await db.CourseEnrollments
+            var waitlistEntries = await dbContext.CourseEnrollments
                 .AsNoTracking()
                 .Where(x => x.Status == CourseEnrollmentStatus.Waitlisted)
                 .WhereIn(waitlistedOfferingIds, x => x.CourseSelectionOfferingId)
@@ -135,7 +134,7 @@ public sealed partial class CourseSelectionsController
                         Position = index + 1
                     }))
                 .Where(x => x.StudentId == student.Id)
-                .ToDictionary(x => x.CourseSelectionOfferingId, x => x.Position);
+                .ToDictionary(x => x.CourseSelectionOfferingId, x => (int?)x.Position);
 
             offerings = offerings
                 .Select(x => x with { WaitlistPosition = positions.GetValueOrDefault(x.Id) })

@@ -1,13 +1,9 @@
-using Jiaowu.Api.Application.CourseSelection;
-using Jiaowu.Api.Application.CachedQueries;
 using Jiaowu.Api.Common;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Infrastructure.Persistence;
-using Jiaowu.Api.Infrastructure.Redis;
-using Jiaowu.Api.Contracts.CourseSelection;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -19,10 +15,9 @@ namespace Jiaowu.Api.Controllers;
 [Authorize]
 [Route("api/course-selections")]
 public sealed partial class CourseSelectionsController(
-    AcademicDbContext dbContext,
+    AppDbContext dbContext,
     IDistributedLockProvider lockProvider,
-    IClock clock,
-    CourseSelectionCacheInvalidator cache) : ControllerBase
+    IClock clock) : ControllerBase
 {
     [HttpPost("offerings/{id:guid}/admin-enroll")]
     [Authorize(Roles = RoleNames.ManagerRoles)]
@@ -45,6 +40,7 @@ public sealed partial class CourseSelectionsController(
                 .ThenInclude(x => x.EligibleGrades)
             .Include(x => x.TeachingTask)
                 .ThenInclude(x => x.Course)
+                    .ThenInclude(x => x.Targets)
             .Include(x => x.TeachingTask)
                 .ThenInclude(x => x.Classes)
             .FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
@@ -75,7 +71,7 @@ public sealed partial class CourseSelectionsController(
             return ConflictProblem($"学生 {inactive.StudentNumber} {inactive.Name} 当前不是在籍状态。");
 
         var eligibleGrades = round.EligibleGrades.Select(x => x.Grade).ToArray();
-        var ineligible = students.FirstOrDefault(x => !eligibleGrades.Contains(x.Grade));
+        var ineligible = students.FirstOrDefault(x => !eligibleGrades.Contains(x.AdministrativeClass.Grade));
         if (ineligible is not null)
             return ConflictProblem($"学生 {ineligible.StudentNumber} {ineligible.Name} 所在年级不属于本轮选课对象。");
 
@@ -185,6 +181,7 @@ public sealed partial class CourseSelectionsController(
                 {
                     CourseSelectionOfferingId = id,
                     StudentId = student.Id,
+                    Status = CourseEnrollmentStatus.Enrolled,
                     EnrolledAt = now
                 };
                 dbContext.CourseEnrollments.Add(enrollment);

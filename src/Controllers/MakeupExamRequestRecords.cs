@@ -32,7 +32,7 @@ public sealed record CreateMakeupExamSessionsBatchRequest(
 /// Required rejects only a null list; an empty StudentIds list still passes validation.
 /// </summary>
 public sealed record EnrollStudentsRequest(
-    [Required] IReadOnlyCollection<Guid> StudentIds);
+    [Required] Guid[] StudentIds);
 
 public sealed record RecordMakeupScoreRequest(
     Guid StudentId,

@@ -23,6 +23,7 @@ public sealed class Course
     public bool IsEnabled { get; set; }
     public int SortOrder { get; set; }
     public ICollection<CoursePrerequisite> PrerequisiteLinks { get; set; } = [];
+    public ICollection<CourseTarget> Targets { get; set; } = [];
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }

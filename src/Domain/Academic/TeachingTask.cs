@@ -12,4 +12,5 @@ public sealed class TeachingTask
     public TeachingTaskStatus Status { get; set; }
     public ICollection<TeachingTaskTeacher> Teachers { get; set; } = [];
     public ICollection<TeachingTaskClass> Classes { get; set; } = [];
+    public TeachingTaskSchedulingMode SchedulingMode { get; set; }
 }

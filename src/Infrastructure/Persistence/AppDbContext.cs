@@ -25,7 +25,9 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<CoursePrerequisite> CoursePrerequisites => Set<CoursePrerequisite>();
     public DbSet<CourseSelectionOffering> CourseSelectionOfferings => Set<CourseSelectionOffering>();
     public DbSet<CourseSelectionRound> CourseSelectionRounds => Set<CourseSelectionRound>();
+    public DbSet<CourseSelectionRoundGrade> CourseSelectionRoundGrades => Set<CourseSelectionRoundGrade>();
     public DbSet<CourseSubstitution> CourseSubstitutions => Set<CourseSubstitution>();
+    public DbSet<CourseTarget> CourseTargets => Set<CourseTarget>();
     public DbSet<CurriculumCourse> CurriculumCourses => Set<CurriculumCourse>();
     public DbSet<CurriculumModule> CurriculumModules => Set<CurriculumModule>();
     public DbSet<CurriculumPlan> CurriculumPlans => Set<CurriculumPlan>();

@@ -1,0 +1,196 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Jiaowu.Api.Controllers;
+using Jiaowu.Api.Domain.Academic;
+using Jiaowu.Api.Infrastructure.CourseSelection;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jiaowu.Api.Tests;
+
+public sealed class CourseSelectionTests(ApiFactory api) : IClassFixture<ApiFactory>
+{
+    private sealed record Scene(AdministrativeClass Class, CourseSelectionRound Round, SchedulePlan Plan, CourseSelectionOffering Offering);
+
+    private sealed record StudentOfferings(JsonElement Round, List<StudentOfferingDto> Offerings);
+
+    // A grade-2025 class, an open round for that grade, and an offering of a public required
+    // course taught on Mondays, periods 1-2, in the term's published plan.
+    private async Task<Scene> SceneAsync(int capacity = 30)
+    {
+        var college = await api.College();
+        var major = await api.Add(new Major { CollegeId = college.Id });
+        var administrativeClass = await api.Add(new AdministrativeClass { Name = "CS 25-1", Grade = 2025, MajorId = major.Id });
+        var term = await api.Term();
+        var round = await api.Add(new CourseSelectionRound
+        {
+            AcademicTermId = term.Id, Status = CourseSelectionRoundStatus.Open, Name = "R1",
+            StartsAt = DateTimeOffset.UtcNow.AddDays(-1), EndsAt = DateTimeOffset.UtcNow.AddDays(5), WithdrawalEndsAt = DateTimeOffset.UtcNow.AddDays(3),
+            MaxCredits = 10, MaxCourseCount = 5, EligibleGrades = [new CourseSelectionRoundGrade { Grade = 2025 }]
+        });
+        var plan = await api.Add(new SchedulePlan { AcademicTermId = term.Id, Status = SchedulePlanStatus.Published });
+        return new Scene(administrativeClass, round, plan, await OfferingAsync(round, plan, capacity, startPeriod: 1));
+    }
+
+    private async Task<CourseSelectionOffering> OfferingAsync(
+        CourseSelectionRound round, SchedulePlan plan, int capacity, int startPeriod, Guid? courseId = null, bool isOpenToAll = true)
+    {
+        if (courseId is null)
+        {
+            var category = await api.Add(new CourseCategory { Name = "Public" });
+            courseId = (await api.Add(new Course
+            {
+                Code = "PR-" + Guid.NewGuid().ToString("N")[..6], Name = "Public", CollegeId = (await api.College()).Id,
+                CourseCategoryId = category.Id, Credits = 2, Nature = CourseNature.GeneralRequired, AssessmentMethod = AssessmentMethod.Examination
+            })).Id;
+        }
+
+        var task = await api.Add(new TeachingTask
+        {
+            TaskNumber = "T", Name = "Task", CourseId = courseId.Value, AcademicTermId = round.AcademicTermId,
+            Status = TeachingTaskStatus.Published, SchedulingMode = TeachingTaskSchedulingMode.Standard
+        });
+        await api.Add(new ScheduleEntry
+        {
+            SchedulePlanId = plan.Id, TeachingTaskId = task.Id, DayOfWeek = 1, StartPeriod = startPeriod, PeriodCount = 2,
+            StartWeek = 1, EndWeek = 16, WeekPattern = WeekPattern.All
+        });
+        return await api.Add(new CourseSelectionOffering
+        {
+            CourseSelectionRoundId = round.Id, TeachingTaskId = task.Id, Capacity = capacity, IsOpenToAll = isOpenToAll
+        });
+    }
+
+    private Task<Student> StudentAsync(Guid classId, Guid? userId = null) => api.Add(new Student
+    {
+        AdministrativeClassId = classId, UserId = userId, StudentNumber = "S" + Guid.NewGuid().ToString("N")[..6], Name = "Student", Status = StudentStatus.Active
+    });
+
+    private Task<CourseEnrollment> EnrolmentAsync(Guid offeringId, Guid studentId, CourseEnrollmentStatus status, DateTimeOffset? waitlistedAt = null) =>
+        api.Add(new CourseEnrollment { CourseSelectionOfferingId = offeringId, StudentId = studentId, Status = status, WaitlistedAt = waitlistedAt });
+
+    private Task<HttpResponseMessage> EnrollAsync(Guid offeringId, params Guid[] studentIds) =>
+        api.Client("AcademicAdmin").PostAsJsonAsync($"api/course-selections/offerings/{offeringId}/admin-enroll", new EnrollStudentsRequest(studentIds));
+
+    [Fact]
+    public async Task Admin_enroll_seats_the_batch_reusing_a_withdrawn_row_and_expiring_other_waitlists_of_the_course()
+    {
+        var scene = await SceneAsync();
+        var a = await StudentAsync(scene.Class.Id);
+        var b = await StudentAsync(scene.Class.Id);
+        var withdrawn = await EnrolmentAsync(scene.Offering.Id, a.Id, CourseEnrollmentStatus.Withdrawn);
+        var sameCourse = await api.Db(db => db.TeachingTasks.Where(x => x.Id == scene.Offering.TeachingTaskId).Select(x => x.CourseId).SingleAsync());
+        var other = await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 5, sameCourse);
+        var waitlist = await EnrolmentAsync(other.Id, a.Id, CourseEnrollmentStatus.Waitlisted, DateTimeOffset.UtcNow);
+
+        var response = await EnrollAsync(scene.Offering.Id, a.Id, b.Id);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(2, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("enrolledCount").GetInt32());
+        var rows = await api.Db(db => db.CourseEnrollments.Where(x => x.StudentId == a.Id || x.StudentId == b.Id).ToListAsync());
+        Assert.Equal(3, rows.Count);
+        var reused = rows.Single(x => x.Id == withdrawn.Id);
+        Assert.Equal((CourseEnrollmentStatus.Enrolled, (DateTimeOffset?)null), (reused.Status, reused.WithdrawnAt));
+        Assert.Equal(CourseEnrollmentStatus.Enrolled, rows.Single(x => x.StudentId == b.Id).Status);
+        Assert.Equal(CourseEnrollmentStatus.Expired, rows.Single(x => x.Id == waitlist.Id).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client("Student").PostAsJsonAsync(
+            $"api/course-selections/offerings/{scene.Offering.Id}/admin-enroll", new EnrollStudentsRequest([b.Id]))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Admin_enroll_refuses_a_bad_batch_the_seats_it_lacks_and_a_clash_and_writes_nothing()
+    {
+        var scene = await SceneAsync(capacity: 4);
+        var (a, b, c) = (await StudentAsync(scene.Class.Id), await StudentAsync(scene.Class.Id), await StudentAsync(scene.Class.Id));
+        foreach (var seated in new[] { await StudentAsync(scene.Class.Id), await StudentAsync(scene.Class.Id) })
+        {
+            await EnrolmentAsync(scene.Offering.Id, seated.Id, CourseEnrollmentStatus.Enrolled);
+        }
+
+        // Another course on Monday periods 2-3 overlaps the offering's periods 1-2.
+        var clashing = await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 2);
+        await EnrolmentAsync(clashing.Id, a.Id, CourseEnrollmentStatus.Enrolled);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await EnrollAsync(scene.Offering.Id)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await EnrollAsync(scene.Offering.Id, b.Id, b.Id)).StatusCode);
+        var full = await EnrollAsync(scene.Offering.Id, a.Id, b.Id, c.Id);
+        Assert.Equal(HttpStatusCode.Conflict, full.StatusCode);
+        Assert.Contains("仅剩 2 个名额", (await full.Content.ReadFromJsonAsync<ProblemDetails>())!.Detail);
+        var clash = await EnrollAsync(scene.Offering.Id, b.Id, a.Id);
+        Assert.Equal(HttpStatusCode.Conflict, clash.StatusCode);
+        Assert.Contains("时间冲突", (await clash.Content.ReadFromJsonAsync<ProblemDetails>())!.Detail);
+        Assert.False(await api.Db(db => db.CourseEnrollments.AnyAsync(x => x.StudentId == b.Id || x.StudentId == c.Id)));
+    }
+
+    [Fact]
+    public async Task Student_offerings_list_the_rounds_offerings_for_the_class_with_counts_status_timetable_and_waitlist_place()
+    {
+        var scene = await SceneAsync();
+        var userId = Guid.NewGuid();
+        var me = await StudentAsync(scene.Class.Id, userId);
+        var ahead = await StudentAsync(scene.Class.Id);
+        await EnrolmentAsync(scene.Offering.Id, ahead.Id, CourseEnrollmentStatus.Waitlisted, DateTimeOffset.UtcNow.AddHours(-2));
+        await EnrolmentAsync(scene.Offering.Id, me.Id, CourseEnrollmentStatus.Waitlisted, DateTimeOffset.UtcNow.AddHours(-1));
+        var forClass = await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 5, isOpenToAll: false);
+        await api.Add(new TeachingTaskClass { TeachingTaskId = forClass.TeachingTaskId, AdministrativeClassId = scene.Class.Id });
+        await EnrolmentAsync(forClass.Id, ahead.Id, CourseEnrollmentStatus.Enrolled);
+        await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 7, isOpenToAll: false);
+        // An enrolment in the same course in another term's round.
+        var oldRound = await api.Add(new CourseSelectionRound { AcademicTermId = (await api.Term(false)).Id, Status = CourseSelectionRoundStatus.Closed });
+        var sameCourse = await api.Db(db => db.TeachingTasks.Where(x => x.Id == forClass.TeachingTaskId).Select(x => x.CourseId).SingleAsync());
+        await EnrolmentAsync((await OfferingAsync(oldRound, scene.Plan, 30, startPeriod: 9, sameCourse)).Id, me.Id, CourseEnrollmentStatus.Enrolled);
+        var client = api.Client("Student", userId: userId);
+
+        var view = await client.GetFromJsonAsync<StudentOfferings>($"api/course-selections/rounds/{scene.Round.Id}/student/offerings");
+
+        Assert.True(view!.Round.GetProperty("isOpen").GetBoolean());
+        Assert.Equal(new HashSet<Guid> { forClass.Id, scene.Offering.Id }, view.Offerings.Select(x => x.Id).ToHashSet());
+        var waiting = view.Offerings.Single(x => x.Id == scene.Offering.Id);
+        Assert.Equal((0, 2, CourseEnrollmentStatus.Waitlisted, 2, false), (waiting.EnrolledCount, waiting.WaitlistedCount, waiting.EnrollmentStatus, waiting.WaitlistPosition, waiting.HasEnrollmentInOtherTerm));
+        var other = view.Offerings.Single(x => x.Id == forClass.Id);
+        Assert.Equal((1, (CourseEnrollmentStatus?)null, (int?)null, true), (other.EnrolledCount, other.EnrollmentStatus, other.WaitlistPosition, other.HasEnrollmentInOtherTerm));
+        Assert.Equal((1, 5, 2, "不占用教室"), (other.Schedule[0].DayOfWeek, other.Schedule[0].StartPeriod, other.Schedule[0].PeriodCount, other.Schedule[0].ClassroomName));
+
+        var draft = await api.Add(new CourseSelectionRound { AcademicTermId = scene.Round.AcademicTermId, Status = CourseSelectionRoundStatus.Draft });
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/course-selections/rounds/{draft.Id}/student/offerings")).StatusCode);
+        var seniorUser = Guid.NewGuid();
+        var seniors = await api.Add(new AdministrativeClass { Name = "CS 24-1", Grade = 2024, MajorId = scene.Class.MajorId });
+        await StudentAsync(seniors.Id, seniorUser);
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client("Student", userId: seniorUser)
+            .GetAsync($"api/course-selections/rounds/{scene.Round.Id}/student/offerings")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Client("Student")
+            .GetAsync($"api/course-selections/rounds/{scene.Round.Id}/student/offerings")).StatusCode);
+    }
+
+    private static ScheduleEntry Entry(int day, int start, WeekPattern pattern, int fromWeek = 1, int toWeek = 16) =>
+        new() { DayOfWeek = day, StartPeriod = start, PeriodCount = 2, WeekPattern = pattern, StartWeek = fromWeek, EndWeek = toWeek };
+
+    private static bool Clash(ScheduleEntry a, ScheduleEntry b) => CourseSelectionRules.HasScheduleConflict([a], [b]);
+
+    [Fact]
+    public void Schedule_clash_needs_one_day_overlapping_periods_and_a_week_both_are_taught()
+    {
+        Assert.True(Clash(Entry(1, 1, WeekPattern.All), Entry(1, 2, WeekPattern.All)));
+        Assert.False(Clash(Entry(1, 1, WeekPattern.All), Entry(1, 3, WeekPattern.All)));
+        Assert.False(Clash(Entry(1, 1, WeekPattern.All), Entry(2, 1, WeekPattern.All)));
+        Assert.False(Clash(Entry(1, 1, WeekPattern.Odd), Entry(1, 1, WeekPattern.Even)));
+        Assert.True(Clash(Entry(1, 1, WeekPattern.Odd), Entry(1, 1, WeekPattern.All)));
+        Assert.False(Clash(Entry(1, 1, WeekPattern.All, 1, 8), Entry(1, 1, WeekPattern.All, 9, 16)));
+        Assert.False(Clash(Entry(1, 1, WeekPattern.Odd, 1, 8), Entry(1, 1, WeekPattern.All, 8, 10)));
+    }
+
+    [Fact]
+    public void Course_limit_counts_up_to_the_maximum_and_selection_is_open_only_in_an_open_rounds_window()
+    {
+        Assert.True(CourseSelectionRules.HasReachedCourseLimit(3, 3));
+        Assert.False(CourseSelectionRules.HasReachedCourseLimit(3, 2));
+        var now = DateTimeOffset.UtcNow;
+        var round = new CourseSelectionRound { Status = CourseSelectionRoundStatus.Open, StartsAt = now.AddDays(-1), EndsAt = now.AddDays(1) };
+        Assert.True(CourseSelectionRules.IsSelectionOpen(round, now));
+        Assert.False(CourseSelectionRules.IsSelectionOpen(round, now.AddDays(-2)));
+        Assert.False(CourseSelectionRules.IsSelectionOpen(round, now.AddDays(2)));
+        round.Status = CourseSelectionRoundStatus.Closed;
+        Assert.False(CourseSelectionRules.IsSelectionOpen(round, now));
+    }
+}
