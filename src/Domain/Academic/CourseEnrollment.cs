@@ -8,4 +8,8 @@ public sealed class CourseEnrollment
     public CourseEnrollmentStatus Status { get; set; }
     public Guid StudentId { get; set; }
     public Student Student { get; set; } = null!;
+    public DateTimeOffset? EnrolledAt { get; set; }
+    public DateTimeOffset? WaitlistedAt { get; set; }
+    public DateTimeOffset? WithdrawnAt { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
 }
