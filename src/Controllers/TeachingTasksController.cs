@@ -1,9 +1,7 @@
 using System.Data;
 using System.Security.Claims;
 using Jiaowu.Api.Contracts;
-using Jiaowu.Api.Data;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Audit;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Teaching;
 using Microsoft.AspNetCore.Mvc;
@@ -155,7 +153,7 @@ public sealed partial class TeachingTasksController : ControllerBase
             {
                 // Only Enrolled students count. The same number goes into ExpectedStudentCount and
                 // the class member snapshot.
-                var studentCount = classItem.Students.Count(x => x.EnrollmentStatus == StudentEnrollmentStatus.Enrolled);
+                var studentCount = classItem.Students.Count(x => x.Status == StudentStatus.Active);
                 TeachingTask? existing = null;
                 // generateExisting implies ReuseExistingTasks, so the lookup runs whenever
                 // ReuseExistingTasks is set.
@@ -167,21 +165,21 @@ public sealed partial class TeachingTasksController : ControllerBase
                     // match is taken.
                     existing = await db.TeachingTasks
                         .Include(x => x.Schedules)
-                        .Include(x => x.ClassMembers)
-                        .Where(x => x.Stage == TeachingTaskStage.Published &&
+                        .Include(x => x.Classes)
+                        .Where(x => x.Status == TeachingTaskStatus.Published &&
                                     x.AcademicTermId == request.AcademicTermId &&
                                     x.CourseId == request.CourseId &&
                                     (!generateExisting || !x.IsCopiedPublicCourseTask) &&
                                     x.IsCopiedPublicCourseTask == generateExisting &&
-                                    x.CourseNatureSnapshot == CourseNature.GeneralRequired &&
-                                    x.ClassMembers.Any(member => member.AdministrativeClassId == classItem.Id))
+                                    x.Course.Nature == CourseNature.GeneralRequired &&
+                                    x.Classes.Any(member => member.AdministrativeClassId == classItem.Id))
                         .FirstOrDefaultAsync(cancellationToken);
                     if (existing is not null)
                     {
                         // A found task is published here only when publishing was requested and it
                         // is still a draft.
-                        var shouldPublishExisting = shouldPublish && existing.Stage == TeachingTaskStage.Draft;
-                        if (!shouldPublishExisting && existing.Stage == TeachingTaskStage.Draft)
+                        var shouldPublishExisting = shouldPublish && existing.Status == TeachingTaskStatus.Draft;
+                        if (!shouldPublishExisting && existing.Status == TeachingTaskStatus.Draft)
                         {
                             reusedOutcomes.Add(new
                                 {
@@ -197,9 +195,9 @@ public sealed partial class TeachingTasksController : ControllerBase
                                     existing.CourseId,
                                     course.Code,
                                     course.Name,
-                                    course.CourseNatureSnapshot,
-                                    courseNature = course.CourseNatureSnapshot.ToStableValue(),
-                                    courseNatureLabel = course.CourseNatureSnapshot.ToChinese(),
+                                    course.Nature,
+                                    courseNature = course.Nature.ToStableValue(),
+                                    courseNatureLabel = course.Nature.ToChinese(),
                                     course.CollegeId,
                                     classId = classItem.Id,
                                     className = classItem.Name,
@@ -236,7 +234,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                             x.TeacherId,
                                             x.WeekText
                                         }),
-                                    classes = existing.ClassMembers.OrderBy(x => x.ClassNameSnapshot).Select(x =>
+                                    classes = existing.Classes.OrderBy(x => x.ClassNameSnapshot).Select(x =>
                                         new
                                         {
                                             x.AdministrativeClassId,
@@ -252,7 +250,7 @@ public sealed partial class TeachingTasksController : ControllerBase
 
                         // Any other found task is reported with its current stage and no new task
                         // is created for the class.
-                        if (!shouldPublishExisting || existing.Stage != TeachingTaskStage.Draft)
+                        if (!shouldPublishExisting || existing.Status != TeachingTaskStatus.Draft)
                         {
                             reusedOutcomes.Add(new
                                 {
@@ -268,9 +266,9 @@ public sealed partial class TeachingTasksController : ControllerBase
                                     existing.CourseId,
                                     course.Code,
                                     course.Name,
-                                    course.CourseNatureSnapshot,
-                                    courseNature = course.CourseNatureSnapshot.ToStableValue(),
-                                    courseNatureLabel = course.CourseNatureSnapshot.ToChinese(),
+                                    course.Nature,
+                                    courseNature = course.Nature.ToStableValue(),
+                                    courseNatureLabel = course.Nature.ToChinese(),
                                     course.CollegeId,
                                     classId = classItem.Id,
                                     className = classItem.Name,
@@ -278,7 +276,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                     classCount = 1,
                                     classIds = new[] { classItem.Id },
                                     classNames = new[] { classItem.Name },
-                                    status = existing.Stage.ToStableValue(),
+                                    status = existing.Status.ToStableValue(),
                                     resultType = "reused",
                                     resultTypeLabel = "已存在",
                                     reason = "该班级已存在同课程、同学期的公共选修课教学任务，已按规则复用。",
@@ -307,7 +305,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                             x.TeacherId,
                                             x.WeekText
                                         }),
-                                    classes = existing.ClassMembers.OrderBy(x => x.ClassNameSnapshot).Select(x =>
+                                    classes = existing.Classes.OrderBy(x => x.ClassNameSnapshot).Select(x =>
                                         new
                                         {
                                             x.AdministrativeClassId,
@@ -316,6 +314,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                             x.StudentCountSnapshot
                                         })
                                 });
+                            continue;
                         }
                         else
                         {
@@ -323,7 +322,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                             // for the whole request, so every task published by one call carries
                             // the same time.
                             existing.PublishedBy = GetUserId();
-                            existing.PublishedAtUtc = nowUtc;
+                            existing.PublishedAt = nowUtc;
                             reusedOutcomes.Add(new
                                 {
                                     existing.Id,
@@ -338,9 +337,9 @@ public sealed partial class TeachingTasksController : ControllerBase
                                     existing.CourseId,
                                     course.Code,
                                     course.Name,
-                                    course.CourseNatureSnapshot,
-                                    courseNature = course.CourseNatureSnapshot.ToStableValue(),
-                                    courseNatureLabel = course.CourseNatureSnapshot.ToChinese(),
+                                    course.Nature,
+                                    courseNature = course.Nature.ToStableValue(),
+                                    courseNatureLabel = course.Nature.ToChinese(),
                                     course.CollegeId,
                                     classId = classItem.Id,
                                     className = classItem.Name,
@@ -377,7 +376,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                             x.TeacherId,
                                             x.WeekText
                                         }),
-                                    classes = existing.ClassMembers.OrderBy(x => x.ClassNameSnapshot).Select(x =>
+                                    classes = existing.Classes.OrderBy(x => x.ClassNameSnapshot).Select(x =>
                                         new
                                         {
                                             x.AdministrativeClassId,
@@ -400,32 +399,27 @@ public sealed partial class TeachingTasksController : ControllerBase
                     TaskNumber = GenerateUniqueTaskNumber(existingNumbers),
                     AcademicTermId = request.AcademicTermId,
                     CourseId = request.CourseId,
-                    CourseCode = course.Code,
-                    CourseName = course.Name,
-                    CourseNature = course.CourseNatureSnapshot,
-                    CourseNatureSnapshot = course.CourseNatureSnapshot,
-                    CollegeId = course.CollegeId,
-                    CollegeName = course.CollegeName,
+                    Name = course.Name,
                     IsPublicCourseTask = true,
                     ProductionPath = TeachingTaskProductionPath.PublicCourseProduction,
                     IsCopiedPublicCourseTask = generateExisting,
-                    CopiedFromNormalTaskId = null,
+                    SourceNormalTaskId = null,
                     IsEditable = generateExisting && request.EditMode == PublicCourseCopiedTaskEditMode.AllowEditsAndDelete,
                     EditMode = generateExisting ? request.EditMode : PublicCourseCopiedTaskEditMode.AllowEdits,
-                    Stage = shouldPublish ? TeachingTaskStage.Published : TeachingTaskStage.Draft,
+                    Status = shouldPublish ? TeachingTaskStatus.Published : TeachingTaskStatus.Draft,
                     PublishedBy = shouldPublish ? GetUserId() : null,
-                    PublishedAtUtc = shouldPublish ? nowUtc : null,
+                    PublishedAt = shouldPublish ? nowUtc : null,
                     RuleTag = TeachingTask.PublicCourseTag,
                     StartWeek = request.StartWeek,
                     EndWeek = request.EndWeek,
                     WeeklyHours = request.WeeklyHours,
                     EffectiveWeeklyHours = request.WeeklyHours,
                     TotalHours = request.WeeklyHours * (request.EndWeek - request.StartWeek + 1),
+                    SchedulingMode = TeachingTaskSchedulingMode.Standard,
                     ExpectedStudentCount = studentCount,
                     StudentSource = studentCount > 0 ? TeachingTaskStudentSource.SelectedClasses : TeachingTaskStudentSource.None,
                     ConcurrentClassCount = 1,
-                    PedagogyLabel = string.Empty,
-                    Remark = generateExisting
+                    Notes = generateExisting
                         ? $"{PublicCourseRemarkTag}生成副本；来源：公选总览；原课程：{course.Code} {course.Name}"
                         : $"{PublicCourseRemarkTag}生成后可统一调整班级、教师、上课教室和课程安排",
                     Schedules = request.Schedules.Select(x => new TeachingTaskSchedule
@@ -446,9 +440,9 @@ public sealed partial class TeachingTasksController : ControllerBase
                             ? $"第{request.StartWeek}周"
                             : $"第{request.StartWeek}-{request.EndWeek}周"
                     }).ToList(),
-                    ClassMembers =
+                    Classes =
                     [
-                        new TeachingTaskClassMember
+                        new TeachingTaskClass
                         {
                             // TotalHours is weekly hours times the inclusive week count. For
                             // example, 4 hours over weeks 3–18 gives 4 × 16 = 64.
@@ -471,8 +465,8 @@ public sealed partial class TeachingTasksController : ControllerBase
                 createdTask = task;
             }
 
-            // Copied tasks reach the context in one AddRange when more than one was collected.
-            if (generateExisting && pendingTasks.Count > 1)
+            // Copied tasks reach the context in one AddRange.
+            if (generateExisting && pendingTasks.Count > 0)
             {
                 db.TeachingTasks.AddRange(pendingTasks);
             }

@@ -394,6 +394,16 @@ public enum OtherExamMetricKind
     Score = 3,
 }
 
+/// <summary>
+/// How a copied public-course task may be changed: AllowEdits also marks a generation as making
+/// copies.
+/// </summary>
+public enum PublicCourseCopiedTaskEditMode
+{
+    AllowEdits = 1,
+    AllowEditsAndDelete = 2,
+}
+
 public enum ScheduleEntryKind
 {
     Lecture = 1,
@@ -460,6 +470,14 @@ public enum TeacherStatus
     Departed = 4,
 }
 
+/// <summary>
+/// How a task was made; unset (0) is a task made before production paths were recorded.
+/// </summary>
+public enum TeachingTaskProductionPath
+{
+    PublicCourseProduction = 1,
+}
+
 public enum TeachingTaskSchedulingMode
 {
     Standard = 1,
@@ -471,6 +489,15 @@ public enum TeachingTaskStatus
     Draft = 1,
     Published = 2,
     Closed = 3,
+}
+
+/// <summary>
+/// Where a task's students come from: None (0) when no class brings any.
+/// </summary>
+public enum TeachingTaskStudentSource
+{
+    None = 0,
+    SelectedClasses = 1,
 }
 
 public enum TermSeason

@@ -7,4 +7,5 @@ public sealed class AcademicTerm
     public DateOnly StartDate { get; set; }
     public DateOnly EndDate { get; set; }
     public bool IsCurrent { get; set; }
+    public bool IsEnabled { get; set; }
 }

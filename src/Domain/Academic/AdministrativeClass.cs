@@ -11,4 +11,6 @@ public sealed class AdministrativeClass
     public int Grade { get; set; }
     public Guid MajorId { get; set; }
     public Major Major { get; set; } = null!;
+    public bool IsEnabled { get; set; }
+    public ICollection<Student> Students { get; set; } = [];
 }

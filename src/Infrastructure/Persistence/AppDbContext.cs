@@ -42,6 +42,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<TeacherCourseApplication> TeacherCourseApplications => Set<TeacherCourseApplication>();
     public DbSet<TeachingTask> TeachingTasks => Set<TeachingTask>();
     public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
+    public DbSet<TeachingTaskSchedule> TeachingTaskSchedules => Set<TeachingTaskSchedule>();
     public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
