@@ -87,7 +87,8 @@ public sealed class ApiFactory : WebApplicationFactory<Program>
         Name = "2026-2027-1",
         StartDate = new DateOnly(2026, 9, 1),
         EndDate = new DateOnly(2027, 1, 15),
-        IsCurrent = isCurrent
+        IsCurrent = isCurrent,
+        IsEnabled = true
     });
 
     public async Task<Course> Course(Guid collegeId, string code = "C001", int sortOrder = 0, bool isEnabled = true)

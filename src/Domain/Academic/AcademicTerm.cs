@@ -8,4 +8,5 @@ public sealed class AcademicTerm
     public DateOnly EndDate { get; set; }
     public bool IsCurrent { get; set; }
     public bool IsArchived { get; set; }
+    public bool IsEnabled { get; set; }
 }
