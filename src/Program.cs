@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using Jiaowu.Api.Application.Academic;
 using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Infrastructure.Auth;
+using Jiaowu.Api.Infrastructure.Caching;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
@@ -44,6 +45,7 @@ builder.Services.AddSingleton<SystemClock>();
 builder.Services.AddSingleton<IClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddScoped<CurriculumService>();
+builder.Services.AddSingleton<ApplicationMemoryCache>();
 
 var app = builder.Build();
 

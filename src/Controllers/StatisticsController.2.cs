@@ -1,62 +1,13 @@
-using Jiaowu.Api.Auth;
-using Jiaowu.Api.Caching;
-using Jiaowu.Api.Data;
+using Jiaowu.Api.Common;
+using Jiaowu.Api.Infrastructure.Caching;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-[ApiController]
-[Route("api/statistics")]
-[Authorize(Roles = $"{RbacRoles.SuperAdmin},{RbacRoles.AcademicAdmin},{RbacRoles.CollegeAdmin},{RbacRoles.Leader}")]
 public sealed partial class StatisticsController : ControllerBase
 {
-    [HttpGet("grade-distribution")]
-    public async Task<ActionResult<object>> GetGradeDistribution(
-        [FromQuery] Guid? academicTermId,
-        [FromQuery] Guid? collegeId,
-        [FromQuery] Guid? majorId,
-        [FromQuery] Guid? classId,
-        [FromQuery] Guid? courseId,
-        [FromQuery] bool useCache = true,
-        CancellationToken cancellationToken = default)
-    {
-        var query = db.GradeRecords.AsQueryable();
-
-        if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
-        if (collegeId.HasValue)
-            query = query.Where(x => x.College == collegeId.Value.ToString());
-        if (majorId.HasValue)
-            query = query.Where(x => x.Major == majorId.Value.ToString());
-        if (classId.HasValue)
-            query = query.Where(x => x.Class == classId.Value.ToString());
-        if (courseId.HasValue)
-            query = query.Where(x => x.CourseCode == courseId.Value.ToString() || x.CourseName == courseId.Value.ToString());
-
-        var scores = await query.Select(x => x.Score).ToListAsync(cancellationToken);
-        var total = scores.Count;
-
-        var excellent = scores.Count(x => x >= 90);
-        var good = scores.Count(x => x >= 80 && x < 90);
-        var medium = scores.Count(x => x >= 70 && x < 80);
-        var pass = scores.Count(x => x >= 60 && x < 70);
-        var fail = scores.Count(x => x < 60);
-
-        return new
-        {
-            TotalCount = total,
-            Excellent = excellent,
-            Good = good,
-            Medium = medium,
-            Pass = pass,
-            Fail = fail,
-            PassRate = total == 0 ? 0 : Math.Round((decimal)(total - fail) / total * 100, 2),
-            AverageScore = scores.Count == 0 ? 0 : Math.Round(scores.Average(), 2)
-        };
-    }
-
     [HttpGet("pass-rate-by-dimension")]
     public async Task<ActionResult<object>> GetPassRateByDimension(
         [FromQuery] Guid? academicTermId,
@@ -64,22 +15,22 @@ public sealed partial class StatisticsController : ControllerBase
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.GradeRecords.AsQueryable();
+        var query = db.GradeRecords.Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
 
         switch (dimension.ToUpperInvariant())
         {
             case "MAJOR":
                 var majorData = await query
-                    .GroupBy(x => x.Major)
+                    .GroupBy(x => x.Student.AdministrativeClass.Major.Name)
                     .Select(g => new
                     {
                         Name = g.Key,
                         Total = g.Count(),
-                        Fail = g.Count(x => x.Score < 60),
-                        AvgScore = g.Average(x => x.Score)
+                        Fail = g.Count(x => x.TotalScore < 60),
+                        AvgScore = g.Average(x => x.TotalScore)
                     })
                     .ToListAsync(cancellationToken);
 
@@ -94,13 +45,13 @@ public sealed partial class StatisticsController : ControllerBase
 
             case "CLASS":
                 var classData = await query
-                    .GroupBy(x => x.Class)
+                    .GroupBy(x => x.Student.AdministrativeClass.Name)
                     .Select(g => new
                     {
                         Name = g.Key,
                         Total = g.Count(),
-                        Fail = g.Count(x => x.Score < 60),
-                        AvgScore = g.Average(x => x.Score)
+                        Fail = g.Count(x => x.TotalScore < 60),
+                        AvgScore = g.Average(x => x.TotalScore)
                     })
                     .ToListAsync(cancellationToken);
 
@@ -115,14 +66,14 @@ public sealed partial class StatisticsController : ControllerBase
 
             case "COURSE":
                 var courseData = await query
-                    .GroupBy(x => new { x.CourseCode, x.CourseName })
+                    .GroupBy(x => new { CourseCode = x.GradeSheet.TeachingTask.Course.Code, CourseName = x.GradeSheet.TeachingTask.Course.Name })
                     .Select(g => new
                     {
                         g.Key.CourseCode,
                         g.Key.CourseName,
                         Total = g.Count(),
-                        Fail = g.Count(x => x.Score < 60),
-                        AvgScore = g.Average(x => x.Score)
+                        Fail = g.Count(x => x.TotalScore < 60),
+                        AvgScore = g.Average(x => x.TotalScore)
                     })
                     .ToListAsync(cancellationToken);
 
@@ -138,13 +89,13 @@ public sealed partial class StatisticsController : ControllerBase
 
             default: // College
                 var collegeData = await query
-                    .GroupBy(x => x.College)
+                    .GroupBy(x => x.Student.AdministrativeClass.Major.College.Name)
                     .Select(g => new
                     {
                         Name = g.Key,
                         Total = g.Count(),
-                        Fail = g.Count(x => x.Score < 60),
-                        AvgScore = g.Average(x => x.Score)
+                        Fail = g.Count(x => x.TotalScore < 60),
+                        AvgScore = g.Average(x => x.TotalScore)
                     })
                     .ToListAsync(cancellationToken);
 
@@ -165,25 +116,25 @@ public sealed partial class StatisticsController : ControllerBase
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.GradeRecords.Where(x => x.Score < 60);
+        var query = db.GradeRecords.Where(x => x.TotalScore < 60);
 
         if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
 
         var failRecords = await query
-            .OrderByDescending(x => x.Score)
+            .OrderByDescending(x => x.TotalScore)
             .Take(100)
             .Select(x => new
             {
-                x.StudentNo,
-                x.StudentName,
-                x.CourseCode,
-                x.CourseName,
-                x.Score,
-                x.Credit,
-                x.College,
-                x.Major,
-                x.Class
+                StudentNo = x.Student.StudentNumber,
+                StudentName = x.Student.Name,
+                CourseCode = x.GradeSheet.TeachingTask.Course.Code,
+                CourseName = x.GradeSheet.TeachingTask.Course.Name,
+                Score = x.TotalScore,
+                Credit = x.GradeSheet.TeachingTask.Course.Credits,
+                College = x.Student.AdministrativeClass.Major.College.Name,
+                Major = x.Student.AdministrativeClass.Major.Name,
+                Class = x.Student.AdministrativeClass.Name
             })
             .ToListAsync(cancellationToken);
 
@@ -200,21 +151,21 @@ public sealed partial class StatisticsController : ControllerBase
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.GradeRecords.AsQueryable();
+        var query = db.GradeRecords.Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
 
         var majorData = await query
-            .GroupBy(x => x.Major)
+            .GroupBy(x => x.Student.AdministrativeClass.Major.Name)
             .Select(g => new
             {
                 Major = g.Key,
                 StudentCount = g.Count(),
-                AvgScore = g.Average(x => x.Score),
-                PassCount = g.Count(x => x.Score >= 60),
-                PassRate = g.Count() == 0 ? 0 : Math.Round((decimal)g.Count(x => x.Score >= 60) / g.Count() * 100, 2),
-                ExcellentRate = g.Count() == 0 ? 0 : Math.Round((decimal)g.Count(x => x.Score >= 90) / g.Count() * 100, 2)
+                AvgScore = g.Average(x => x.TotalScore),
+                PassCount = g.Count(x => x.TotalScore >= 60),
+                PassRate = g.Count() == 0 ? 0 : Math.Round((decimal)g.Count(x => x.TotalScore >= 60) / g.Count() * 100, 2),
+                ExcellentRate = g.Count() == 0 ? 0 : Math.Round((decimal)g.Count(x => x.TotalScore >= 90) / g.Count() * 100, 2)
             })
             .OrderByDescending(x => x.AvgScore)
             .ToListAsync(cancellationToken);
@@ -223,17 +174,17 @@ public sealed partial class StatisticsController : ControllerBase
     }
 
     [HttpGet("college/{collegeId:guid}/summary")]
-    [Authorize(Roles = $"{RbacRoles.SuperAdmin},{RbacRoles.AcademicAdmin},{RbacRoles.CollegeAdmin}")]
+    [Authorize(Roles = RoleNames.ManagerRoles)]
     public async Task<ActionResult<object>> GetCollegeSummary(Guid collegeId, [FromQuery] Guid? academicTermId)
     {
-        var query = db.GradeRecords.AsQueryable();
+        var query = db.GradeRecords.Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
 
-        query = query.Where(x => x.College == collegeId.ToString());
+        query = query.Where(x => x.Student.AdministrativeClass.Major.CollegeId == collegeId);
 
-        var scores = await query.Select(x => x.Score).ToListAsync();
+        var scores = await query.Select(x => x.TotalScore!.Value).ToListAsync();
         var total = scores.Count;
 
         return new
@@ -252,7 +203,7 @@ public sealed partial class StatisticsController : ControllerBase
         {
             // PERF: 仅对无复杂筛选的请求启用 Redis 缓存
             var cacheKey = $"dashboard_{academicTermId?.ToString() ?? "all"}";
-            return await Cache.GetOrCreateAsync(cacheKey, _ => _loadDashboardData(academicTermId, cancellationToken), 
+            return await cache.GetOrCreateAsync(cacheKey, _ => _loadDashboardData(academicTermId, cancellationToken), 
                 CacheEntryOptions.From(TimeSpan.FromMinutes(30)));
         }
         return await _loadDashboardData(academicTermId, cancellationToken);
@@ -260,27 +211,27 @@ public sealed partial class StatisticsController : ControllerBase
 
     private async Task<object> _loadDashboardData(Guid? academicTermId, CancellationToken cancellationToken)
     {
-        var query = db.GradeRecords.AsQueryable();
+        var query = db.GradeRecords.Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
 
-        var scores = await query.Select(x => x.Score).ToListAsync(cancellationToken);  // 1 次 SQL
+        var scores = await query.Select(x => x.TotalScore!.Value).ToListAsync(cancellationToken);  // 1 次 SQL
         var total = scores.Count;
 
-        var collegeNames = await db.DepartmentProfiles.AsNoTracking().Select(d => new { d.Id, d.Name }).ToDictionaryAsync(d => d.Id, d => d.Name);
-        var collegeData = query.AsEnumerable()
-            .GroupBy(x => x.College)
-            .Select(g => new { name = collegeNames.GetValueOrDefault(Guid.Parse(g.Key), "未知"), avg = g.Average(x => (double)x.Score) })
+        var collegeNames = await db.Colleges.AsNoTracking().Select(d => new { d.Id, d.Name }).ToDictionaryAsync(d => d.Id, d => d.Name);
+        var collegeData = query.Include(x => x.Student.AdministrativeClass.Major).AsEnumerable()
+            .GroupBy(x => x.Student.AdministrativeClass.Major.CollegeId)
+            .Select(g => new { name = collegeNames.GetValueOrDefault(g.Key, "未知"), avg = g.Average(x => (double)x.TotalScore!.Value) })
             .ToList();
 
         var majorNames = await db.Majors.AsNoTracking().Select(m => new { m.Id, m.Name }).ToDictionaryAsync(m => m.Id, m => m.Name);
-        var majorData = query.AsEnumerable()
-            .GroupBy(x => x.Major)
-            .Select(g => new { name = majorNames.GetValueOrDefault(Guid.Parse(g.Key), "未知"), avg = g.Average(x => (double)x.Score), cnt = g.Count() })
+        var majorData = query.Include(x => x.Student.AdministrativeClass.Major).AsEnumerable()
+            .GroupBy(x => x.Student.AdministrativeClass.MajorId)
+            .Select(g => new { name = majorNames.GetValueOrDefault(g.Key, "未知"), avg = g.Average(x => (double)x.TotalScore!.Value), cnt = g.Count() })
             .OrderByDescending(x => x.avg).Take(5).ToList();
 
-        var failCount = query.Count(x => x.Score < 60);
+        var failCount = query.Count(x => x.TotalScore < 60);
 
         var colleges = collegeData.Select(x => new
         {

@@ -1,9 +1,7 @@
 using System.Security.Claims;
 using System.Text.Json;
-using Jiaowu.Api.Data;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Identity;
-using Jiaowu.Api.DTOs;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -60,7 +58,7 @@ public sealed partial class StatisticsController : ControllerBase
         }
 
         // Grade statistics query
-        var baseQuery = _db.GradeRecords.AsNoTracking()
+        var baseQuery = db.GradeRecords.AsNoTracking()
             .Where(r => r.GradeSheet.Status == GradeSheetStatus.Published)
             .Where(r => academicTermId == null || r.GradeSheet.TeachingTask.AcademicTermId == academicTermId)
             .Where(r => effectiveCollegeId == null || r.Student.AdministrativeClass.Major.CollegeId == effectiveCollegeId)
@@ -94,7 +92,7 @@ public sealed partial class StatisticsController : ControllerBase
         };
 
         // College comparison
-        var collegeStats = await _db.GradeRecords.AsNoTracking()
+        var collegeStats = await db.GradeRecords.AsNoTracking()
             .Where(r => r.GradeSheet.Status == GradeSheetStatus.Published)
             .Where(r => academicTermId == null || r.GradeSheet.TeachingTask.AcademicTermId == academicTermId)
             .Where(r => effectiveCollegeId == null || r.Student.AdministrativeClass.Major.CollegeId == effectiveCollegeId)
@@ -128,7 +126,7 @@ public sealed partial class StatisticsController : ControllerBase
             .ToList();
 
         // Course analysis: record count and average score
-        var courseStats = await _db.GradeRecords.AsNoTracking()
+        var courseStats = await db.GradeRecords.AsNoTracking()
             .Where(r => r.GradeSheet.Status == GradeSheetStatus.Published)
             .Where(r => academicTermId == null || r.GradeSheet.TeachingTask.AcademicTermId == academicTermId)
             .Where(r => effectiveCollegeId == null || r.GradeSheet.TeachingTask.Course.CollegeId == effectiveCollegeId)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure;
 using Jiaowu.Api.Infrastructure.Caching;
-using Jiaowu.Api.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -15,9 +14,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-[ApiController]
-[Authorize(Roles = "SuperAdmin,AcademicAdmin,CollegeAdmin,Leader")]
-[Route("api/statistics")]
 public sealed partial class StatisticsController : ControllerBase
 {
     [HttpGet("college-course")]
@@ -47,27 +43,27 @@ public sealed partial class StatisticsController : ControllerBase
             }
         }
 
-        // Only records with a nonzero IsPassed are grouped, so StudentCount counts passing records
+        // Only records scoring 60 or more are grouped, so StudentCount counts passing records
         // rather than all records.
         var query = db.GradeRecords
-            .Include(x => x.StudentClass)
-            .ThenInclude(x => x!.College)
-            .Include(x => x.Course)
-            .Where(x => x.IsPassed != 0);
+            .Include(x => x.Student.AdministrativeClass.Major)
+            .ThenInclude(x => x.College)
+            .Include(x => x.GradeSheet.TeachingTask.Course)
+            .Where(x => x.TotalScore >= 60);
 
         if (academicTermId.HasValue)
         {
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
         }
 
         if (collegeId.HasValue)
         {
-            query = query.Where(x => x.StudentClass != null && x.StudentClass.CollegeId == collegeId.Value);
+            query = query.Where(x => x.Student.AdministrativeClass.Major.CollegeId == collegeId.Value);
         }
 
         if (courseId.HasValue)
         {
-            query = query.Where(x => x.CourseId == courseId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.CourseId == courseId.Value);
         }
 
         // A null Score counts as 0 in the average. Groups are named "Unknown" when the class,
@@ -75,15 +71,15 @@ public sealed partial class StatisticsController : ControllerBase
         var passRows = await query
             .GroupBy(x => new
             {
-                CollegeName = x.StudentClass != null && x.StudentClass.College != null ? x.StudentClass.College.Name : "Unknown",
-                CourseName = x.Course != null ? x.Course.CourseName : "Unknown"
+                CollegeName = x.Student.AdministrativeClass.Major.College.Name,
+                CourseName = x.GradeSheet.TeachingTask.Course.Name
             })
             .Select(g => new
             {
                 g.Key.CollegeName,
                 g.Key.CourseName,
                 StudentCount = g.Count(),
-                AverageScore = g.Average(x => x.Score ?? 0)
+                AverageScore = g.Average(x => x.TotalScore ?? 0)
             })
             .OrderByDescending(x => x.AverageScore)
             .ToListAsync(cancellationToken);
@@ -120,38 +116,38 @@ public sealed partial class StatisticsController : ControllerBase
 
         // Records without a term are excluded here, so every trend point belongs to a term.
         var classTrendQuery = db.GradeRecords
-            .Include(x => x.StudentClass)
-            .Include(x => x.Course)
-            .Where(x => x.AcademicTermId != null);
+            .Include(x => x.Student.AdministrativeClass)
+            .Include(x => x.GradeSheet.TeachingTask.Course)
+            .Where(x => x.GradeSheet.TeachingTask.AcademicTermId != null);
 
         if (academicTermId.HasValue)
         {
-            classTrendQuery = classTrendQuery.Where(x => x.AcademicTermId == academicTermId.Value);
+            classTrendQuery = classTrendQuery.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
         }
 
         if (collegeId.HasValue)
         {
-            classTrendQuery = classTrendQuery.Where(x => x.StudentClass != null && x.StudentClass.CollegeId == collegeId.Value);
+            classTrendQuery = classTrendQuery.Where(x => x.Student.AdministrativeClass.Major.CollegeId == collegeId.Value);
         }
 
         if (courseId.HasValue)
         {
-            classTrendQuery = classTrendQuery.Where(x => x.CourseId == courseId.Value);
+            classTrendQuery = classTrendQuery.Where(x => x.GradeSheet.TeachingTask.CourseId == courseId.Value);
         }
 
         var rows = await classTrendQuery
             .GroupBy(x => new
             {
-                ClassName = x.StudentClass != null ? x.StudentClass.ClassName : "Unknown",
-                CourseName = x.Course != null ? x.Course.CourseName : "Unknown",
-                x.AcademicTermId
+                ClassName = x.Student.AdministrativeClass.Name,
+                CourseName = x.GradeSheet.TeachingTask.Course.Name,
+                AcademicTermId = (Guid?)x.GradeSheet.TeachingTask.AcademicTermId
             })
             .Select(g => new
             {
                 g.Key.ClassName,
                 g.Key.CourseName,
                 g.Key.AcademicTermId,
-                AverageScore = g.Average(x => x.Score ?? 0)
+                AverageScore = g.Average(x => x.TotalScore ?? 0)
             })
             .OrderBy(x => x.AcademicTermId)
             .ThenByDescending(x => x.AverageScore)
@@ -216,32 +212,32 @@ public sealed partial class StatisticsController : ControllerBase
         }
 
         var query = db.GradeRecords
-            .Include(x => x.StudentClass)
-            .Include(x => x.Course)
-            .Where(x => x.Score != null);
+            .Include(x => x.Student.AdministrativeClass)
+            .Include(x => x.GradeSheet.TeachingTask.Course)
+            .Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
         {
-            query = query.Where(x => x.AcademicTermId == academicTermId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
         }
 
         if (collegeId.HasValue)
         {
-            query = query.Where(x => x.StudentClass != null && x.StudentClass.CollegeId == collegeId.Value);
+            query = query.Where(x => x.Student.AdministrativeClass.Major.CollegeId == collegeId.Value);
         }
 
         if (courseId.HasValue)
         {
-            query = query.Where(x => x.CourseId == courseId.Value);
+            query = query.Where(x => x.GradeSheet.TeachingTask.CourseId == courseId.Value);
         }
 
         // Only score and names are loaded, and the bucketing below runs in memory over these rows.
         var rows = await query
             .Select(x => new
             {
-                x.Score,
-                ClassName = x.StudentClass != null ? x.StudentClass.ClassName : "Unknown",
-                CourseName = x.Course != null ? x.Course.CourseName : "Unknown"
+                Score = x.TotalScore,
+                ClassName = x.Student.AdministrativeClass.Name,
+                CourseName = x.GradeSheet.TeachingTask.Course.Name
             })
             .ToListAsync(cancellationToken);
 
@@ -379,14 +375,14 @@ public sealed partial class StatisticsController : ControllerBase
         // Unlike the other reports, this one filters only by term. Null scores are excluded, so
         // for every group passed plus failed equals total.
         var baseQuery = db.GradeRecords
-            .Include(x => x.StudentClass)
-            .ThenInclude(x => x!.College)
-            .Include(x => x.Course)
-            .Where(x => x.Score != null);
+            .Include(x => x.Student.AdministrativeClass.Major)
+            .ThenInclude(x => x.College)
+            .Include(x => x.GradeSheet.TeachingTask.Course)
+            .Where(x => x.TotalScore != null);
 
         if (academicTermId.HasValue)
         {
-            baseQuery = baseQuery.Where(x => x.AcademicTermId == academicTermId.Value);
+            baseQuery = baseQuery.Where(x => x.GradeSheet.TeachingTask.AcademicTermId == academicTermId.Value);
         }
 
         // This keeps the 30 college and course groups with the most failures. passRate is a
@@ -394,17 +390,17 @@ public sealed partial class StatisticsController : ControllerBase
         var passFailByCollegeCourse = await baseQuery
             .GroupBy(x => new
             {
-                CollegeName = x.StudentClass != null && x.StudentClass.College != null ? x.StudentClass.College.Name : "Unknown",
-                CourseName = x.Course != null ? x.Course.CourseName : "Unknown"
+                CollegeName = x.Student.AdministrativeClass.Major.College.Name,
+                CourseName = x.GradeSheet.TeachingTask.Course.Name
             })
             .Select(g => new
             {
                 g.Key.CollegeName,
                 g.Key.CourseName,
                 total = g.Count(),
-                passed = g.Count(x => x.Score >= passThreshold),
-                failed = g.Count(x => x.Score < passThreshold),
-                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.Score >= passThreshold) * 100.0 / g.Count(), 2)
+                passed = g.Count(x => x.TotalScore >= passThreshold),
+                failed = g.Count(x => x.TotalScore < passThreshold),
+                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.TotalScore >= passThreshold) * 100.0 / g.Count(), 2)
             })
             .OrderByDescending(x => x.failed)
             .ThenByDescending(x => x.total)
@@ -416,16 +412,18 @@ public sealed partial class StatisticsController : ControllerBase
         var classWeaknessRows = await baseQuery
             .GroupBy(x => new
             {
-                ClassName = x.StudentClass != null ? x.StudentClass.ClassName : "Unknown"
+                ClassName = x.Student.AdministrativeClass.Name
             })
             .Select(g => new
             {
                 g.Key.ClassName,
                 total = g.Count(),
-                passed = g.Count(x => x.Score >= passThreshold),
-                failed = g.Count(x => x.Score < passThreshold),
-                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.Score >= passThreshold) * 100.0 / g.Count(), 2)
+                passed = g.Count(x => x.TotalScore >= passThreshold),
+                failed = g.Count(x => x.TotalScore < passThreshold),
+                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.TotalScore >= passThreshold) * 100.0 / g.Count(), 2)
             })
+            // Math.Round of a double has no SQL form, so the rows are ranked here.
+            .AsAsyncEnumerable()
             .OrderBy(x => x.passRate)
             .ThenByDescending(x => x.failed)
             .Take(20)
@@ -434,14 +432,16 @@ public sealed partial class StatisticsController : ControllerBase
         // Every record lands in some college group, with "Unknown" used when there is no class or
         // college.
         IReadOnlyList<object> collegePassRankingRows = await baseQuery
-            .GroupBy(x => x.StudentClass != null && x.StudentClass.College != null ? x.StudentClass.College.Name : "Unknown")
+            .GroupBy(x => x.Student.AdministrativeClass.Major.College.Name)
             .Select(g => new
             {
                 collegeName = g.Key,
                 total = g.Count(),
-                passed = g.Count(x => x.Score >= passThreshold),
-                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.Score >= passThreshold) * 100.0 / g.Count(), 2)
+                passed = g.Count(x => x.TotalScore >= passThreshold),
+                passRate = g.Count() == 0 ? 0 : Math.Round((double)g.Count(x => x.TotalScore >= passThreshold) * 100.0 / g.Count(), 2)
             })
+            // Math.Round of a double has no SQL form, so the rows are ranked here.
+            .AsAsyncEnumerable()
             .OrderByDescending(x => x.passRate)
             .ThenBy(x => x.collegeName)
             .ToListAsync(cancellationToken);
@@ -456,7 +456,7 @@ public sealed partial class StatisticsController : ControllerBase
             .Select(g => new
             {
                 StudentId = g.Key.StudentId,
-                AvgScore = g.Average(x => x.Score ?? 0)
+                AvgScore = g.Average(x => x.TotalScore ?? 0)
             });
 
         // In fallback rows each student is one row. passRate holds that student's average score
@@ -483,11 +483,11 @@ public sealed partial class StatisticsController : ControllerBase
         // For each college, this counts students whose average over that college's records is at
         // least 85. A student with records under two colleges is averaged separately in each.
         var scholarshipEligibleCollegeProxy = await baseQuery
-            .GroupBy(x => x.StudentClass != null && x.StudentClass.College != null ? x.StudentClass.College.Name : "Unknown")
+            .GroupBy(x => x.Student.AdministrativeClass.Major.College.Name)
             .Select(g => new
             {
                 collegeName = g.Key,
-                eligibleProxy = g.GroupBy(x => x.StudentId).Count(s => s.Average(x => x.Score ?? 0) >= 85)
+                eligibleProxy = g.GroupBy(x => x.StudentId).Count(s => s.Average(x => x.TotalScore ?? 0) >= 85)
             })
             .OrderByDescending(x => x.eligibleProxy)
             .ThenBy(x => x.collegeName)
@@ -503,7 +503,7 @@ public sealed partial class StatisticsController : ControllerBase
             .Select(g => new
             {
                 StudentId = g.Key.StudentId,
-                AvgScore = Math.Round(g.Average(x => x.Score ?? 0), 2)
+                AvgScore = Math.Round(g.Average(x => x.TotalScore ?? 0), 2)
             })
             .ToListAsync(cancellationToken);
 
@@ -561,8 +561,8 @@ public sealed partial class StatisticsController : ControllerBase
     public async Task<ActionResult<object>> GetCacheDiagnostics(string pattern = StatisticsCacheKeys.Prefix + "*", int maxKeys = 50)
     {
         // The budget is only reported here. Keys are listed whether or not it allows them.
-        var budget = await cacheSafeguard.EvaluateBudgetAsync();
-        var keys = await cacheSafeguard.ListKeysAsync(pattern, maxKeys);
+        var budget = await cache.EvaluateBudgetAsync();
+        var keys = await cache.ListKeysAsync(pattern, maxKeys);
 
         // The top-level group is taken from the first listed key only, or "none" when no key
         // matched.

@@ -1,7 +1,9 @@
 using System.Linq.Expressions;
-using Jiaowu.Api.Data;
+using Jiaowu.Api.Common;
+using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Services.Caching;
+using Jiaowu.Api.Infrastructure.Auth;
+using Jiaowu.Api.Infrastructure.Caching;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -16,9 +18,10 @@ namespace Jiaowu.Api.Controllers;
 [ApiController]
 [Authorize(Roles = $"{RoleNames.SuperAdmin},{RoleNames.AcademicAdmin},{RoleNames.CollegeAdmin},{RoleNames.Leader}")]
 [Route("api/statistics")]
-public sealed class StatisticsController(
-    AppDbContext dbContext,
-    ApplicationMemoryCache memoryCache) : ControllerBase
+public sealed partial class StatisticsController(
+    AppDbContext db,
+    CurrentUserScope currentUser,
+    ApplicationMemoryCache cache) : ControllerBase
 {
     /// <summary>
     /// 按学院/专业分组统计课程性质比例（专业课占比）。
@@ -33,9 +36,9 @@ public sealed class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = dbContext.Courses
+        var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsActive);
+            .Where(C => C.IsEnabled);
 
         if (collegeId.HasValue)
         {
@@ -44,7 +47,7 @@ public sealed class StatisticsController(
 
         if (categoryId.HasValue)
         {
-            query = query.Where(C => C.CategoryId == categoryId.Value);
+            query = query.Where(C => C.CourseCategoryId == categoryId.Value);
         }
 
         if (nature.HasValue)
@@ -74,13 +77,12 @@ public sealed class StatisticsController(
         Task<List<lc<Guid, string, int>>> RowQuery(CancellationToken ct) =>
             FetchStatisticsRowsAsync<lc<Guid, string, int>>(rowSql, ct);
 
-        // TenantId is part of the key so that cached rows are never shared across tenants. Each
+        // The program has one tenant, so no tenant id is part of the key. Each
         // filter combination gets its own entry.
         var rows = useCache
-            ? await memoryCache.GetOrCreateAsync(
+            ? await cache.GetOrCreateAsync(
                   CacheKeyBuilder.Query("statistics:course-nature-ratio", new
                   {
-                      dbContext.TenantId,
                       CollegeId = collegeId,
                       CategoryId = categoryId,
                       Nature = nature
@@ -137,9 +139,9 @@ public sealed class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = dbContext.Courses
+        var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsActive);
+            .Where(C => C.IsEnabled);
 
         if (collegeId.HasValue)
         {
@@ -164,8 +166,8 @@ public sealed class StatisticsController(
             FetchStatisticsRowsAsync<lo<Guid?, string, int>>(rowSql, ct);
 
         var rows = useCache
-            ? await memoryCache.GetOrCreateAsync(
-                  CacheKeyBuilder.Query("statistics:course-coverage", new { dbContext.TenantId, CollegeId = collegeId }),
+            ? await cache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:course-coverage", new { CollegeId = collegeId }),
                   ct => RowQuery(ct),
                   slidingExpiration: CacheDefaults.List.Sliding,
                   absoluteExpiration: CacheDefaults.List.Absolute,
@@ -201,13 +203,13 @@ public sealed class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = dbContext.MajorInfoCourses
+        var query = db.CurriculumCourses
             .AsNoTracking()
             .AsQueryable();
 
         if (majorInfoId.HasValue)
         {
-            query = query.Where(Mic => Mic.MajorInfoId == majorInfoId.Value);
+            query = query.Where(Mic => Mic.CurriculumModule.CurriculumPlanId == majorInfoId.Value);
         }
 
         // CourseCount uses DISTINCT, but AVG and SUM run over every plan link. A 4-credit course
@@ -233,10 +235,9 @@ public sealed class StatisticsController(
             FetchStatisticsRowsAsync<lp<string, string, int>>(rowSql, ct);
 
         var rows = useCache
-            ? await memoryCache.GetOrCreateAsync(
+            ? await cache.GetOrCreateAsync(
                   CacheKeyBuilder.Query("statistics:credit-completion", new
                   {
-                      dbContext.TenantId,
                       MajorInfoId = majorInfoId
                   }),
                   ct => RowQuery(ct),
@@ -268,9 +269,9 @@ public sealed class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = dbContext.Courses
+        var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsActive);
+            .Where(C => C.IsEnabled);
 
         if (collegeId.HasValue)
         {
@@ -314,8 +315,8 @@ public sealed class StatisticsController(
             FetchStatisticsRowsAsync<lq<string, string, int>>(rowSql, ct, sqlParameters);
 
         var rows = useCache
-            ? await memoryCache.GetOrCreateAsync(
-                  CacheKeyBuilder.Query("statistics:category-distribution", new { dbContext.TenantId, CollegeId = collegeId }),
+            ? await cache.GetOrCreateAsync(
+                  CacheKeyBuilder.Query("statistics:category-distribution", new { CollegeId = collegeId }),
                   ct => RowQuery(ct),
                   slidingExpiration: CacheDefaults.List.Sliding,
                   absoluteExpiration: CacheDefaults.List.Absolute,
@@ -384,20 +385,21 @@ public sealed class StatisticsController(
             // under one filter-specific base key.
             var aggregateKey = CacheKeyBuilder.Query("statistics:aggregate", new
             {
-                dbContext.TenantId,
                 CollegeId = collegeId,
                 MajorInfoId = majorInfoId
             }) + ":rows";
             // Both cache lookups are started before either one is awaited.
-            var courseRowsTask = memoryCache.GetOrCreateAsync(
+            var courseRowsTask = cache.GetOrCreateAsync(
                 aggregateKey + ":courses",
                 ct => CourseRowsQuery(ct),
                 slidingExpiration: CacheDefaults.List.Sliding,
                 absoluteExpiration: CacheDefaults.List.Absolute,
                 cancellationToken: cancellationToken);
-            var creditRowsTask = memoryCache.GetOrCreateAsync(
+            // The context runs one query at a time, so on a miss the credit query waits for the
+            // course lookup.
+            var creditRowsTask = cache.GetOrCreateAsync(
                 aggregateKey + ":credits",
-                ct => CreditRowsQuery(ct),
+                async ct => { await courseRowsTask; return await CreditRowsQuery(ct); },
                 slidingExpiration: CacheDefaults.List.Sliding,
                 absoluteExpiration: CacheDefaults.List.Absolute,
                 cancellationToken: cancellationToken);
@@ -451,7 +453,7 @@ public sealed class StatisticsController(
     /// </summary>
     private async Task<List<T>> FetchStatisticsRowsAsync<T>(string sql, CancellationToken cancellationToken, params object[] parameters)
         where T : class
-        => await dbContext.Set<T>()
+        => await db.Set<T>()
             .FromSqlRaw(sql, parameters)
             .AsNoTracking()
             .ToListAsync(cancellationToken);

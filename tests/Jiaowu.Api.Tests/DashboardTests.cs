@@ -65,8 +65,8 @@ public sealed class DashboardTests(ApiFactory api) : IClassFixture<ApiFactory>
         await api.Add(new StudentStatusChange { StudentId = studentA.Id, State = StudentStatusChangeState.CounselorApproved });
         await api.Add(new StudentStatusChange { StudentId = studentA.Id, State = StudentStatusChangeState.CollegeApproved });
         await api.Add(new StudentStatusChange { StudentId = studentB.Id, State = StudentStatusChangeState.CollegeApproved });
-        var recordA = await api.Add(new GradeRecord { GradeSheetId = sheetA.Id });
-        var recordB = await api.Add(new GradeRecord { GradeSheetId = sheetB.Id });
+        var recordA = await api.Add(new GradeRecord { GradeSheetId = sheetA.Id, StudentId = studentA.Id });
+        var recordB = await api.Add(new GradeRecord { GradeSheetId = sheetB.Id, StudentId = studentB.Id });
         await api.Add(new GradeModification { GradeRecordId = recordA.Id, Status = GradeModificationStatus.TeacherSubmitted });
         await api.Add(new GradeModification { GradeRecordId = recordA.Id, Status = GradeModificationStatus.CollegeApproved });
         await api.Add(new GradeModification { GradeRecordId = recordB.Id, Status = GradeModificationStatus.CollegeApproved });

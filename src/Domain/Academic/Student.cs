@@ -9,4 +9,6 @@ public sealed class Student
     public Guid AdministrativeClassId { get; set; }
     public AdministrativeClass AdministrativeClass { get; set; } = null!;
     public StudentStatus Status { get; set; }
+    public Gender Gender { get; set; }
+    public int EnrollmentYear { get; set; }
 }

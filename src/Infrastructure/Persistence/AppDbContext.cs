@@ -50,6 +50,20 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<Course>().HasMany(x => x.PrerequisiteLinks).WithOne().HasForeignKey(x => x.CourseId);
         modelBuilder.Entity<CoursePrerequisite>().HasOne(x => x.Prerequisite).WithMany()
             .HasForeignKey(x => x.PrerequisiteCourseId).OnDelete(DeleteBehavior.Restrict);
+
+        // The statistics SQL (StatisticsController.cs) reads these tables and columns by name.
+        modelBuilder.Entity<Course>().Property(x => x.IsEnabled).HasColumnName("IsActive");
+        modelBuilder.Entity<Course>().Property(x => x.CourseCategoryId).HasColumnName("CategoryId");
+        modelBuilder.Entity<CourseCategory>().ToTable("Categories");
+        modelBuilder.Entity<CourseCategory>().Property(x => x.SortOrder).HasColumnName("DisplayOrder");
+        modelBuilder.Entity<CourseCategory>().Property(x => x.IsEnabled).HasColumnName("IsActive");
+        modelBuilder.Entity<CurriculumCourse>().ToTable("MajorInfoCourses");
+        modelBuilder.Entity<lc<Guid, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<lo<Guid?, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<lp<string, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<lq<string, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<lr<int, int, int, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<lr<int, decimal, decimal>>().HasNoKey().ToView(null);
     }
 
     /// <summary>
