@@ -5,6 +5,7 @@ using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Authorization;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.CourseSelection;
+using Jiaowu.Api.Infrastructure.Caching;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
@@ -50,6 +51,7 @@ builder.Services.AddScoped<CurriculumService>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();
+builder.Services.AddSingleton<ApplicationMemoryCache>();
 
 var app = builder.Build();
 
