@@ -24,14 +24,14 @@ public sealed partial class ExperimentsController : ControllerBase
             return ConflictProblem("当前账号未关联有效学生档案。");
         }
 
-        var taskIds = TeachingTaskRosterQuery.TaskIdsForStudent(dbContext, student.Id);
+        var taskIds = TeachingTaskRosterQuery.TaskIdsForStudent(db, student.Id);
         // This is a read-only projection, so tracking is off. Projects in any other status never
         // reach the student.
-        var query = dbContext.ExperimentProjects
+        var query = db.ExperimentProjects
             .AsNoTracking()
             .Where(x =>
                 taskIds.Contains(x.TeachingTaskId)
-                && (x.Status == ExperimentProjectStatus.Published || x.Status == ExperimentProjectStatus.Ongoing));
+                && x.Status == ExperimentProjectStatus.Published);
 
         // Without a term, experiments from every term are returned.
         if (academicTermId.HasValue)
@@ -86,7 +86,7 @@ public sealed partial class ExperimentsController : ControllerBase
                         CampusName = item.Classroom.Building.Campus.Name
                     }),
                 MyBooking = x.Bookings
-                    .Where(item => item.StudentId == student.Id && item.Status == BookingStatus.Booked)
+                    .Where(item => item.StudentId == student.Id && item.Status == ExperimentBookingStatus.Booked)
                     .Select(item => new
                     {
                         item.Id,

@@ -1,7 +1,4 @@
-using System.Data;
-using Jiaowu.Api.Contracts.Academic;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Services.Academic;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Mvc;
 

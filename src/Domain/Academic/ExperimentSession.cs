@@ -11,4 +11,7 @@ public sealed class ExperimentSession
     public int PeriodCount { get; set; }
     public Guid ClassroomId { get; set; }
     public Classroom Classroom { get; set; } = null!;
+    public int Capacity { get; set; }
+    public int ReservedCount { get; set; }
+    public string? Notes { get; set; }
 }

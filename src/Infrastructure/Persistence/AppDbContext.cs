@@ -39,6 +39,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<ExamRoomInvigilator> ExamRoomInvigilators => Set<ExamRoomInvigilator>();
     public DbSet<ExamRoomSession> ExamRoomSessions => Set<ExamRoomSession>();
     public DbSet<ExamSession> ExamSessions => Set<ExamSession>();
+    public DbSet<ExperimentProject> ExperimentProjects => Set<ExperimentProject>();
     public DbSet<ExperimentSession> ExperimentSessions => Set<ExperimentSession>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
