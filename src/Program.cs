@@ -9,6 +9,9 @@ using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Services;
+using Jiaowu.Api.Security;
+using Jiaowu.Api.Services.Academic;
+using Jiaowu.Api.Common;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
@@ -40,6 +43,8 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         };
     });
 builder.Services.AddAuthorization();
+builder.Services.AddAuthorizationBuilder()
+    .AddPolicy(AppAuthorization.StudentPolicy, policy => policy.RequireRole(RoleNames.Student));
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<CurrentUserScope>();
 builder.Services.AddScoped<ICurrentUserDataScope>(services => services.GetRequiredService<CurrentUserScope>());
@@ -50,6 +55,10 @@ builder.Services.AddScoped<CurriculumService>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();
+builder.Services.AddScoped<CourseSelectionInProgressService>();
+builder.Services.AddScoped<StudentCourseSelectionService>();
+builder.Services.AddScoped<PlannedCourseImportWorkbookService>();
+builder.Services.AddScoped<PlannedCourseImportSessionService>();
 
 var app = builder.Build();
 

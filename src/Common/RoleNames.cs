@@ -9,6 +9,7 @@ public static class RoleNames
     public const string AcademicAdmin = "AcademicAdmin";
     public const string CollegeAdmin = "CollegeAdmin";
     public const string Leader = "Leader";
+    public const string Student = "Student";
 
     /// <summary>
     /// The managers of teaching: the school-level admins and the college admins.

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure;
-using Jiaowu.Api.Realtime;
 using Jiaowu.Api.Security;
 using Jiaowu.Api.Services;
 using Jiaowu.Api.Services.Academic;
@@ -14,9 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-[ApiController]
 [Authorize]
-[Route("api/course-selections")]
 public sealed partial class CourseSelectionsController : ControllerBase
 {
     [HttpGet("courses")]
@@ -25,7 +22,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         Guid? academicTermId,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         // Every action here answers 204 No Content when the signed-in user resolves to no student
         // record, and then does nothing else, so write endpoints change nothing in that case.
         if (student is null)
@@ -57,7 +54,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
     public async Task<ActionResult<IReadOnlyList<StudentCourseSelectionHistoryItemDto>>> GetSelectionHistory(
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -72,7 +69,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         [FromBody] StudentCourseSelectionMutationRequest request,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -87,7 +84,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         [FromBody] PromotedCandidateConfirmationRequest request,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -100,7 +97,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
     [Authorize(Policy = AppAuthorization.StudentPolicy)]
     public async Task<ActionResult<StudentCourseSelectionMutationResultDto>> Finish(CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -115,7 +112,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         [FromForm] CreateStudentPlannedCourseImportSessionRequest request,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -145,7 +142,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         Guid sessionId,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -163,7 +160,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         Guid sessionId,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -194,7 +191,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         Guid sessionId,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -215,7 +212,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         Guid sessionId,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();
@@ -235,7 +232,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
         [FromBody] CourseSchemeImportAppliedRequest request,
         CancellationToken cancellationToken)
     {
-        var student = await resolveCurrentStudentAsync(cancellationToken);
+        var student = await CurrentStudentAsync(cancellationToken);
         if (student is null)
         {
             return NoContent();

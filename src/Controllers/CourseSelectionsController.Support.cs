@@ -1,6 +1,5 @@
 using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
@@ -25,42 +24,25 @@ public sealed partial class CourseSelectionsController
     /// <summary>
     /// The timetable rows of the given tasks in the term's published schedule plans.
     /// </summary>
-    private async Task<List<ScheduleEntry>> PublishedScheduleEntries(
+    private Task<List<ScheduleEntry>> PublishedScheduleEntries(
         Guid academicTermId,
         IReadOnlyCollection<Guid> teachingTaskIds,
         CancellationToken cancellationToken) =>
-        await dbContext.ScheduleEntries
-            .AsNoTracking()
-            .Where(x => x.SchedulePlan.AcademicTermId == academicTermId &&
-                        x.SchedulePlan.Status == SchedulePlanStatus.Published)
-            .WhereIn(teachingTaskIds, x => x.TeachingTaskId)
-            .ToListAsync(cancellationToken);
+        studentCourseSelectionService.PublishedScheduleEntries(academicTermId, teachingTaskIds, cancellationToken);
 
     /// <summary>
     /// Once the student holds a seat in the course, their waitlist rows for the same course in the
     /// term's other offerings expire, stamped with the time they left the list. The caller saves.
     /// </summary>
-    private async Task ExpireOtherWaitlistsForCourseAsync(
+    private Task ExpireOtherWaitlistsForCourseAsync(
         Guid studentId,
         Guid courseId,
         Guid academicTermId,
         Guid keptEnrollmentId,
         DateTimeOffset now,
-        CancellationToken cancellationToken)
-    {
-        var waitlists = await dbContext.CourseEnrollments
-            .Where(x => x.StudentId == studentId &&
-                        x.Id != keptEnrollmentId &&
-                        x.Status == CourseEnrollmentStatus.Waitlisted &&
-                        x.CourseSelectionOffering.TeachingTask.CourseId == courseId &&
-                        x.CourseSelectionOffering.CourseSelectionRound.AcademicTermId == academicTermId)
-            .ToListAsync(cancellationToken);
-        foreach (var waitlist in waitlists)
-        {
-            waitlist.Status = CourseEnrollmentStatus.Expired;
-            waitlist.WithdrawnAt = now;
-        }
-    }
+        CancellationToken cancellationToken) =>
+        studentCourseSelectionService.ExpireOtherWaitlistsForCourseAsync(
+            studentId, courseId, academicTermId, keptEnrollmentId, now, cancellationToken);
 
     private ActionResult ProfileNotFound() =>
         NotFound(new ProblemDetails { Title = "无法完成选课", Detail = "当前账号未关联学生档案。", Status = StatusCodes.Status404NotFound });

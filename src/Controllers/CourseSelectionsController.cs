@@ -4,6 +4,7 @@ using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Services.Academic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -17,7 +18,11 @@ namespace Jiaowu.Api.Controllers;
 public sealed partial class CourseSelectionsController(
     AppDbContext dbContext,
     IDistributedLockProvider lockProvider,
-    IClock clock) : ControllerBase
+    IClock clock,
+    CourseSelectionInProgressService courseSelectionInProgressService,
+    StudentCourseSelectionService studentCourseSelectionService,
+    PlannedCourseImportWorkbookService plannedCourseImportWorkbookService,
+    PlannedCourseImportSessionService plannedCourseImportSessionService) : ControllerBase
 {
     [HttpPost("offerings/{id:guid}/admin-enroll")]
     [Authorize(Roles = RoleNames.ManagerRoles)]

@@ -107,9 +107,19 @@ public sealed class AcademicPlanningService(AppDbContext db) : IAcademicPlanning
             ?? throw new ArgumentException("学生不存在或不属于该学院。");
         return await db.CurriculumPlans.AsNoTracking()
             .Include(x => x.Modules).ThenInclude(x => x.Courses).ThenInclude(x => x.Course)
-            .Where(x => x.MajorId == administrativeClass.MajorId && x.EffectiveGrade == administrativeClass.Grade)
-            .OrderByDescending(x => x.Status == CurriculumPlanStatus.Published).ThenByDescending(x => x.CreatedAt)
+            .ForClass(administrativeClass)
             .FirstOrDefaultAsync()
             ?? throw new ArgumentException("该学生的专业和年级没有培养方案。");
     }
+}
+
+public static class CurriculumPlanQueries
+{
+    /// <summary>
+    /// The curriculum plans of the class's major for its grade, the published plan first, then the
+    /// newest: the first is the plan of the class's students.
+    /// </summary>
+    public static IQueryable<CurriculumPlan> ForClass(this IQueryable<CurriculumPlan> plans, AdministrativeClass administrativeClass) =>
+        plans.Where(x => x.MajorId == administrativeClass.MajorId && x.EffectiveGrade == administrativeClass.Grade)
+            .OrderByDescending(x => x.Status == CurriculumPlanStatus.Published).ThenByDescending(x => x.CreatedAt);
 }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Jiaowu.Api.Controllers;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.CourseSelection;
+using Jiaowu.Api.Services.Academic;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
@@ -192,5 +193,129 @@ public sealed class CourseSelectionTests(ApiFactory api) : IClassFixture<ApiFact
         Assert.False(CourseSelectionRules.IsSelectionOpen(round, now.AddDays(2)));
         round.Status = CourseSelectionRoundStatus.Closed;
         Assert.False(CourseSelectionRules.IsSelectionOpen(round, now));
+    }
+
+    private const string Selections = "api/course-selections";
+
+    private async Task<(Student Student, HttpClient Client)> SignedInAsync(Guid classId)
+    {
+        var userId = Guid.NewGuid();
+        return (await StudentAsync(classId, userId), api.Client("Student", userId: userId));
+    }
+
+    private static async Task<StudentCourseSelectionOutcomeDto> MutateAsync(HttpClient client, Guid[]? select = null, Guid[]? withdraw = null) =>
+        (await (await client.PostAsJsonAsync(Selections, new StudentCourseSelectionMutationRequest(select, withdraw)))
+            .Content.ReadFromJsonAsync<StudentCourseSelectionMutationResultDto>())!.Items.Single();
+
+    private static Task<HttpResponseMessage> ConfirmAsync(HttpClient client, Guid offeringId, bool accept) =>
+        client.PostAsJsonAsync($"{Selections}/promoted-candidate-confirmations", new PromotedCandidateConfirmationRequest(offeringId, accept));
+
+    [Fact]
+    public async Task Courses_list_what_the_student_may_select_in_a_term_with_an_open_round_and_204_without_a_student_row()
+    {
+        var scene = await SceneAsync();
+        var (_, client) = await SignedInAsync(scene.Class.Id);
+        await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 5, isOpenToAll: false);
+
+        var view = await client.GetFromJsonAsync<JsonElement>($"{Selections}/courses?academicTermId={scene.Round.AcademicTermId}");
+
+        Assert.True(view.GetProperty("isCourseSelectionInProgress").GetBoolean());
+        Assert.Equal(scene.Offering.Id, view.GetProperty("offerings").EnumerateArray().Single().GetProperty("id").GetGuid());
+        var closed = await client.GetFromJsonAsync<JsonElement>($"{Selections}/courses?academicTermId={(await api.Term(false)).Id}");
+        Assert.Equal((false, 0), (closed.GetProperty("isCourseSelectionInProgress").GetBoolean(), closed.GetProperty("offerings").GetArrayLength()));
+        Assert.Equal(HttpStatusCode.NoContent, (await api.Client("Student").GetAsync($"{Selections}/courses")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client("Teacher").GetAsync($"{Selections}/courses")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_full_offering_waitlists_and_the_first_in_the_queue_confirms_a_freed_seat_or_declines_it_as_history_shows()
+    {
+        var scene = await SceneAsync(capacity: 1);
+        var (_, first) = await SignedInAsync(scene.Class.Id);
+        var (_, second) = await SignedInAsync(scene.Class.Id);
+        Assert.Equal(CourseEnrollmentStatus.Enrolled, (await MutateAsync(first, select: [scene.Offering.Id])).Status);
+        Assert.Equal(CourseEnrollmentStatus.Waitlisted, (await MutateAsync(second, select: [scene.Offering.Id])).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await ConfirmAsync(second, scene.Offering.Id, accept: true)).StatusCode);
+
+        Assert.Equal(CourseEnrollmentStatus.Withdrawn, (await MutateAsync(first, withdraw: [scene.Offering.Id])).Status);
+        // The freed seat is the waiting student's: selecting again queues behind them.
+        Assert.Equal(CourseEnrollmentStatus.Waitlisted, (await MutateAsync(first, select: [scene.Offering.Id])).Status);
+        var confirmed = await ConfirmAsync(second, scene.Offering.Id, accept: true);
+        Assert.Equal(CourseEnrollmentStatus.Enrolled, (await confirmed.Content.ReadFromJsonAsync<PromotedCandidateConfirmationResultDto>())!.Status);
+        Assert.Equal(HttpStatusCode.OK, (await ConfirmAsync(first, scene.Offering.Id, accept: false)).StatusCode);
+
+        var history = Assert.Single((await first.GetFromJsonAsync<List<StudentCourseSelectionHistoryItemDto>>($"{Selections}/history"))!);
+        Assert.Equal((scene.Offering.Id, CourseEnrollmentStatus.Withdrawn, true), (history.OfferingId, history.Status, history.WithdrawnAt is not null));
+    }
+
+    [Fact]
+    public async Task Concurrent_selections_of_one_offering_fill_its_capacity_and_waitlist_the_rest()
+    {
+        var scene = await SceneAsync(capacity: 2);
+        var clients = new List<HttpClient>();
+        for (var i = 0; i < 6; i++)
+        {
+            clients.Add((await SignedInAsync(scene.Class.Id)).Client);
+        }
+
+        var outcomes = await Task.WhenAll(clients.Select(client => MutateAsync(client, select: [scene.Offering.Id])));
+
+        Assert.Equal(2, outcomes.Count(x => x.Status == CourseEnrollmentStatus.Enrolled));
+        Assert.Equal(4, outcomes.Count(x => x.Status == CourseEnrollmentStatus.Waitlisted));
+    }
+
+    [Fact]
+    public async Task Mutation_refuses_a_withdrawal_after_the_deadline_and_a_selection_past_the_credit_limit()
+    {
+        var scene = await SceneAsync();
+        var (me, client) = await SignedInAsync(scene.Class.Id);
+        await EnrolmentAsync(scene.Offering.Id, me.Id, CourseEnrollmentStatus.Enrolled);
+        var other = await OfferingAsync(scene.Round, scene.Plan, 30, startPeriod: 5);
+        await api.Db(db => db.CourseSelectionRounds.Where(x => x.Id == scene.Round.Id).ExecuteUpdateAsync(x => x
+            .SetProperty(round => round.WithdrawalEndsAt, DateTimeOffset.UtcNow.AddHours(-1))
+            .SetProperty(round => round.MaxCredits, 3)));
+
+        var late = await MutateAsync(client, withdraw: [scene.Offering.Id]);
+        var over = await MutateAsync(client, select: [other.Id]);
+
+        Assert.Equal((CourseEnrollmentStatus.Enrolled, "已过本轮退课截止时间。"), (late.Status!.Value, late.Message));
+        Assert.Equal(((CourseEnrollmentStatus?)null, "选课后将超过本轮 3 学分上限。"), (over.Status, over.Message));
+        Assert.Equal(1, await api.Db(db => db.CourseEnrollments.CountAsync(x => x.StudentId == me.Id && x.Status == CourseEnrollmentStatus.Enrolled)));
+    }
+
+    [Fact]
+    public async Task A_student_who_finished_the_round_may_change_nothing_more()
+    {
+        var scene = await SceneAsync();
+        var (_, client) = await SignedInAsync(scene.Class.Id);
+
+        var finished = await (await client.PostAsync($"{Selections}/finish", null)).Content.ReadFromJsonAsync<StudentCourseSelectionMutationResultDto>();
+
+        Assert.NotNull(finished!.FinishedAt);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync($"{Selections}/finish", null)).StatusCode);
+        var refused = await MutateAsync(client, select: [scene.Offering.Id]);
+        Assert.Equal(((CourseEnrollmentStatus?)null, "你已完成本轮选课，不能再更改。"), (refused.Status, refused.Message));
+    }
+
+    [Fact]
+    public async Task Scheme_import_selects_an_offering_for_each_requested_course_of_the_students_curriculum_plan()
+    {
+        var scene = await SceneAsync();
+        var (me, client) = await SignedInAsync(scene.Class.Id);
+        var courseId = await api.Db(db => db.TeachingTasks.Where(x => x.Id == scene.Offering.TeachingTaskId).Select(x => x.CourseId).SingleAsync());
+        var plan = await api.Add(new CurriculumPlan
+        {
+            MajorId = scene.Class.MajorId, EffectiveGrade = 2025, Status = CurriculumPlanStatus.Published,
+            Modules = [new CurriculumModule { Courses = [new CurriculumCourse { CourseId = courseId, RecommendedSemester = 1 }] }]
+        });
+        var outside = Guid.NewGuid();
+
+        var response = await client.PostAsJsonAsync($"{Selections}/scheme-imports", new CourseSchemeImportAppliedRequest(scene.Round.AcademicTermId, [courseId, outside]));
+
+        var result = await response.Content.ReadFromJsonAsync<CourseSchemeImportAppliedResultDto>();
+        Assert.Equal(plan.Id, result!.CurriculumPlanId);
+        Assert.Equal(new CourseSchemeImportItemDto(courseId, scene.Offering.Id, CourseEnrollmentStatus.Enrolled, null), result.Items[0]);
+        Assert.Equal(new CourseSchemeImportItemDto(outside, null, null, "该课程不在培养方案中。"), result.Items[1]);
+        Assert.True(await api.Db(db => db.CourseEnrollments.AnyAsync(x => x.StudentId == me.Id && x.Status == CourseEnrollmentStatus.Enrolled)));
     }
 }

@@ -25,6 +25,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<CourseEnrollment> CourseEnrollments => Set<CourseEnrollment>();
     public DbSet<CourseExemption> CourseExemptions => Set<CourseExemption>();
     public DbSet<CoursePrerequisite> CoursePrerequisites => Set<CoursePrerequisite>();
+    public DbSet<CourseSelectionCompletion> CourseSelectionCompletions => Set<CourseSelectionCompletion>();
     public DbSet<CourseSelectionOffering> CourseSelectionOfferings => Set<CourseSelectionOffering>();
     public DbSet<CourseSelectionRound> CourseSelectionRounds => Set<CourseSelectionRound>();
     public DbSet<CourseSelectionRoundGrade> CourseSelectionRoundGrades => Set<CourseSelectionRoundGrade>();

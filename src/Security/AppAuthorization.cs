@@ -1,0 +1,12 @@
+namespace Jiaowu.Api.Security;
+
+/// <summary>
+/// The authorization policies that Program.cs registers.
+/// </summary>
+public static class AppAuthorization
+{
+    /// <summary>
+    /// Requires the Student role.
+    /// </summary>
+    public const string StudentPolicy = "Student";
+}
