@@ -10,6 +10,9 @@ using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Services;
+using Jiaowu.Api.Security;
+using Jiaowu.Api.Services.Academic;
+using Jiaowu.Api.Common;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
@@ -41,6 +44,8 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         };
     });
 builder.Services.AddAuthorization();
+builder.Services.AddAuthorizationBuilder()
+    .AddPolicy(AppAuthorization.StudentPolicy, policy => policy.RequireRole(RoleNames.Student));
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<CurrentUserScope>();
 builder.Services.AddScoped<ICurrentUserDataScope>(services => services.GetRequiredService<CurrentUserScope>());
@@ -52,6 +57,10 @@ builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();
 builder.Services.AddSingleton<ApplicationMemoryCache>();
+builder.Services.AddScoped<CourseSelectionInProgressService>();
+builder.Services.AddScoped<StudentCourseSelectionService>();
+builder.Services.AddScoped<PlannedCourseImportWorkbookService>();
+builder.Services.AddScoped<PlannedCourseImportSessionService>();
 
 var app = builder.Build();
 
