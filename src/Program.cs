@@ -50,6 +50,8 @@ builder.Services.AddScoped<CurriculumService>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();
+builder.Services.AddScoped<TeachingTaskManagementService>();
+builder.Services.AddScoped<TeachingTaskCourseOptionsService>();
 
 var app = builder.Build();
 

@@ -1,8 +1,6 @@
 using System.Linq.Expressions;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Auth;
-using Jiaowu.Api.Dtos;
 using Jiaowu.Api.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -14,21 +12,10 @@ namespace Jiaowu.Api.Controllers;
 /// <summary>
 /// A comma-separated role list admits a user holding any one of these roles.
 /// </summary>
-[ApiController]
-[Authorize(Roles = $"{RoleNames.SuperAdmin},{RoleNames.AcademicAdmin},{RoleNames.CollegeAdmin}")]
-[Route("api/teaching-tasks")]
-public sealed class TeachingTasksController(
-    AcademicDbContext dbContext,
-    TeachingTaskManagementService teachingTaskManagementService,
-    TeachingTaskRequirementAnalysisService teachingTaskRequirementAnalysisService,
-    TeachingTaskCourseOptionsService teachingTaskCourseOptionsService,
-    TeachingTaskAutoScheduleService autoScheduleService,
-    ScheduleConflictDetector scheduleConflictDetector,
-    CurrentUserContext currentUserContext,
-    ActionLogService actionLogService) : ControllerBase
+public sealed partial class TeachingTasksController : ControllerBase
 {
     [HttpGet]
-    public async Task<ActionResult<PagedResult<object>>> GetPaged(
+    public async Task<ActionResult<PageResult<object>>> GetPaged(
         [FromQuery(Name = "semesterId")] Guid? semesterId = null,
         [FromQuery(Name = "departmentId")] string? departmentId = null,
         [FromQuery(Name = "cohortId")] string? cohortId = null,
@@ -103,23 +90,20 @@ public sealed class TeachingTasksController(
         // Only the database-side filters run here; the whole matching set is loaded, then the
         // staffing filters and paging run in memory, so the cost grows with the matching rows, not
         // with pageSize.
-        var teachingTasks = (await dbContext.TeachingTasks
+        var teachingTasks = (await TeachingTaskManagementService.WithDetails(ScopedTasks())
             .AsNoTracking()
             .Include(teachingTask => teachingTask.Course)
-            .Include(teachingTask => teachingTask.Semester)
-            .Where(teachingTask => !teachingTask.IsDeleted)
-            .Where(teachingTask => semesterId == null || teachingTask.SemesterId == semesterId.Value)
-            .Where(teachingTask => parsedDepartmentIds == null || (teachingTask.Course != null && parsedDepartmentIds.Contains(teachingTask.Course.DepartmentId)))
-            .Where(teachingTask => parsedCohortId == null || teachingTask.CohortId == parsedCohortId.Value)
+            .Where(teachingTask => semesterId == null || teachingTask.AcademicTermId == semesterId.Value)
+            .Where(teachingTask => parsedDepartmentIds == null || (teachingTask.Course != null && parsedDepartmentIds.Contains(teachingTask.Course.CollegeId)))
+            .Where(teachingTask => parsedCohortId == null || teachingTask.Classes.Any(member => member.AdministrativeClassId == parsedCohortId.Value))
             .Where(teachingTask =>
                 !hasTextFilter
                 || (!string.IsNullOrWhiteSpace(keyword)
                     && ((teachingTask.Course != null && teachingTask.Course.Name.Contains(keyword))
-                        || teachingTask.ClassName.Contains(keyword)
-                        || (teachingTask.TeachingClass != null && teachingTask.TeachingClass.Name.Contains(keyword))))
+                        || teachingTask.Name.Contains(keyword)))
                 || (courseNames != null && teachingTask.Course != null && courseNames.Contains(teachingTask.Course.Name))
-                || (classCodes != null && teachingTask.TeachingClass != null && classCodes.Contains(teachingTask.TeachingClass.ClassCode)))
-            .Where(teachingTask => parsedNatures == null || parsedNatures.Contains(teachingTask.CourseNature))
+                || (classCodes != null && classCodes.Contains(teachingTask.TaskNumber)))
+            .Where(teachingTask => parsedNatures == null || parsedNatures.Contains(teachingTask.Course.Nature))
             .OrderByDescending(teachingTask => teachingTask.CreatedAt)
             .ToListAsync())
             .Where(teachingTask =>
@@ -133,7 +117,7 @@ public sealed class TeachingTasksController(
                     return false;
                 // Same rule as for teachers, applied to DefaultClassroomIds.
                 if (parsedClassRoomStatus != null
-                    && (teachingTask.DefaultClassroomIds == null || teachingTask.DefaultClassroomIds.Count == 0
+                    && (teachingTask.AllowedClassrooms == null || teachingTask.AllowedClassrooms.Count == 0
                         ? TeachingTaskStaffingMatchStatus.Missing
                         : TeachingTaskStaffingMatchStatus.Assigned) != parsedClassRoomStatus.Value)
                     return false;
@@ -153,7 +137,7 @@ public sealed class TeachingTasksController(
             .Select(teachingTask => teachingTaskManagementService.ToResponse(teachingTask))
             .ToList();
 
-        var pagedResult = new PagedResult<object>
+        var pagedResult = new PageResult<object>
         {
             Items = paged,
             Total = total,
@@ -215,60 +199,8 @@ public sealed class TeachingTasksController(
         return Ok(new { data = result });
     }
 
-    [HttpGet("{id:guid}")]
-    public async Task<ActionResult> GetById(Guid id, CancellationToken cancellationToken)
-    {
-        var teachingTask = await teachingTaskManagementService.GetTeachingTaskWithDetailsAsync(id, cancellationToken);
-
-        if (teachingTask == null)
-        {
-            return NotFound(new ProblemDetails { Title = "教学任务不存在。" });
-        }
-
-        var response = teachingTaskManagementService.ToResponse(teachingTask);
-
-        TeachingTaskStaffingPreviewResponse? staffingPreview = null;
-        // A failing preview must not hide the task itself, so any exception leaves staffingPreview
-        // null and the details are still returned.
-        try
-        {
-            staffingPreview = await teachingTaskManagementService.PreviewStaffingAsync(id, cancellationToken);
-        }
-        catch { /* tolerate preview failures and expose null staffingPreview */ }
-
-        // The response is re-projected field by field, so a new property on the task response
-        // appears here only once it is added to this list.
-        return Ok(new
-        {
-            data = new
-            {
-                response.Id, response.SemesterId, response.SemesterName,
-                response.CourseId, response.CourseCode, response.CourseName, response.TeachingClassId, response.TeachingClassCode, response.TeachingClassName, response.CourseNature,
-                response.RequiredScheduleEntryCount, response.CreditHoursPerTask,
-                response.CourseCredits, response.CourseTotalHours, response.CourseSchedulableWeekHours, response.CourseProportion, response.CourseReviseProportion,
-                response.CourseWeekHours, response.CourseLessonHours, response.CourseClassroomHours,
-                response.RequiredWeeklyMovedClassroom, response.RequiredMoveOutHours, response.RequiredMoveInHours,
-                response.TargetOneTeacherHourCount, response.TargetTwoTeacherHourCount, response.TargetReviseTeacherHourCount,
-                response.CourseTeacherSummary,
-                response.CohortId, response.CohortName, response.CohortCode, response.CohortEnrollmentYear,
-                response.DepartmentId, response.DepartmentName, response.MajorId, response.SchemeId,
-                response.SchemeName,
-                response.ClassName, response.StudentCount,
-                response.PreferredClassroomId, response.PreferredClassroomName,
-                response.SchedulingMode,
-                response.WeeklyFrequency, response.ContinuousSessions, response.SessionBlockSize,
-                response.WeeklySessions, response.WeekScope, response.StagePattern,
-                response.RequiredPeriodsPerWeek,
-                response.PreferredWeeks, response.PreferredTeacherId,
-                response.Teachers, response.Classes, response.ClassroomOverrides, response.VirtualClasses,
-                response.Status, response.CoverageHours, response.Remark, response.CreatedAt, response.UpdatedAt,
-                staffingPreview
-            }
-        });
-    }
-
     /// <summary>
-    /// Unlike GetById, exceptions from the preview are not caught here and reach the client.
+    /// Exceptions from the preview are not caught here and reach the client.
     /// </summary>
     [HttpGet("{id:guid}/staffing-preview")]
     public async Task<ActionResult<object>> GetStaffingPreview(Guid id, CancellationToken cancellationToken)

@@ -3,15 +3,20 @@ using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Services;
 
 namespace Jiaowu.Api.Controllers;
 
 /// <summary>
-/// What the other parts share: the context, the caller's data scope and task numbers. A
-/// college-scoped caller is held to the courses of their college, and to none when the token names
-/// no college.
+/// What the other parts share: the context and services, the caller's data scope and task
+/// numbers. A college-scoped caller is held to the courses of their college, and to none when the
+/// token names no college.
 /// </summary>
-public sealed partial class TeachingTasksController(AppDbContext db, CurrentUserScope currentUser)
+public sealed partial class TeachingTasksController(
+    AppDbContext db,
+    CurrentUserScope currentUser,
+    TeachingTaskManagementService teachingTaskManagementService,
+    TeachingTaskCourseOptionsService teachingTaskCourseOptionsService)
 {
     private const string PublicCourseRemarkTag = "【公共课】";
 

@@ -484,6 +484,15 @@ public enum TeachingTaskSchedulingMode
     Flexible = 2,
 }
 
+/// <summary>
+/// Whether a teaching task has its teachers, or its classrooms: Missing when it has none.
+/// </summary>
+public enum TeachingTaskStaffingMatchStatus
+{
+    Missing = 1,
+    Assigned = 2,
+}
+
 public enum TeachingTaskStatus
 {
     Draft = 1,

@@ -18,6 +18,7 @@ public sealed class TeachingTask
     public ICollection<TeachingTaskTeacher> Teachers { get; set; } = [];
     public ICollection<TeachingTaskClass> Classes { get; set; } = [];
     public ICollection<TeachingTaskSchedule> Schedules { get; set; } = [];
+    public ICollection<TeachingTaskAllowedClassroom> AllowedClassrooms { get; set; } = [];
     public int Capacity { get; set; }
     public int StartWeek { get; set; }
     public int EndWeek { get; set; }

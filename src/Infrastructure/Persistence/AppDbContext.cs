@@ -53,6 +53,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<Teacher> Teachers => Set<Teacher>();
     public DbSet<TeacherCourseApplication> TeacherCourseApplications => Set<TeacherCourseApplication>();
     public DbSet<TeachingTask> TeachingTasks => Set<TeachingTask>();
+    public DbSet<TeachingTaskAllowedClassroom> TeachingTaskAllowedClassrooms => Set<TeachingTaskAllowedClassroom>();
     public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
     public DbSet<TeachingTaskSchedule> TeachingTaskSchedules => Set<TeachingTaskSchedule>();
     public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
@@ -63,6 +64,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<Course>().HasMany(x => x.PrerequisiteLinks).WithOne().HasForeignKey(x => x.CourseId);
         modelBuilder.Entity<CoursePrerequisite>().HasOne(x => x.Prerequisite).WithMany()
             .HasForeignKey(x => x.PrerequisiteCourseId).OnDelete(DeleteBehavior.Restrict);
+        modelBuilder.Entity<TeachingTaskAllowedClassroom>().HasKey(x => new { x.TeachingTaskId, x.ClassroomId });
     }
 
     /// <summary>
