@@ -61,6 +61,8 @@ builder.Services.AddScoped<CourseSelectionInProgressService>();
 builder.Services.AddScoped<StudentCourseSelectionService>();
 builder.Services.AddScoped<PlannedCourseImportWorkbookService>();
 builder.Services.AddScoped<PlannedCourseImportSessionService>();
+builder.Services.AddScoped<TeachingTaskManagementService>();
+builder.Services.AddScoped<TeachingTaskCourseOptionsService>();
 
 var app = builder.Build();
 
