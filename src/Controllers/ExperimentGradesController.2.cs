@@ -1,14 +1,4 @@
-using System.Security.Claims;
-using Jiaowu.Api.Authorization;
-using Jiaowu.Api.Contracts;
-using Jiaowu.Api.Data;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
-using Jiaowu.Api.Infrastructure.Realtime;
-using Jiaowu.Api.Infrastructure.Results;
-using Microsoft.AspNetCore.Authorization;
-using Jiaowu.Api.Services.Academic;
-using Jiaowu.Api.Services.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

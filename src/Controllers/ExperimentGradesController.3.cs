@@ -1,14 +1,10 @@
 using Jiaowu.Api.Domain.Academic;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/experiment-grades")]
-public sealed partial class ExperimentGradesController(JiaoWuDbContext db) : ControllerBase
+public sealed partial class ExperimentGradesController : ControllerBase
 {
     [HttpGet("{id:guid}")]
     public async Task<ActionResult> GetDetail(Guid id,
@@ -42,8 +38,8 @@ public sealed partial class ExperimentGradesController(JiaoWuDbContext db) : Con
                 CourseName = x.ExperimentProject.TeachingTask.Course.Name,
                 TeacherNames = x.ExperimentProject.TeachingTask.Teachers.OrderByDescending(item => item.IsPrimary).Select(item => item.Teacher.Name),
                 x.ContributionWeight, x.PassScore,
-                Items = x.Items.OrderBy(item => item.SortOrder).Select(item => new { item.Id, item.Name, item.Kind, item.Weight }),
-                x.Status, x.ReviewComment, x.SubmittedAt, x.ReviewedAt, x.PublishedAt, x.CreatedAt, x.UpdatedAt
+                Items = x.Items.OrderBy(item => item.DisplayOrder).Select(item => new { item.Id, item.Name, item.Kind, item.Weight }),
+                x.Status, ReviewComment = x.ReturnReason, x.SubmittedAt, x.ReviewedAt, x.PublishedAt, x.CreatedAt, x.UpdatedAt
             }).FirstOrDefaultAsync(cancellationToken);
         if (sheet == null) return NotFound();
         // Records are read only after the sheet was found through ScopedSheets above.
@@ -61,7 +57,7 @@ public sealed partial class ExperimentGradesController(JiaoWuDbContext db) : Con
                 Session = x.ExperimentSession == null ? null : new { x.ExperimentSession.SessionDate, x.ExperimentSession.StartPeriod, x.ExperimentSession.PeriodCount, ClassroomName = x.ExperimentSession.Classroom.Name },
                 x.ParticipationStatus, x.TotalScore, x.IsPassed, x.SafetyViolation,
                 x.AttemptNumber, x.SubmissionReference, x.SubmittedAt, x.IsLate, x.TeacherComment,
-                ItemScores = x.ItemScores.OrderBy(score => score.ExperimentGradeItem.SortOrder).Select(score => new { score.ExperimentGradeItemId, score.ExperimentGradeItem.Name, score.Score, score.Comment }),
+                ItemScores = x.ItemScores.OrderBy(score => score.ExperimentGradeItem.DisplayOrder).Select(score => new { score.ExperimentGradeItemId, score.ExperimentGradeItem.Name, score.Score, score.Comment }),
                 x.UpdatedAt
             }).ToListAsync(cancellationToken);
         // SingleAsync throws if the task row is absent. Teachers are included because CanEdit

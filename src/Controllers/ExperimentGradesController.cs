@@ -1,5 +1,3 @@
-using System.Linq.Expressions;
-using System.Security.Claims;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Grades;
@@ -68,14 +66,14 @@ public sealed partial class ExperimentGradesController(
             courseName = sheet.ExperimentProject.TeachingTask.Course.Name,
             experimentProjectName = sheet.ExperimentProject.Name,
             academicTermId = sheet.ExperimentProject.TeachingTask.AcademicTermId,
-            academicYear = sheet.ExperimentProject.TeachingTask.AcademicTerm.AcademicYear.Name,
-            academicTerm = sheet.ExperimentProject.TeachingTask.AcademicTerm.TermName,
-            campus = sheet.ExperimentProject.TeachingTask.AcademicTerm.AcademicYear.Campus.Name,
+            academicYear = sheet.ExperimentProject.TeachingTask.AcademicTerm.AcademicYear?.Name,
+            academicTerm = sheet.ExperimentProject.TeachingTask.AcademicTerm.Name,
+            campus = sheet.ExperimentProject.TeachingTask.AcademicTerm.AcademicYear?.Campus.Name,
             teachers = string.Join("、", sheet.ExperimentProject.TeachingTask.Teachers.Select(x => x.Teacher.Name)),
             summary = sheet.ExperimentProject.Name,
             status = sheet.Status,
-            submittedAt = sheet.SubmitterScope?.SubmittedAt,
-            reviewedAt = sheet.ReviewerScope?.ReviewedAt,
+            submittedAt = sheet.SubmittedAt,
+            reviewedAt = sheet.ReviewedAt,
             publishedAt = sheet.PublishedAt,
             returnReason = sheet.ReturnReason,
             contributionWeight = sheet.ContributionWeight,
@@ -99,7 +97,7 @@ public sealed partial class ExperimentGradesController(
                 .ThenInclude(x => x.TeachingTask)
                 .ThenInclude(x => x.Course)
             .Include(x => x.ItemScores).ThenInclude(x => x.ExperimentGradeItem)
-            .Where(x => x.StudentId == currentUserDataScope.UserId
+            .Where(x => x.Student.UserId == currentUserDataScope.UserId
                 && x.ExperimentGradeSheet.Status == ExperimentGradeSheetStatus.Published)
             .OrderByDescending(x => x.ExperimentGradeSheet.PublishedAt)
             .ThenByDescending(x => x.ExperimentGradeSheet.CreatedAt)
@@ -202,6 +200,8 @@ public sealed partial class ExperimentGradesController(
                 .AsNoTracking()
             .Include(x => x.ExperimentProject.TeachingTask).ThenInclude(x => x.Course)
             .Include(x => x.ExperimentProject).ThenInclude(x => x.Sessions)
+            .Include(x => x.ExperimentProject.Sessions).ThenInclude(x => x.Classroom)
+            .Include(x => x.ExperimentProject.TeachingTask.Teachers).ThenInclude(x => x.Teacher)
             .Include(x => x.Items)
             .FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
         if (sheet is null) return NotFound();
@@ -209,14 +209,14 @@ public sealed partial class ExperimentGradesController(
         // match the pages. An empty filter matches every record of the sheet.
         int totalRecords = await db.ExperimentGradeRecords
             .CountAsync(x => x.ExperimentGradeSheetId == id
-                && (filter == "" || x.Student.LearningIdentity.StudentNumber.Contains(filter)
-                    || x.Student.LearningIdentity.User!.Name.Contains(filter)),
+                && (filter == "" || x.Student.StudentNumber.Contains(filter)
+                    || x.Student.Name.Contains(filter)),
                 cancellationToken);
         var records = await db.ExperimentGradeRecords
             .Where(x => x.ExperimentGradeSheetId == id
-                && (filter == "" || x.Student.LearningIdentity.StudentNumber.Contains(filter)
-                    || x.Student.LearningIdentity.User!.Name.Contains(filter)))
-            .Include(x => x.Student).ThenInclude(x => x.LearningIdentity).ThenInclude(x => x!.User)
+                && (filter == "" || x.Student.StudentNumber.Contains(filter)
+                    || x.Student.Name.Contains(filter)))
+            .Include(x => x.Student)
             .Include(x => x.ItemScores)
             .OrderBy(x => x.CreatedAt)
             .Skip((recordPage - 1) * recordPageSize)
@@ -233,10 +233,10 @@ public sealed partial class ExperimentGradesController(
             .ToDictionary(
                 x => x.Id,
                 x => (
-                    sessionNumber: x.SessionNumber,
-                    plannedDate: x.PlannedDate?.ToString("yyyy-MM-dd"),
-                    title: x.Title,
-                    location: x.Location
+                    sessionNumber: sheet.ExperimentProject.Sessions.OrderBy(s => s.SessionDate).ThenBy(s => s.StartPeriod).ToList().IndexOf(x) + 1,
+                    plannedDate: x.SessionDate.ToString("yyyy-MM-dd"),
+                    title: x.Notes,
+                    location: x.Classroom.Name
                 ));
         bool canManage = CanEdit(sheet.ExperimentProject.TeachingTask);
         return Ok(new
@@ -263,8 +263,8 @@ public sealed partial class ExperimentGradesController(
                 {
                     id = x.Id,
                     studentId = x.StudentId,
-                    studentName = x.Student.LearningIdentity?.User?.Name,
-                    studentNumber = x.Student.LearningIdentity?.StudentNumber,
+                    studentName = x.Student.Name,
+                    studentNumber = x.Student.StudentNumber,
                     sessionId = x.ExperimentSessionId,
                     sessionNumber = x.ExperimentSessionId is not null && sessionMap.ContainsKey(x.ExperimentSessionId.Value)
                         ? (int?)sessionMap[x.ExperimentSessionId.Value].sessionNumber : null,
@@ -290,10 +290,10 @@ public sealed partial class ExperimentGradesController(
                 })
             },
             totalRecords,
-            submittedByMe = sheet.SubmitterScope?.SubmittedBy == currentUserDataScope.UserId,
-            reviewedByMe = sheet.ReviewerScope?.ReviewedBy == currentUserDataScope.UserId,
-            submittedAt = sheet.SubmitterScope?.SubmittedAt,
-            reviewedAt = sheet.ReviewerScope?.ReviewedAt,
+            submittedByMe = sheet.SubmittedBy == currentUserDataScope.UserId,
+            reviewedByMe = sheet.ReviewedBy == currentUserDataScope.UserId,
+            submittedAt = sheet.SubmittedAt,
+            reviewedAt = sheet.ReviewedAt,
             publishedAt = sheet.PublishedAt,
             canManage,
             canSubmit = canManage && sheet.Status is ExperimentGradeSheetStatus.Draft
@@ -301,7 +301,7 @@ public sealed partial class ExperimentGradesController(
             canReview = CanReview(sheet.ExperimentProject.TeachingTask)
                 && sheet.Status is ExperimentGradeSheetStatus.Submitted,
             canPublish = CanReview(sheet.ExperimentProject.TeachingTask)
-                && sheet.Status is ExperimentGradeSheetStatus.Reviewed
+                && sheet.Status is ExperimentGradeSheetStatus.Approved
         });
     }
 

@@ -9,4 +9,6 @@ public sealed class AcademicTerm
     public bool IsCurrent { get; set; }
     public bool IsArchived { get; set; }
     public bool IsEnabled { get; set; }
+    public Guid? AcademicYearId { get; set; }
+    public AcademicYear? AcademicYear { get; set; }
 }

@@ -17,4 +17,5 @@ public sealed class ExperimentProject
     public DateTimeOffset? ClosedAt { get; set; }
     public ICollection<ExperimentSession> Sessions { get; set; } = [];
     public ICollection<ExperimentBooking> Bookings { get; set; } = [];
+    public ExperimentGradeSheet? GradeSheet { get; set; }
 }

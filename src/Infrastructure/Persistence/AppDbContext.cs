@@ -41,6 +41,10 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<ExamSession> ExamSessions => Set<ExamSession>();
     public DbSet<ExperimentProject> ExperimentProjects => Set<ExperimentProject>();
     public DbSet<ExperimentSession> ExperimentSessions => Set<ExperimentSession>();
+    public DbSet<ExperimentGradeSheet> ExperimentGradeSheets => Set<ExperimentGradeSheet>();
+    public DbSet<ExperimentGradeItem> ExperimentGradeItems => Set<ExperimentGradeItem>();
+    public DbSet<ExperimentGradeRecord> ExperimentGradeRecords => Set<ExperimentGradeRecord>();
+    public DbSet<ExperimentGradeItemScore> ExperimentGradeItemScores => Set<ExperimentGradeItemScore>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
     public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
@@ -72,6 +76,9 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<CourseCategory>().Property(x => x.SortOrder).HasColumnName("DisplayOrder");
         modelBuilder.Entity<CourseCategory>().Property(x => x.IsEnabled).HasColumnName("IsActive");
         modelBuilder.Entity<CurriculumCourse>().ToTable("MajorInfoCourses");
+        // Grade items get their ids when they are built (their scores name them before saving), so a
+        // replacement item reached through a tracked sheet is inserted, not updated.
+        modelBuilder.Entity<ExperimentGradeItem>().Property(x => x.Id).ValueGeneratedNever();
         modelBuilder.Entity<lc<Guid, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lo<Guid?, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lp<string, string, int>>().HasNoKey().ToView(null);
