@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json.Serialization;
+using Jiaowu.Api.Application;
 using Jiaowu.Api.Application.Academic;
 using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Authorization;
@@ -48,6 +49,7 @@ builder.Services.AddSingleton<SystemClock>();
 builder.Services.AddSingleton<IClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddScoped<CurriculumService>();
+builder.Services.AddScoped<ICurrentCampus, CurrentCampus>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
 builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();

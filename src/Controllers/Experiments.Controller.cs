@@ -1,5 +1,7 @@
 using Jiaowu.Api.Application;
+using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Contracts.Experiments;
+using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -8,10 +10,8 @@ namespace Jiaowu.Api.Controllers;
 /// <summary>
 /// 实验管理（§9.4）：必开/选开实验目录、学生申报、教师批阅课表、结果回写。
 /// </summary>
-[ApiController]
 [Authorize]
-[Route("api/experiments")]
-public sealed class ExperimentsController(JiaowuDbContext db, ICurrentCampus campus) : ControllerBase
+public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampus campus) : ControllerBase
 {
     /// <summary>申报原子流水线（行锁 · 双查重 · 形式分区间 · 流水号 · EXP/SAVE 快照）。</summary>
     private readonly ExperimentSubmissionService submissions = new(db, campus);
@@ -84,7 +84,7 @@ public sealed class ExperimentsController(JiaowuDbContext db, ICurrentCampus cam
     /// <summary>教师待批阅分页（班级 × 必开/选开 过滤 · §9.4.4）。</summary>
     [Authorize(Roles = "Teacher,Admin")]
     [HttpGet("pending")]
-    public async Task<ActionResult<PagedResultDto<ExperimentRequestListItemDto>>> Pending(
+    public async Task<ActionResult<PageResult<ExperimentRequestListItemDto>>> Pending(
         [FromQuery] string? classNo, [FromQuery] int? experimentCategory,
         [FromQuery] int page = 1, [FromQuery] int pageSize = 20, CancellationToken cancellationToken = default)
     {
@@ -122,6 +122,6 @@ public sealed class ExperimentsController(JiaowuDbContext db, ICurrentCampus cam
         string studentNumber, string courseNo,
         [FromBody] ReviewExperimentDto dto, CancellationToken cancellationToken)
     {
-        return Ok(await approvals.ReviewAsync(studentNumber, courseNo, dto, cancellationToken));
+        return Ok(await approvals.ReviewAsync(User.UserId(), studentNumber, courseNo, dto, cancellationToken));
     }
 }

@@ -1,13 +1,12 @@
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
-using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-public sealed partial class ExperimentsController(AppDbContext db)
+public sealed partial class ExperimentsController
 {
     private CurrentUserScope CurrentUser => HttpContext.RequestServices.GetRequiredService<CurrentUserScope>();
 

@@ -39,8 +39,12 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<ExamRoomInvigilator> ExamRoomInvigilators => Set<ExamRoomInvigilator>();
     public DbSet<ExamRoomSession> ExamRoomSessions => Set<ExamRoomSession>();
     public DbSet<ExamSession> ExamSessions => Set<ExamSession>();
+    public DbSet<ExperimentDeclaration> ExperimentDeclarations => Set<ExperimentDeclaration>();
+    public DbSet<ExperimentPeriod> ExperimentPeriods => Set<ExperimentPeriod>();
     public DbSet<ExperimentProject> ExperimentProjects => Set<ExperimentProject>();
+    public DbSet<ExperimentRule> ExperimentRules => Set<ExperimentRule>();
     public DbSet<ExperimentSession> ExperimentSessions => Set<ExperimentSession>();
+    public DbSet<ExperimentType> ExperimentTypes => Set<ExperimentType>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
     public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
