@@ -6,6 +6,7 @@ using Jiaowu.Api.Authorization;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Infrastructure.Scheduling;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Services;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -48,6 +49,12 @@ builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService
 builder.Services.AddScoped<CurriculumService>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
+builder.Services.AddSingleton<AutomaticScheduleJobQueue>();
+builder.Services.AddSingleton<SchedulePublishJobQueue>();
+builder.Services.AddScoped<AutomaticScheduleJobProcessor>();
+builder.Services.AddScoped<SchedulePlanPublisher>();
+builder.Services.AddHostedService<AutomaticScheduleJobWorker>();
+builder.Services.AddHostedService<SchedulePublishJobWorker>();
 
 var app = builder.Build();
 

@@ -6,4 +6,5 @@ public sealed class Classroom
     public string Name { get; set; } = string.Empty;
     public Guid BuildingId { get; set; }
     public Building Building { get; set; } = null!;
+    public int Capacity { get; set; }
 }

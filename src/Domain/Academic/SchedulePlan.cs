@@ -6,4 +6,5 @@ public sealed class SchedulePlan
     public Guid AcademicTermId { get; set; }
     public AcademicTerm AcademicTerm { get; set; } = null!;
     public SchedulePlanStatus Status { get; set; }
+    public DateTime? PublishedAt { get; set; }
 }

@@ -10,6 +10,10 @@ public sealed class TeachingTask
     public Guid CourseId { get; set; }
     public Course Course { get; set; } = null!;
     public TeachingTaskStatus Status { get; set; }
+    public int Capacity { get; set; }
+    public int StartWeek { get; set; }
+    public int EndWeek { get; set; }
+    public int WeeklyHours { get; set; }
     public ICollection<TeachingTaskTeacher> Teachers { get; set; } = [];
     public ICollection<TeachingTaskClass> Classes { get; set; } = [];
 }

@@ -13,6 +13,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<AdministrativeClass> AdministrativeClasses => Set<AdministrativeClass>();
     public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
     public DbSet<AttendanceSheet> AttendanceSheets => Set<AttendanceSheet>();
+    public DbSet<AutomaticScheduleJob> AutomaticScheduleJobs => Set<AutomaticScheduleJob>();
     public DbSet<Building> Buildings => Set<Building>();
     public DbSet<Campus> Campuses => Set<Campus>();
     public DbSet<Classroom> Classrooms => Set<Classroom>();
@@ -37,12 +38,14 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<Major> Majors => Set<Major>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
+    public DbSet<SchedulePublishJob> SchedulePublishJobs => Set<SchedulePublishJob>();
     public DbSet<Student> Students => Set<Student>();
     public DbSet<StudentStatusChange> StudentStatusChanges => Set<StudentStatusChange>();
     public DbSet<Teacher> Teachers => Set<Teacher>();
     public DbSet<TeacherCourseApplication> TeacherCourseApplications => Set<TeacherCourseApplication>();
     public DbSet<TeachingTask> TeachingTasks => Set<TeachingTask>();
     public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
+    public DbSet<TeachingTaskScheduleConstraint> TeachingTaskScheduleConstraints => Set<TeachingTaskScheduleConstraint>();
     public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
@@ -51,6 +54,10 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<Course>().HasMany(x => x.PrerequisiteLinks).WithOne().HasForeignKey(x => x.CourseId);
         modelBuilder.Entity<CoursePrerequisite>().HasOne(x => x.Prerequisite).WithMany()
             .HasForeignKey(x => x.PrerequisiteCourseId).OnDelete(DeleteBehavior.Restrict);
+        // The Active… columns are set only while a job is queued or running: one such job a plan
+        // (scheduling) or a term (publishing).
+        modelBuilder.Entity<AutomaticScheduleJob>().HasIndex(x => x.ActiveSchedulePlanId).IsUnique();
+        modelBuilder.Entity<SchedulePublishJob>().HasIndex(x => x.ActiveAcademicTermId).IsUnique();
     }
 
     /// <summary>
