@@ -4,6 +4,7 @@ using Jiaowu.Api.Application.Academic;
 using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Authorization;
 using Jiaowu.Api.Infrastructure.Auth;
+using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Scheduling;
@@ -49,6 +50,7 @@ builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService
 builder.Services.AddScoped<CurriculumService>();
 builder.Services.AddScoped<ISchoolScopeResolver, SchoolScopeResolver>();
 builder.Services.AddScoped<IAcademicPlanningService, AcademicPlanningService>();
+builder.Services.AddSingleton<IDistributedLockProvider, InProcessLockProvider>();
 builder.Services.AddSingleton<AutomaticScheduleJobQueue>();
 builder.Services.AddSingleton<SchedulePublishJobQueue>();
 builder.Services.AddScoped<AutomaticScheduleJobProcessor>();

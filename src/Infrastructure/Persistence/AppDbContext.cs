@@ -11,6 +11,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<AcademicPlanCourse> AcademicPlanCourses => Set<AcademicPlanCourse>();
     public DbSet<AcademicTerm> AcademicTerms => Set<AcademicTerm>();
     public DbSet<AdministrativeClass> AdministrativeClasses => Set<AdministrativeClass>();
+    public DbSet<AttendanceCheckInAttempt> AttendanceCheckInAttempts => Set<AttendanceCheckInAttempt>();
     public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
     public DbSet<AttendanceSheet> AttendanceSheets => Set<AttendanceSheet>();
     public DbSet<AutomaticScheduleJob> AutomaticScheduleJobs => Set<AutomaticScheduleJob>();
@@ -27,15 +28,25 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<CoursePrerequisite> CoursePrerequisites => Set<CoursePrerequisite>();
     public DbSet<CourseSelectionOffering> CourseSelectionOfferings => Set<CourseSelectionOffering>();
     public DbSet<CourseSelectionRound> CourseSelectionRounds => Set<CourseSelectionRound>();
+    public DbSet<CourseSelectionRoundGrade> CourseSelectionRoundGrades => Set<CourseSelectionRoundGrade>();
     public DbSet<CourseSubstitution> CourseSubstitutions => Set<CourseSubstitution>();
+    public DbSet<CourseTarget> CourseTargets => Set<CourseTarget>();
     public DbSet<CurriculumCourse> CurriculumCourses => Set<CurriculumCourse>();
     public DbSet<CurriculumModule> CurriculumModules => Set<CurriculumModule>();
     public DbSet<CurriculumPlan> CurriculumPlans => Set<CurriculumPlan>();
     public DbSet<DeferredExam> DeferredExams => Set<DeferredExam>();
+    public DbSet<ExamPlan> ExamPlans => Set<ExamPlan>();
+    public DbSet<ExamRoom> ExamRooms => Set<ExamRoom>();
+    public DbSet<ExamRoomInvigilator> ExamRoomInvigilators => Set<ExamRoomInvigilator>();
+    public DbSet<ExamRoomSession> ExamRoomSessions => Set<ExamRoomSession>();
+    public DbSet<ExamSession> ExamSessions => Set<ExamSession>();
+    public DbSet<ExperimentSession> ExperimentSessions => Set<ExperimentSession>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
     public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
     public DbSet<Major> Majors => Set<Major>();
+    public DbSet<MakeupExamEnrollment> MakeupExamEnrollments => Set<MakeupExamEnrollment>();
+    public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
     public DbSet<SchedulePublishJob> SchedulePublishJobs => Set<SchedulePublishJob>();
@@ -45,6 +56,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<TeacherCourseApplication> TeacherCourseApplications => Set<TeacherCourseApplication>();
     public DbSet<TeachingTask> TeachingTasks => Set<TeachingTask>();
     public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
+    public DbSet<TeachingTaskSchedule> TeachingTaskSchedules => Set<TeachingTaskSchedule>();
     public DbSet<TeachingTaskScheduleConstraint> TeachingTaskScheduleConstraints => Set<TeachingTaskScheduleConstraint>();
     public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
 

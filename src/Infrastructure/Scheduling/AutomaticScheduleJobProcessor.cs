@@ -6,10 +6,11 @@ namespace Jiaowu.Api.Infrastructure.Scheduling;
 
 /// <summary>
 /// Runs one automatic schedule job: every published teaching task of the plan's term that has no
-/// entry in the draft plan yet is placed, largest head count first, block by block on the first
-/// free day and period where none of its teachers and classes is busy, in the smallest free
-/// classroom that seats its head count. Entries already in the plan stay and count as busy. The
-/// entries and the job's end state are saved together, so a failed job leaves the plan as it was.
+/// entry in the draft plan yet and is not Flexible (arranged outside the timetable) is placed,
+/// largest head count first, block by block on the first free day and period where none of its
+/// teachers and classes is busy, in the smallest free classroom that seats its head count. Entries
+/// already in the plan stay and count as busy. The entries and the job's end state are saved
+/// together, so a failed job leaves the plan as it was.
 /// </summary>
 public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<AutomaticScheduleJobProcessor> logger)
 {
@@ -76,6 +77,7 @@ public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<Autom
             .ToList();
         var tasks = await db.TeachingTasks.AsNoTracking()
             .Where(x => x.AcademicTermId == plan.AcademicTermId && x.Status == TeachingTaskStatus.Published
+                        && x.SchedulingMode != TeachingTaskSchedulingMode.Flexible
                         && !db.ScheduleEntries.Any(entry => entry.SchedulePlanId == plan.Id && entry.TeachingTaskId == x.Id))
             .Select(x => new
             {

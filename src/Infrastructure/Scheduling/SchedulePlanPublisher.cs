@@ -7,9 +7,9 @@ namespace Jiaowu.Api.Infrastructure.Scheduling;
 
 /// <summary>
 /// Checks a draft plan before it is published, in five steps: the plan, its teachers, its classes,
-/// its classrooms and that every published task of the term is placed. After each step progress
-/// gets the number of steps done and the next step's label; a failed check throws
-/// SchedulePublishValidationException with the reason.
+/// its classrooms and that every published task of the term is placed (Flexible tasks are arranged
+/// outside the timetable). After each step progress gets the number of steps done and the next
+/// step's label; a failed check throws SchedulePublishValidationException with the reason.
 /// </summary>
 public sealed class SchedulePlanPublisher(AppDbContext db)
 {
@@ -41,6 +41,7 @@ public sealed class SchedulePlanPublisher(AppDbContext db)
 
         var unplaced = await db.TeachingTasks.AsNoTracking()
             .Where(x => x.AcademicTermId == plan.AcademicTermId && x.Status == TeachingTaskStatus.Published
+                        && x.SchedulingMode != TeachingTaskSchedulingMode.Flexible
                         && !db.ScheduleEntries.Any(entry => entry.SchedulePlanId == plan.Id && entry.TeachingTaskId == x.Id))
             .OrderBy(x => x.TaskNumber)
             .FirstOrDefaultAsync(cancellationToken);
