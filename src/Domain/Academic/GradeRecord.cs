@@ -8,4 +8,5 @@ public sealed class GradeRecord
     public Guid StudentId { get; set; }
     public Student Student { get; set; } = null!;
     public decimal? TotalScore { get; set; }
+    public decimal? GradePoint { get; set; }
 }
