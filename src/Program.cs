@@ -62,6 +62,8 @@ builder.Services.AddScoped<CourseSelectionInProgressService>();
 builder.Services.AddScoped<StudentCourseSelectionService>();
 builder.Services.AddScoped<PlannedCourseImportWorkbookService>();
 builder.Services.AddScoped<PlannedCourseImportSessionService>();
+builder.Services.AddScoped<TeachingTaskManagementService>();
+builder.Services.AddScoped<TeachingTaskCourseOptionsService>();
 builder.Services.AddSingleton<IAppCache>(services => services.GetRequiredService<ApplicationMemoryCache>());
 builder.Services.AddSingleton<AutomaticScheduleJobQueue>();
 builder.Services.AddSingleton<SchedulePublishJobQueue>();

@@ -35,17 +35,18 @@ public sealed class AutomaticScheduleJobWorkerTests(ApiFactory api) : IClassFixt
     }
 
     [Fact]
-    public async Task A_queued_job_places_the_published_tasks_in_fitting_rooms_without_teacher_clashes()
+    public async Task A_queued_job_places_the_published_tasks_in_fitting_allowed_rooms_without_teacher_clashes()
     {
         var college = await api.College();
         var term = await api.Term();
         var teacher = await api.Teacher(college.Id);
         var classId = (await api.Student(college.Id)).AdministrativeClassId;
         var building = await api.Add(new Building { Name = "B", Campus = new Campus { Name = "Main" } });
-        var small = await api.Add(new Classroom { Name = "S", BuildingId = building.Id, Capacity = 30 });
+        await api.Add(new Classroom { Name = "S", BuildingId = building.Id, Capacity = 30 });
         var large = await api.Add(new Classroom { Name = "L", BuildingId = building.Id, Capacity = 60 });
         var big = await TaskAsync(term.Id, teacher.Id, classId, 50, 4);
         var other = await TaskAsync(term.Id, teacher.Id, (await api.Student(college.Id)).AdministrativeClassId, 20, 3);
+        await api.Add(new TeachingTaskAllowedClassroom { TeachingTaskId = other.Id, ClassroomId = large.Id });
         await TaskAsync(term.Id, teacher.Id, classId, 10, 2, TeachingTaskStatus.Draft);
         var plan = await api.Add(new SchedulePlan { AcademicTermId = term.Id, Status = SchedulePlanStatus.Draft });
 
@@ -53,8 +54,7 @@ public sealed class AutomaticScheduleJobWorkerTests(ApiFactory api) : IClassFixt
 
         Assert.Equal((AutomaticScheduleJobStatus.Succeeded, null, null), (job.Status, job.ActiveSchedulePlanId, job.ErrorMessage));
         Assert.Equal([2, 2, 2, 1], entries.OrderBy(x => x.TeachingTaskId == other.Id).ThenByDescending(x => x.PeriodCount).Select(x => x.PeriodCount));
-        Assert.All(entries.Where(x => x.TeachingTaskId == big.Id), x => Assert.Equal(large.Id, x.ClassroomId));
-        Assert.All(entries.Where(x => x.TeachingTaskId == other.Id), x => Assert.Equal(small.Id, x.ClassroomId));
+        Assert.All(entries, x => Assert.Equal(large.Id, x.ClassroomId));
         Assert.DoesNotContain(entries, x => entries.Any(y => y != x && SchedulePlanPublisher.Overlaps(x, y)));
     }
 

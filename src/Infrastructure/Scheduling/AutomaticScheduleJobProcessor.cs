@@ -15,7 +15,8 @@ namespace Jiaowu.Api.Infrastructure.Scheduling;
 public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<AutomaticScheduleJobProcessor> logger)
 {
     // The model has no time-slot rows: Monday to Friday, twelve periods a day, taught in blocks of
-    // two periods (an odd weekly hour gets a block of one). A task's constraint row narrows these.
+    // two periods (an odd weekly hour gets a block of one). A task's constraint row narrows these,
+    // and its allowed classrooms, where it has any, are the only rooms it may take.
     private static readonly List<int> TeachingDays = [1, 2, 3, 4, 5];
     private const int PeriodsPerDay = 12;
     private const int BlockLength = 2;
@@ -84,6 +85,7 @@ public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<Autom
                 Task = x,
                 TeacherIds = x.Teachers.Select(item => item.TeacherId).ToList(),
                 ClassIds = x.Classes.Select(item => item.AdministrativeClassId).ToList(),
+                AllowedClassroomIds = x.AllowedClassrooms.Select(item => item.ClassroomId).ToList(),
                 StudentCount = db.Students.Count(student => student.Status == StudentStatus.Active
                                                             && x.Classes.Any(item => item.AdministrativeClassId == student.AdministrativeClassId)),
                 Constraint = db.TeachingTaskScheduleConstraints.FirstOrDefault(item => item.TeachingTaskId == x.Id)
@@ -101,7 +103,9 @@ public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<Autom
             var latest = item.Constraint?.LatestPeriod ?? PeriodsPerDay;
             List<Guid?> rooms = item.Constraint is { RequiresClassroom: false }
                 ? [null]
-                : classrooms.Where(x => x.Capacity >= Math.Max(task.Capacity, item.StudentCount)).Select(x => (Guid?)x.Id).ToList();
+                : classrooms.Where(x => x.Capacity >= Math.Max(task.Capacity, item.StudentCount)
+                                        && (item.AllowedClassroomIds.Count == 0 || item.AllowedClassroomIds.Contains(x.Id)))
+                    .Select(x => (Guid?)x.Id).ToList();
             var usedDays = new HashSet<int>();
             for (var hours = task.WeeklyHours; hours > 0; hours -= BlockLength)
             {
