@@ -9,6 +9,7 @@ using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Infrastructure.Caching;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Infrastructure.Scheduling;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Services;
 using Jiaowu.Api.Security;
@@ -65,6 +66,14 @@ builder.Services.AddScoped<PlannedCourseImportWorkbookService>();
 builder.Services.AddScoped<PlannedCourseImportSessionService>();
 builder.Services.AddScoped<TeachingTaskManagementService>();
 builder.Services.AddScoped<TeachingTaskCourseOptionsService>();
+builder.Services.AddSingleton<IAppCache>(services => services.GetRequiredService<ApplicationMemoryCache>());
+builder.Services.AddSingleton<AutomaticScheduleJobQueue>();
+builder.Services.AddSingleton<SchedulePublishJobQueue>();
+builder.Services.AddScoped<AutomaticScheduleJobProcessor>();
+builder.Services.AddScoped<SchedulePublishJobProcessor>();
+builder.Services.AddScoped<SchedulePlanPublisher>();
+builder.Services.AddHostedService<AutomaticScheduleJobWorker>();
+builder.Services.AddHostedService<SchedulePublishJobWorker>();
 
 var app = builder.Build();
 

@@ -14,6 +14,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<AttendanceCheckInAttempt> AttendanceCheckInAttempts => Set<AttendanceCheckInAttempt>();
     public DbSet<AttendanceRecord> AttendanceRecords => Set<AttendanceRecord>();
     public DbSet<AttendanceSheet> AttendanceSheets => Set<AttendanceSheet>();
+    public DbSet<AutomaticScheduleJob> AutomaticScheduleJobs => Set<AutomaticScheduleJob>();
     public DbSet<Building> Buildings => Set<Building>();
     public DbSet<Campus> Campuses => Set<Campus>();
     public DbSet<Classroom> Classrooms => Set<Classroom>();
@@ -58,6 +59,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
+    public DbSet<SchedulePublishJob> SchedulePublishJobs => Set<SchedulePublishJob>();
     public DbSet<Student> Students => Set<Student>();
     public DbSet<StudentStatusChange> StudentStatusChanges => Set<StudentStatusChange>();
     public DbSet<Teacher> Teachers => Set<Teacher>();
@@ -66,6 +68,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<TeachingTaskAllowedClassroom> TeachingTaskAllowedClassrooms => Set<TeachingTaskAllowedClassroom>();
     public DbSet<TeachingTaskClass> TeachingTaskClasses => Set<TeachingTaskClass>();
     public DbSet<TeachingTaskSchedule> TeachingTaskSchedules => Set<TeachingTaskSchedule>();
+    public DbSet<TeachingTaskScheduleConstraint> TeachingTaskScheduleConstraints => Set<TeachingTaskScheduleConstraint>();
     public DbSet<TeachingTaskTeacher> TeachingTaskTeachers => Set<TeachingTaskTeacher>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
@@ -92,6 +95,10 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<lq<string, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lr<int, int, int, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lr<int, decimal, decimal>>().HasNoKey().ToView(null);
+        // The Active… columns are set only while a job is queued or running: one such job a plan
+        // (scheduling) or a term (publishing).
+        modelBuilder.Entity<AutomaticScheduleJob>().HasIndex(x => x.ActiveSchedulePlanId).IsUnique();
+        modelBuilder.Entity<SchedulePublishJob>().HasIndex(x => x.ActiveAcademicTermId).IsUnique();
     }
 
     /// <summary>
