@@ -394,6 +394,13 @@ public enum OtherExamMetricKind
     Score = 3,
 }
 
+public enum PlannedCourseImportSessionStatus
+{
+    Pending = 1,
+    Applied = 2,
+    Cancelled = 3,
+}
+
 /// <summary>
 /// How a copied public-course task may be changed: AllowEdits also marks a generation as making
 /// copies.

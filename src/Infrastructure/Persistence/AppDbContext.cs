@@ -48,6 +48,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<Major> Majors => Set<Major>();
     public DbSet<MakeupExamEnrollment> MakeupExamEnrollments => Set<MakeupExamEnrollment>();
     public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
+    public DbSet<PlannedCourseImportSession> PlannedCourseImportSessions => Set<PlannedCourseImportSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
     public DbSet<Student> Students => Set<Student>();
@@ -73,6 +74,8 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<CourseCategory>().Property(x => x.SortOrder).HasColumnName("DisplayOrder");
         modelBuilder.Entity<CourseCategory>().Property(x => x.IsEnabled).HasColumnName("IsActive");
         modelBuilder.Entity<CurriculumCourse>().ToTable("MajorInfoCourses");
+        // An import session keeps its workbook's rows, and their outcome, in one JSON column.
+        modelBuilder.Entity<PlannedCourseImportSession>().ComplexCollection(x => x.Rows, x => x.ToJson());
         modelBuilder.Entity<lc<Guid, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lo<Guid?, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lp<string, string, int>>().HasNoKey().ToView(null);
