@@ -57,6 +57,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<Major> Majors => Set<Major>();
     public DbSet<MakeupExamEnrollment> MakeupExamEnrollments => Set<MakeupExamEnrollment>();
     public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
+    public DbSet<PlannedCourseImportSession> PlannedCourseImportSessions => Set<PlannedCourseImportSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();
     public DbSet<SchedulePublishJob> SchedulePublishJobs => Set<SchedulePublishJob>();
@@ -89,6 +90,8 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         // Grade items get their ids when they are built (their scores name them before saving), so a
         // replacement item reached through a tracked sheet is inserted, not updated.
         modelBuilder.Entity<ExperimentGradeItem>().Property(x => x.Id).ValueGeneratedNever();
+        // An import session keeps its workbook's rows, and their outcome, in one JSON column.
+        modelBuilder.Entity<PlannedCourseImportSession>().ComplexCollection(x => x.Rows, x => x.ToJson());
         modelBuilder.Entity<lc<Guid, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lo<Guid?, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lp<string, string, int>>().HasNoKey().ToView(null);
