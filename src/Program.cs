@@ -11,6 +11,7 @@ using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Scheduling;
 using Jiaowu.Api.Infrastructure.Time;
+using Jiaowu.Api.Infrastructure.Web;
 using Jiaowu.Api.Services;
 using Jiaowu.Api.Security;
 using Jiaowu.Api.Services.Academic;
@@ -51,6 +52,7 @@ builder.Services.AddAuthorizationBuilder()
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<CurrentUserScope>();
 builder.Services.AddScoped<ICurrentUserDataScope>(services => services.GetRequiredService<CurrentUserScope>());
+builder.Services.AddScoped<ICurrentUser>(services => services.GetRequiredService<CurrentUserScope>());
 builder.Services.AddSingleton<SystemClock>();
 builder.Services.AddSingleton<IClock>(services => services.GetRequiredService<SystemClock>());
 builder.Services.AddSingleton<IAppClock>(services => services.GetRequiredService<SystemClock>());

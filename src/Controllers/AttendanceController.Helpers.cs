@@ -1,6 +1,5 @@
 using Jiaowu.Api.Common;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Teaching;
@@ -15,25 +14,7 @@ namespace Jiaowu.Api.Controllers;
 [Route("api/attendance")]
 public sealed partial class AttendanceController(AppDbContext dbContext, CurrentUserScope currentUser) : ControllerBase
 {
-    /// <summary>
-    /// The tasks within the caller's data scope: every task, the tasks of the admin's college, the
-    /// tasks taught to classes of the counselor's college, or a teacher's own tasks and the tasks
-    /// whose roster holds the student.
-    /// </summary>
-    private IQueryable<TeachingTask> AccessibleTasks()
-    {
-        var userId = currentUser.UserId;
-        var collegeId = currentUser.RestrictedCollegeId;
-        return currentUser.Scope switch
-        {
-            DataScope.All => dbContext.TeachingTasks,
-            DataScope.College => dbContext.TeachingTasks.Where(x => x.Course.CollegeId == collegeId),
-            DataScope.Class => dbContext.TeachingTasks.Where(x => x.Classes.Any(c => c.AdministrativeClass.Major.CollegeId == collegeId)),
-            _ => dbContext.TeachingTasks.Where(x =>
-                x.Teachers.Any(t => t.Teacher.UserId == userId) ||
-                TeachingTaskRosterQuery.Entries(dbContext).Any(r => r.TeachingTaskId == x.Id && dbContext.Students.Any(s => s.Id == r.StudentId && s.UserId == userId)))
-        };
-    }
+    private IQueryable<TeachingTask> AccessibleTasks() => TeachingTaskScope.Accessible(dbContext, currentUser);
 
     /// <summary>
     /// School admins manage every task, a college admin the tasks of the college's courses, and a

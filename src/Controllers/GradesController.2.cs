@@ -3,7 +3,6 @@ using ClosedXML.Excel;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Identity;
-using Jiaowu.Api.Domain.Production;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Infrastructure.Web;
@@ -65,6 +64,6 @@ public sealed partial class GradesController(AppDbContext db, ICurrentUser curre
                     sheet.SubmittedAt, sheet.ReviewedAt, sheet.PublishedAt, sheet.UpdatedAt
                 }).FirstOrDefault()
             }).ToListAsync(cancellationToken);
-        return Ok(new PagedResult<object>(rows, total, page, pageSize));
+        return Ok(new PageResult<object>(rows, total, page, pageSize));
     }
 }

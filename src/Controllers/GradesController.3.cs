@@ -1,15 +1,11 @@
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Common;
 using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
-using Jiaowu.Api.Infrastructure.Data;
-using Jiaowu.Api.Infrastructure.Options;
 using Jiaowu.Api.Infrastructure.Time;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
-using Jiaowu.Api.Domain.Exams;
 using Microsoft.Extensions.Options;
 
 namespace Jiaowu.Api.Controllers;
@@ -61,7 +57,7 @@ public sealed partial class GradesController : ControllerBase
         if (!IsReviewer()) return Forbid();
 
         // College-scoped reviewers may only return sheets for courses in their own college.
-        var scope = currentUserScope.Current;
+        var scope = current.Current;
         // Only DataScope.College is compared. Other scopes skip this check.
         if (scope.Scope == DataScope.College &&
             sheet.TeachingTask!.Course!.CollegeId != scope.RestrictedCollegeId)

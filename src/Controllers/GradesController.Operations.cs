@@ -25,7 +25,7 @@ public sealed partial class GradesController
         if (targetItem is null) return ValidationProblem("请选择当前成绩单中的有效分项。");
 
         var studentIds = sheet.Records.Select(x => x.StudentId).ToArray();
-        var aggregate = await ExperimentGradeAggregationService.CalculateAsync(jnt, sheet.TeachingTaskId, studentIds, cancellationToken);
+        var aggregate = await ExperimentGradeAggregationService.CalculateAsync(db, sheet.TeachingTaskId, studentIds, cancellationToken);
         // With no published project there is nothing to import, so existing item scores are left
         // untouched.
         if (aggregate.PublishedProjectCount == 0) return ConflictProblem("该教学任务尚无已发布的实验项目成绩，无法导入。");
@@ -47,7 +47,7 @@ public sealed partial class GradesController
         // this item until it is imported again.
         targetItem.SourceType = GradeItemSourceType.ExperimentSummary;
         targetItem.SourceSnapshotAt = DateTime.UtcNow;
-        await jnt.SaveChangesAsync(cancellationToken);
+        await db.SaveChangesAsync(cancellationToken);
         return Ok(new
         {
             projectCount = aggregate.PublishedProjectCount,
@@ -69,6 +69,7 @@ public sealed partial class GradesController
             .Include(x => x.TeachingTask)
                 .ThenInclude(x => x.Teachers)
                     .ThenInclude(x => x.Teacher)
+            .Include(x => x.TeachingTask.Course)
             .FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
         if (sheet is null) return NotFound();
         if (!CanEditScores(sheet.TeachingTask)) return Forbid();
@@ -91,10 +92,10 @@ public sealed partial class GradesController
         sheet.ReviewComment = null;
         // The status is saved before reviewers are notified, so a notice only goes out for a sheet
         // already stored as Submitted.
-        await jnt.SaveChangesAsync(cancellationToken);
+        await db.SaveChangesAsync(cancellationToken);
         var courseName = sheet.TeachingTask.Course.Name;
         var courseDepartmentId = sheet.TeachingTask.Course.CollegeId;
-        await NotificationService.SendToRoleAsync(jnt, "CollegeAdmin", "成绩单待审核", $"《{courseName}》成绩已提交，请及时审核。", courseDepartmentId, "/grades", cancellationToken, NotificationCategory.Grade);
+        await NotificationService.SendToRoleAsync(db, "CollegeAdmin", "成绩单待审核", $"《{courseName}》成绩已提交，请及时审核。", courseDepartmentId, "/grades", cancellationToken, NotificationCategory.Grade);
         return NoContent();
     }
 
@@ -107,6 +108,7 @@ public sealed partial class GradesController
             .Include(x => x.Records.OrderBy(r => r.Student.StudentNumber))
                 .ThenInclude(x => x.Student)
                     .ThenInclude(x => x.AdministrativeClass)
+            .Include(x => x.Records).ThenInclude(x => x.ItemScores)
             .Include(x => x.TeachingTask)
             .ThenInclude(x => x.Teachers)
                 .ThenInclude(x => x.Teacher)

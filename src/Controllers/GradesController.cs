@@ -1,5 +1,4 @@
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Common;
 using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
 using Microsoft.AspNetCore.Authorization;
@@ -8,9 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/grades")]
 public sealed partial class GradesController : ControllerBase
 {
     [HttpGet("rosters/{id:guid}")]
@@ -68,7 +64,7 @@ public sealed partial class GradesController : ControllerBase
 
         // Records are filtered only by sheet id. Access was already decided by the sheet lookup
         // above.
-        var recordsQuery = dbContext.GradeRecords
+        var recordsQuery = db.GradeRecords
             .AsNoTracking()
             .Where(record => record.GradeSheetId == id);
         if (studentKeyword != null)
@@ -113,12 +109,12 @@ public sealed partial class GradesController : ControllerBase
             .ToListAsync(cancellationToken);
         // SingleAsync throws if the sheet's teaching task is missing. Teachers are loaded for
         // CanEditScores.
-        var task = await dbContext.TeachingTasks
+        var task = await db.TeachingTasks
             .AsNoTracking()
             .Include(x => x.Teachers)
             .ThenInclude(x => x.Teacher)
             .SingleAsync(x => x.Id == sheet.TeachingTaskId, cancellationToken);
-        var scope = currentUser.Current;
+        var scope = current.Current;
         // A reviewer may review only with the All scope or when their restricted college equals
         // the course's college.
         var collegeReviewScope =

@@ -9,4 +9,11 @@ public sealed class GradeRecord
     public Student Student { get; set; } = null!;
     public decimal? TotalScore { get; set; }
     public decimal? GradePoint { get; set; }
+    public decimal? RegularScore { get; set; }
+    public decimal? FinalScore { get; set; }
+    public ICollection<GradeItemScore> ItemScores { get; set; } = [];
+    public GradeExamStatus ExamStatus { get; set; } = GradeExamStatus.Normal;
+    public string? Notes { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public DateTimeOffset UpdatedAt { get; set; }
 }

@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using Jiaowu.Api.Domain.Identity;
+using Jiaowu.Api.Infrastructure.Web;
 
 namespace Jiaowu.Api.Infrastructure.Auth;
 
@@ -14,7 +15,7 @@ public interface ICurrentUserDataScope
 /// The signed-in user as the token's claims describe them ("role", "college_id"). A user holding
 /// several roles gets the widest data scope among them; no role gives Self.
 /// </summary>
-public sealed class CurrentUserScope(IHttpContextAccessor httpContextAccessor) : ICurrentUserDataScope
+public sealed class CurrentUserScope(IHttpContextAccessor httpContextAccessor) : ICurrentUserDataScope, ICurrentUser
 {
     private ClaimsPrincipal User => httpContextAccessor.HttpContext?.User ?? new ClaimsPrincipal();
 

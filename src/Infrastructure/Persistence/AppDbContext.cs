@@ -51,12 +51,15 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
     public DbSet<ExperimentGradeRecord> ExperimentGradeRecords => Set<ExperimentGradeRecord>();
     public DbSet<ExperimentGradeItemScore> ExperimentGradeItemScores => Set<ExperimentGradeItemScore>();
     public DbSet<ExperimentType> ExperimentTypes => Set<ExperimentType>();
+    public DbSet<GradeItem> GradeItems => Set<GradeItem>();
+    public DbSet<GradeItemScore> GradeItemScores => Set<GradeItemScore>();
     public DbSet<GradeModification> GradeModifications => Set<GradeModification>();
     public DbSet<GradeRecord> GradeRecords => Set<GradeRecord>();
     public DbSet<GradeSheet> GradeSheets => Set<GradeSheet>();
     public DbSet<Major> Majors => Set<Major>();
     public DbSet<MakeupExamEnrollment> MakeupExamEnrollments => Set<MakeupExamEnrollment>();
     public DbSet<MakeupExamSession> MakeupExamSessions => Set<MakeupExamSession>();
+    public DbSet<Notification> Notifications => Set<Notification>();
     public DbSet<PlannedCourseImportSession> PlannedCourseImportSessions => Set<PlannedCourseImportSession>();
     public DbSet<ScheduleEntry> ScheduleEntries => Set<ScheduleEntry>();
     public DbSet<SchedulePlan> SchedulePlans => Set<SchedulePlan>();

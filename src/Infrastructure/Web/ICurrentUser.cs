@@ -1,0 +1,11 @@
+using Jiaowu.Api.Infrastructure.Auth;
+
+namespace Jiaowu.Api.Infrastructure.Web;
+
+/// <summary>
+/// The signed-in user under the name GradesController takes; CurrentUserScope serves it.
+/// </summary>
+public interface ICurrentUser
+{
+    CurrentUserScope Current { get; }
+}
