@@ -7,7 +7,10 @@ namespace Jiaowu.Api.Controllers;
 
 public sealed partial class GradesController
 {
-    private IQueryable<TeachingTask> AccessibleTasks() => TeachingTaskScope.Accessible(db, current.Current);
+    /// <summary>
+    /// Grade sheets are worked on by staff: a student's roster gives no access to classmates' scores.
+    /// </summary>
+    private IQueryable<TeachingTask> AccessibleTasks() => TeachingTaskScope.Accessible(db, current.Current, withRoster: false);
 
     private IQueryable<GradeSheet> AccessibleSheets() =>
         db.GradeSheets.Where(x => AccessibleTasks().Select(t => t.Id).Contains(x.TeachingTaskId));

@@ -75,6 +75,11 @@ public sealed class GradesTests(ApiFactory api) : IClassFixture<ApiFactory>
         Assert.Equal((false, false, false), (roster.CanEdit, roster.CanReview, roster.CanPublish));
         Assert.True((await api.Client("CollegeAdmin", setup.CollegeId).GetFromJsonAsync<Roster>(Url + $"rosters/{setup.SheetId}"))!.CanReview);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client("Teacher").GetAsync(Url + $"rosters/{setup.SheetId}")).StatusCode);
+        // A student on the task's roster does not reach the sheet of classmates' scores.
+        await api.Add(new TeachingTaskClass { TeachingTaskId = setup.TaskId, AdministrativeClassId = setup.Students[0].AdministrativeClassId });
+        await api.Db(db => db.Students.Where(x => x.Id == setup.Students[0].Id).ExecuteUpdateAsync(x => x.SetProperty(s => s.Status, StudentStatus.Active)));
+        var student = api.Client("Student", userId: setup.Students[0].UserId);
+        Assert.Equal(HttpStatusCode.NotFound, (await student.GetAsync(Url + $"rosters/{setup.SheetId}")).StatusCode);
     }
 
     [Fact]

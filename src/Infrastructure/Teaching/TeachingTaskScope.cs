@@ -10,9 +10,10 @@ public static class TeachingTaskScope
     /// <summary>
     /// The tasks within the user's data scope: every task, the tasks of the admin's college, the
     /// tasks taught to classes of the counselor's college, or a teacher's own tasks and the tasks
-    /// whose roster holds the student.
+    /// whose roster holds the student (unless withRoster is false, so that only a teacher's own
+    /// tasks remain).
     /// </summary>
-    public static IQueryable<TeachingTask> Accessible(AppDbContext db, CurrentUserScope user)
+    public static IQueryable<TeachingTask> Accessible(AppDbContext db, CurrentUserScope user, bool withRoster = true)
     {
         var userId = user.UserId;
         var collegeId = user.RestrictedCollegeId;
@@ -23,7 +24,7 @@ public static class TeachingTaskScope
             DataScope.Class => db.TeachingTasks.Where(x => x.Classes.Any(c => c.AdministrativeClass.Major.CollegeId == collegeId)),
             _ => db.TeachingTasks.Where(x =>
                 x.Teachers.Any(t => t.Teacher.UserId == userId) ||
-                TeachingTaskRosterQuery.Entries(db).Any(r => r.TeachingTaskId == x.Id && db.Students.Any(s => s.Id == r.StudentId && s.UserId == userId)))
+                withRoster && TeachingTaskRosterQuery.Entries(db).Any(r => r.TeachingTaskId == x.Id && db.Students.Any(s => s.Id == r.StudentId && s.UserId == userId)))
         };
     }
 }
