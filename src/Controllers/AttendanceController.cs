@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 
 
 using System.Text.Json;
@@ -8,21 +7,17 @@ using System.Text.Json.Serialization;
 using Jiaowu.Api.Domain.Academic;
 
 
-using Jiaowu.Api.Domain.Identity;
 
 using Jiaowu.Api.Infrastructure.Persistence;
 
 
 
-using Microsoft.AspNetCore.Authorization;
 
 using Microsoft.AspNetCore.Mvc;
 
-using Microsoft.AspNetCore.RateLimiting;
 
 using Microsoft.EntityFrameworkCore;
 
-using Microsoft.Extensions.Options;
 
 
 

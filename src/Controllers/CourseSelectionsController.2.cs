@@ -1,15 +1,12 @@
-using System.Security.Claims;
 using System.Security.Cryptography;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure;
 using Jiaowu.Api.Security;
-using Jiaowu.Api.Services;
 using Jiaowu.Api.Services.Academic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 

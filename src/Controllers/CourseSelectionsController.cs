@@ -1,6 +1,5 @@
 using Jiaowu.Api.Common;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Domain.Time;
 using Jiaowu.Api.Infrastructure.CourseSelection;
 using Jiaowu.Api.Infrastructure.Persistence;
@@ -8,7 +7,6 @@ using Jiaowu.Api.Services.Academic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using System.Security.Claims;
 
 namespace Jiaowu.Api.Controllers;
 

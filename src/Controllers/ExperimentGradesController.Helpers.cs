@@ -11,21 +11,7 @@ public sealed partial class ExperimentGradesController
 {
     private CurrentUserScope CurrentUser => currentUserDataScope.Current;
 
-    /// <summary>
-    /// The projects of the tasks in the caller's scope: every project for the school-level roles,
-    /// the projects of the college's courses for a college admin, and those of a teacher's own tasks.
-    /// </summary>
-    private IQueryable<ExperimentProject> ScopedProjects()
-    {
-        var userId = CurrentUser.UserId;
-        var collegeId = CurrentUser.RestrictedCollegeId;
-        return CurrentUser.Scope switch
-        {
-            DataScope.All => db.ExperimentProjects,
-            DataScope.College => db.ExperimentProjects.Where(x => x.TeachingTask.Course.CollegeId == collegeId),
-            _ => db.ExperimentProjects.Where(x => x.TeachingTask.Teachers.Any(t => t.Teacher.UserId == userId))
-        };
-    }
+    private IQueryable<ExperimentProject> ScopedProjects() => TeachingTaskScope.ManagedProjects(db, CurrentUser);
 
     private IQueryable<ExperimentGradeSheet> ScopedSheets() =>
         db.ExperimentGradeSheets.Where(x => ScopedProjects().Select(p => p.Id).Contains(x.ExperimentProjectId));

@@ -1,8 +1,6 @@
-using System.Security.Claims;
 using ClosedXML.Excel;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Infrastructure.Time;
 using Jiaowu.Api.Infrastructure.Web;

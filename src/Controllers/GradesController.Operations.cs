@@ -1,4 +1,3 @@
-using ClosedXML.Excel;
 using Jiaowu.Api.Domain.Academic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

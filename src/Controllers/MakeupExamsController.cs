@@ -1,6 +1,4 @@
-using System.Linq.Expressions;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,11 +1,8 @@
-using System.Security.Claims;
 using System.Text.Json;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Hybrid;
 
 namespace Jiaowu.Api.Controllers;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure;
 using Jiaowu.Api.Infrastructure.Caching;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,4 @@
-using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using Jiaowu.Api.Domain.Academic;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

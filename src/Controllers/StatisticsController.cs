@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using Jiaowu.Api.Common;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Jiaowu.Api.Domain.Academic;

@@ -1,11 +1,8 @@
-using System.Linq.Expressions;
 using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Services;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Jiaowu.Api.Infrastructure;
 
 namespace Jiaowu.Api.Controllers;
 

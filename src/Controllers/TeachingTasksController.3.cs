@@ -1,7 +1,5 @@
-using System.Security.Claims;
 using Jiaowu.Api.Application;
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

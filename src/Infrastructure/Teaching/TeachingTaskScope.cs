@@ -27,4 +27,20 @@ public static class TeachingTaskScope
                 withRoster && TeachingTaskRosterQuery.Entries(db).Any(r => r.TeachingTaskId == x.Id && db.Students.Any(s => s.Id == r.StudentId && s.UserId == userId)))
         };
     }
+
+    /// <summary>
+    /// The experiment projects a manager handles: every project for the school-level roles, the
+    /// projects of the college's courses for a college admin, and those of a teacher's own tasks.
+    /// </summary>
+    public static IQueryable<ExperimentProject> ManagedProjects(AppDbContext db, CurrentUserScope user)
+    {
+        var userId = user.UserId;
+        var collegeId = user.RestrictedCollegeId;
+        return user.Scope switch
+        {
+            DataScope.All => db.ExperimentProjects,
+            DataScope.College => db.ExperimentProjects.Where(x => x.TeachingTask.Course.CollegeId == collegeId),
+            _ => db.ExperimentProjects.Where(x => x.TeachingTask.Teachers.Any(t => t.Teacher.UserId == userId))
+        };
+    }
 }
