@@ -6,6 +6,12 @@ namespace Jiaowu.Api.Application;
 
 public interface ICurrentCampus
 {
+    /// <summary>
+    /// The signed-in user whose campus this is; the experiment services built with it keep to
+    /// that user's data scope.
+    /// </summary>
+    CurrentUserScope User { get; }
+
     Task<Guid?> GetCampusIdAsync(CancellationToken cancellationToken);
 }
 
@@ -16,6 +22,8 @@ public interface ICurrentCampus
 /// </summary>
 public sealed class CurrentCampus(AppDbContext db, CurrentUserScope user) : ICurrentCampus
 {
+    public CurrentUserScope User => user;
+
     public Task<Guid?> GetCampusIdAsync(CancellationToken cancellationToken)
     {
         var taskIds = ExperimentDeclarationQueries.CallerTaskIds(db, user.UserId);

@@ -3,24 +3,27 @@ using Jiaowu.Api.Contracts.Experiments;
 using Jiaowu.Api.Controllers;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Infrastructure.Teaching;
 using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Application;
 
 /// <summary>
-/// A teacher's review of declarations: the pending ones of the tasks the teacher teaches, the
-/// review form of a student's declaration for a course (the newest, or the one with the given id),
-/// and the review itself, which writes its result, score and comment back to the declaration once.
+/// The review of declarations by their teachers and the school-level admins: the pending ones of
+/// the projects in the reviewer's scope (a teacher's own tasks), the review form of a student's
+/// declaration for a course (the newest, or the one with the given id), and the review itself,
+/// which writes its result, score and comment back to the declaration once.
 /// </summary>
-public sealed class ExperimentApprovalService(AppDbContext db)
+public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus campus)
 {
     public Task<PageResult<ExperimentRequestListItemDto>> GetPendingAsync(
         Guid? userId, string? classNo, int? experimentCategory, int page, int pageSize, CancellationToken cancellationToken)
     {
+        var projectIds = TeachingTaskScope.ManagedProjects(db, campus.User).Select(x => x.Id);
         var query = ExperimentDeclarationQueries.Declarations(db).Where(x =>
-            x.Status == ApprovalStatus.Submitted && x.ExperimentProject.TeachingTask.Teachers.Any(item => item.Teacher.UserId == userId));
+            x.Status == ApprovalStatus.Submitted && projectIds.Contains(x.ExperimentProjectId));
         if (!string.IsNullOrWhiteSpace(classNo)) query = query.Where(x => x.Student.AdministrativeClass.Code == classNo);
-        if (experimentCategory.HasValue) query = query.Where(x => x.Category == (ExperimentCategory)experimentCategory.Value);
+        if (experimentCategory.HasValue) query = query.Where(x => x.Category == (CurriculumCourseType)experimentCategory.Value);
         return ExperimentDeclarationQueries.PageAsync(query, page, pageSize, cancellationToken);
     }
 
@@ -31,10 +34,8 @@ public sealed class ExperimentApprovalService(AppDbContext db)
     public async Task<TeacherReviewDetailDto> ReviewAsync(
         Guid? userId, string studentNumber, string courseNo, ReviewExperimentDto dto, CancellationToken cancellationToken)
     {
-        var query = ExperimentDeclarationQueries.Declarations(db).AsTracking()
-            .Include(x => x.ExperimentProject.TeachingTask.Teachers).ThenInclude(x => x.Teacher);
-        var declaration = await FindAsync(query, dto.Id, studentNumber, courseNo, cancellationToken);
-        if (!declaration.ExperimentProject.TeachingTask.Teachers.Any(x => x.Teacher.UserId == userId))
+        var declaration = await FindAsync(ExperimentDeclarationQueries.Declarations(db).AsTracking(), dto.Id, studentNumber, courseNo, cancellationToken);
+        if (!await TeachingTaskScope.ManagedProjects(db, campus.User).AnyAsync(x => x.Id == declaration.ExperimentProjectId, cancellationToken))
         {
             throw new ProblemException(StatusCodes.Status409Conflict, "该学生的实验不由本人批阅。");
         }

@@ -3,14 +3,14 @@ using Jiaowu.Api.Contracts.Experiments;
 using Jiaowu.Api.Controllers;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.Persistence;
+using Jiaowu.Api.Infrastructure.Teaching;
 using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Application;
 
 /// <summary>
 /// The experiment catalogue: the students' list (published projects on the caller's campus), the
-/// paged list (the projects of the caller's own teaching tasks; every project for a caller with
-/// none, a manager), the declaration periods with the caller's tasks in each, and a caller's own
+/// managers' paged list (the projects in the caller's data scope), the declaration periods with the caller's tasks in each, and a caller's own
 /// declaration. A project is in a period when it belongs to the period's term and their dates overlap.
 /// </summary>
 public sealed class ExperimentCatalogQueryService(AppDbContext db, ICurrentCampus campus)
@@ -60,10 +60,7 @@ public sealed class ExperimentCatalogQueryService(AppDbContext db, ICurrentCampu
     public async Task<PageResult<ExperimentCatalogDto>> QueryPageAsync(
         Guid? academicTermId, Guid? periodId, string? name, Guid? userId, int page, int pageSize, CancellationToken cancellationToken)
     {
-        var taskIds = ExperimentDeclarationQueries.CallerTaskIds(db, userId);
-        var query = await taskIds.AnyAsync(cancellationToken)
-            ? db.ExperimentProjects.Where(x => taskIds.Contains(x.TeachingTaskId))
-            : db.ExperimentProjects;
+        var query = TeachingTaskScope.ManagedProjects(db, campus.User);
         if (academicTermId.HasValue) query = query.Where(x => x.TeachingTask.AcademicTermId == academicTermId);
         if (periodId.HasValue)
         {

@@ -72,8 +72,8 @@ public sealed class ExperimentSubmissionService(AppDbContext db, ICurrentCampus 
                 ExperimentProjectId = project.Id,
                 ExperimentTypeId = dto.ExperimentTypeId,
                 Category = task.Course.Nature is CourseNature.MajorElective or CourseNature.GeneralElective
-                    ? ExperimentCategory.Optional
-                    : ExperimentCategory.Required,
+                    ? CurriculumCourseType.Elective
+                    : CurriculumCourseType.Required,
                 FormScore = dto.FormScore,
                 Snapshot = JsonSerializer.Serialize(new
                 {

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Jiaowu.Api.Controllers;
 
-[Authorize]
 public sealed partial class CourseSelectionsController : ControllerBase
 {
     [HttpGet("courses")]

@@ -34,6 +34,7 @@ public sealed partial class CourseSelectionsController(
         if (studentIds.Length == 0 || studentIds.Length > 100)
             return ProblemResponse.Validation("代选学生数量必须在 1 到 100 之间。");
 
+        await using var offeringLock = await lockProvider.AcquireAsync(StudentCourseSelectionService.OfferingLockName(id), cancellationToken);
         await using var transaction = await dbContext.Database.BeginTransactionAsync(cancellationToken);
         // Clearing the tracker makes the queries below read rows inside this transaction, so
         // entities the context tracked earlier cannot supply stale values.

@@ -219,6 +219,8 @@ public sealed partial class ExperimentGradesController(
             .Include(x => x.Student)
             .Include(x => x.ItemScores)
             .OrderBy(x => x.CreatedAt)
+            // A sheet's records are saved together and share CreatedAt: the id keeps pages apart.
+            .ThenBy(x => x.Id)
             .Skip((recordPage - 1) * recordPageSize)
             .Take(recordPageSize)
             .ToListAsync(cancellationToken);

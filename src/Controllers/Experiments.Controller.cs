@@ -1,6 +1,7 @@
 using Jiaowu.Api.Application;
 using Jiaowu.Api.Application.Common;
 using Jiaowu.Api.Contracts.Experiments;
+using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -10,7 +11,6 @@ namespace Jiaowu.Api.Controllers;
 /// <summary>
 /// 实验管理（§9.4）：必开/选开实验目录、学生申报、教师批阅课表、结果回写。
 /// </summary>
-[Authorize]
 public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampus campus) : ControllerBase
 {
     /// <summary>申报原子流水线（行锁 · 双查重 · 形式分区间 · 流水号 · EXP/SAVE 快照）。</summary>
@@ -18,7 +18,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     /// <summary>实验目录（学生前台列表 / 管理端分页）。</summary>
     private readonly ExperimentCatalogQueryService catalog = new(db, campus);
     /// <summary>教师批阅（§9.4.4 分页 · §9.4.5 通过/驳回 · §9.4.6 结果回写）。</summary>
-    private readonly ExperimentApprovalService approvals = new(db);
+    private readonly ExperimentApprovalService approvals = new(db, campus);
     /// <summary>申报记录查询（§9.4.7 个人记录校验）。</summary>
     private readonly ExperimentPersonalQueryService personalQueries = new(db);
 
@@ -82,7 +82,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     }
 
     /// <summary>教师待批阅分页（班级 × 必开/选开 过滤 · §9.4.4）。</summary>
-    [Authorize(Roles = "Teacher,Admin")]
+    [Authorize(Roles = "Teacher," + AppRoles.Admin)]
     [HttpGet("pending")]
     public async Task<ActionResult<PageResult<ExperimentRequestListItemDto>>> Pending(
         [FromQuery] string? classNo, [FromQuery] int? experimentCategory,
@@ -116,7 +116,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     }
 
     /// <summary>教师审核（历史 ①② 成绩一次性算 → 编辑 → 保存评阅枚举 → 终态 ③）。</summary>
-    [Authorize(Roles = "Teacher,Admin")]
+    [Authorize(Roles = "Teacher," + AppRoles.Admin)]
     [HttpPost("students/{studentNumber}/{courseNo}/review")]
     public async Task<ActionResult<TeacherReviewDetailDto>> Review(
         string studentNumber, string courseNo,

@@ -87,7 +87,7 @@ public sealed class AcademicPlanningService(AppDbContext db) : IAcademicPlanning
         {
             throw new ArgumentException("同一课程在学业规划中出现了多次。");
         }
-        if (await db.Courses.CountAsync(x => courseIds.Contains(x.Id) && x.DeletedAt == null) != courseIds.Count)
+        if (await db.Courses.CountAsync(x => courseIds.Contains(x.Id) && x.DeletedAt == null && x.IsEnabled) != courseIds.Count)
         {
             throw new ArgumentException("学业规划中有不存在或已停用的课程。");
         }

@@ -258,10 +258,15 @@ public sealed class CourseSelectionTests(ApiFactory api) : IClassFixture<ApiFact
             clients.Add((await SignedInAsync(scene.Class.Id)).Client);
         }
 
-        var outcomes = await Task.WhenAll(clients.Select(client => MutateAsync(client, select: [scene.Offering.Id])));
+        var byAdmin = await StudentAsync(scene.Class.Id);
 
-        Assert.Equal(2, outcomes.Count(x => x.Status == CourseEnrollmentStatus.Enrolled));
-        Assert.Equal(4, outcomes.Count(x => x.Status == CourseEnrollmentStatus.Waitlisted));
+        // Admin enrolment takes the same lock, so no seat is filled twice.
+        var admin = EnrollAsync(scene.Offering.Id, byAdmin.Id);
+        var outcomes = await Task.WhenAll(clients.Select(client => MutateAsync(client, select: [scene.Offering.Id])));
+        await admin;
+
+        Assert.Equal(2, await api.Db(db => db.CourseEnrollments.CountAsync(x => x.CourseSelectionOfferingId == scene.Offering.Id && x.Status == CourseEnrollmentStatus.Enrolled)));
+        Assert.Equal(6, outcomes.Count(x => x.Status is CourseEnrollmentStatus.Enrolled or CourseEnrollmentStatus.Waitlisted));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Jiaowu.Api.Domain.Academic;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Tests;
 
@@ -73,6 +74,8 @@ public sealed class ExperimentDeclarationTests(ApiFactory api) : IClassFixture<A
         Assert.Equal([own.Project.Id, draft.Id], await Page(admin, $"academicTermId={own.TermId}"));
         Assert.Equal([own.Project.Id], await Page(admin, $"periodId={period.Id}"));
         Assert.Equal([own.Project.Id, draft.Id], await Page(teacher, ""));
+        var otherCollege = await api.Db(db => db.Courses.Where(x => x.Id == other.Task.CourseId).Select(x => x.CollegeId).SingleAsync());
+        Assert.Equal([other.Project.Id], await Page(api.Client("CollegeAdmin", otherCollege), ""));
     }
 
     [Fact]
@@ -128,6 +131,7 @@ public sealed class ExperimentDeclarationTests(ApiFactory api) : IClassFixture<A
             (await teacher.GetFromJsonAsync<Page<Row>>("api/experiments/pending?" + query))!.Items.Select(x => x.Id).ToList();
         Assert.Equal([id], await Pending("classNo=V1&experimentCategory=1"));
         Assert.Empty(await Pending("experimentCategory=2"));
+        Assert.Single((await api.Client("AcademicAdmin").GetFromJsonAsync<Page<Row>>("api/experiments/pending?classNo=V1"))!.Items);
         var form = (await teacher.GetFromJsonAsync<Review>($"api/experiments/students/SV1/V1?id={id}"))!;
         Assert.Equal((80m, 80m), (form.FormScore, form.ReviewScore));
         Assert.Equal(HttpStatusCode.NotFound, (await teacher.GetAsync("api/experiments/students/SV1/X9")).StatusCode);

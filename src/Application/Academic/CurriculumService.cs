@@ -75,7 +75,7 @@ public sealed class CurriculumService(AppDbContext db)
         var plan = await FindDraftAsync(request.PlanId, cancellationToken);
         var module = plan.Modules.FirstOrDefault(x => x.Id == request.ModuleId)
             ?? throw new ProblemException(StatusCodes.Status404NotFound, "培养方案中没有该模块。");
-        if (!await db.Courses.AnyAsync(x => x.Id == request.CourseId && x.DeletedAt == null, cancellationToken))
+        if (!await db.Courses.AnyAsync(x => x.Id == request.CourseId && x.DeletedAt == null && x.IsEnabled, cancellationToken))
         {
             throw new ProblemException(StatusCodes.Status409Conflict, "课程不存在或已停用。");
         }

@@ -43,7 +43,7 @@ public sealed record ExperimentRequestListItemDto(
     string ClassCode,
     string CourseCode,
     string ProjectName,
-    ExperimentCategory Category,
+    CurriculumCourseType Category,
     string? ExperimentTypeName,
     decimal FormScore,
     decimal? Score,

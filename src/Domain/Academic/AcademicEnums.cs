@@ -210,15 +210,6 @@ public enum ExperimentBookingStatus
     Cancelled = 2,
 }
 
-/// <summary>
-/// Whether a declared experiment is required (必开) or optional (选开) for the student.
-/// </summary>
-public enum ExperimentCategory
-{
-    Required = 1,
-    Optional = 2,
-}
-
 public enum ExperimentGradeItemKind
 {
     Operation = 1,

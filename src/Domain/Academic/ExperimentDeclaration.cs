@@ -14,7 +14,7 @@ public sealed class ExperimentDeclaration
     public ExperimentProject ExperimentProject { get; set; } = null!;
     public Guid? ExperimentTypeId { get; set; }
     public ExperimentType? ExperimentType { get; set; }
-    public ExperimentCategory Category { get; set; }
+    public CurriculumCourseType Category { get; set; }
     public decimal FormScore { get; set; }
     public decimal? Score { get; set; }
     public string Snapshot { get; set; } = string.Empty;

@@ -13,7 +13,10 @@ public sealed class SchedulePublishJob
     public Guid AcademicTermId { get; set; }
     public Guid? ActiveAcademicTermId { get; set; }
     public SchedulePublishJobStatus Status { get; set; }
-    public int TotalSteps { get; set; }
+    /// <summary>
+    /// SchedulePlanPublisher checks and publishes in five steps.
+    /// </summary>
+    public int TotalSteps { get; set; } = 5;
     public int CompletedSteps { get; set; }
     public string? CurrentStep { get; set; }
     public string? ErrorMessage { get; set; }

@@ -38,6 +38,11 @@ public sealed class StudentCourseSelectionService(
     IDistributedLockProvider lockProvider,
     IClock clock)
 {
+    /// <summary>
+    /// The lock every change to an offering's seats holds: a student's selection and admin enrolment.
+    /// </summary>
+    public static string OfferingLockName(Guid offeringId) => $"course-selection-offering:{offeringId}";
+
     public async Task<StudentCourseSelectionMutationResultDto> ApplyAsync(
         Guid studentId,
         StudentCourseSelectionMutationRequest request,
@@ -67,7 +72,7 @@ public sealed class StudentCourseSelectionService(
         bool withdraw,
         CancellationToken cancellationToken)
     {
-        await using var offeringLock = await lockProvider.AcquireAsync($"course-selection-offering:{offeringId}", cancellationToken);
+        await using var offeringLock = await lockProvider.AcquireAsync(OfferingLockName(offeringId), cancellationToken);
         dbContext.ChangeTracker.Clear();
         var now = clock.UtcNow;
         var offering = await dbContext.CourseSelectionOfferings
