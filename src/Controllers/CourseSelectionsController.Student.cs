@@ -57,15 +57,9 @@ public sealed partial class CourseSelectionsController
         Guid? academicTermId,
         CancellationToken cancellationToken)
     {
-        var administrativeClass = await dbContext.Students.Where(x => x.Id == studentId).Select(x => x.AdministrativeClass).FirstAsync(cancellationToken);
-        return await dbContext.CourseSelectionOfferings
+        return await studentCourseSelectionService.SelectableOfferings(studentId)
             .AsNoTracking()
-            .Where(x =>
-                x.CourseSelectionRound.AcademicTermId == academicTermId &&
-                x.CourseSelectionRound.Status == CourseSelectionRoundStatus.Open &&
-                x.CourseSelectionRound.EligibleGrades.Any(item => item.Grade == administrativeClass.Grade) &&
-                x.TeachingTask.Status == TeachingTaskStatus.Published &&
-                (x.IsOpenToAll || x.TeachingTask.Classes.Any(item => item.AdministrativeClassId == administrativeClass.Id)))
+            .Where(x => x.CourseSelectionRound.AcademicTermId == academicTermId)
             .OrderBy(x => x.TeachingTask.Course.Code)
             .ThenBy(x => x.TeachingTask.TaskNumber)
             .Select(x => new StudentAvailableOfferingDto(

@@ -1,5 +1,5 @@
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure.Timetables;
+using Jiaowu.Api.Infrastructure.Scheduling;
 
 namespace Jiaowu.Api.Infrastructure.CourseSelection;
 
@@ -37,11 +37,7 @@ public static class CourseSelectionRules
     /// is taught by both: odd weeks never clash with even weeks.
     /// </summary>
     public static bool HasScheduleConflict(IReadOnlyCollection<ScheduleEntry> proposed, IReadOnlyCollection<ScheduleEntry> existing) =>
-        proposed.Any(a => existing.Any(b =>
-            a.DayOfWeek == b.DayOfWeek &&
-            FreeClassroomRules.PeriodsOverlap(a.StartPeriod, a.PeriodCount, b.StartPeriod, b.PeriodCount) &&
-            Enumerable.Range(Math.Max(a.StartWeek, b.StartWeek), Math.Max(0, Math.Min(a.EndWeek, b.EndWeek) - Math.Max(a.StartWeek, b.StartWeek) + 1))
-                .Any(week => FreeClassroomRules.MatchesWeek(a.WeekPattern, week) && FreeClassroomRules.MatchesWeek(b.WeekPattern, week))));
+        proposed.Any(a => existing.Any(b => SchedulePlanPublisher.Overlaps(a, b)));
 
     public static bool IsGradeEligible(IReadOnlyCollection<int> eligibleGrades, int grade) => eligibleGrades.Contains(grade);
 

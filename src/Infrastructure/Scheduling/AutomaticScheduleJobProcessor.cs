@@ -76,10 +76,7 @@ public sealed class AutomaticScheduleJobProcessor(AppDbContext db, ILogger<Autom
                 .ToListAsync(cancellationToken))
             .Select(x => (Entry: x, People: People(x.TeachingTaskId, x.TeachingTask.Teachers.Select(item => item.TeacherId), x.TeachingTask.Classes.Select(item => item.AdministrativeClassId))))
             .ToList();
-        var tasks = await db.TeachingTasks.AsNoTracking()
-            .Where(x => x.AcademicTermId == plan.AcademicTermId && x.Status == TeachingTaskStatus.Published
-                        && x.SchedulingMode != TeachingTaskSchedulingMode.Flexible
-                        && !db.ScheduleEntries.Any(entry => entry.SchedulePlanId == plan.Id && entry.TeachingTaskId == x.Id))
+        var tasks = await SchedulePlanPublisher.UnplacedTasks(db, plan).AsNoTracking()
             .Select(x => new
             {
                 Task = x,

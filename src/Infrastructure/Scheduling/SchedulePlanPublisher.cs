@@ -39,10 +39,7 @@ public sealed class SchedulePlanPublisher(AppDbContext db)
         EnsureNoClash(entries, "教室", x => x.ClassroomId is { } classroomId ? [classroomId] : []);
         await progress(4, "检查教学任务是否全部排课", cancellationToken);
 
-        var unplaced = await db.TeachingTasks.AsNoTracking()
-            .Where(x => x.AcademicTermId == plan.AcademicTermId && x.Status == TeachingTaskStatus.Published
-                        && x.SchedulingMode != TeachingTaskSchedulingMode.Flexible
-                        && !db.ScheduleEntries.Any(entry => entry.SchedulePlanId == plan.Id && entry.TeachingTaskId == x.Id))
+        var unplaced = await UnplacedTasks(db, plan).AsNoTracking()
             .OrderBy(x => x.TaskNumber)
             .FirstOrDefaultAsync(cancellationToken);
         if (unplaced is not null)
@@ -53,6 +50,15 @@ public sealed class SchedulePlanPublisher(AppDbContext db)
         await progress(5, "发布课表", cancellationToken);
         return plan;
     }
+
+    /// <summary>
+    /// The published tasks of the plan's term that the timetable must hold (not Flexible) and the
+    /// plan does not hold yet.
+    /// </summary>
+    public static IQueryable<TeachingTask> UnplacedTasks(AppDbContext db, SchedulePlan plan) => db.TeachingTasks
+        .Where(x => x.AcademicTermId == plan.AcademicTermId && x.Status == TeachingTaskStatus.Published
+                    && x.SchedulingMode != TeachingTaskSchedulingMode.Flexible
+                    && !db.ScheduleEntries.Any(entry => entry.SchedulePlanId == plan.Id && entry.TeachingTaskId == x.Id));
 
     /// <summary>
     /// Two entries meet when they share a day, at least one period and at least one week that both

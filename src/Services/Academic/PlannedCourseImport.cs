@@ -168,13 +168,7 @@ public sealed class PlannedCourseImportSessionService(
             return new(false, message, null, StatusCodes.Status409Conflict);
         }
 
-        var administrativeClass = await dbContext.Students.Where(x => x.Id == studentId).Select(x => x.AdministrativeClass).FirstAsync(cancellationToken);
-        var offerings = await dbContext.CourseSelectionOfferings
-            .Where(x =>
-                x.CourseSelectionRound.Status == CourseSelectionRoundStatus.Open &&
-                x.CourseSelectionRound.EligibleGrades.Any(item => item.Grade == administrativeClass.Grade) &&
-                x.TeachingTask.Status == TeachingTaskStatus.Published &&
-                (x.IsOpenToAll || x.TeachingTask.Classes.Any(item => item.AdministrativeClassId == administrativeClass.Id)))
+        var offerings = await studentCourseSelectionService.SelectableOfferings(studentId)
             .OrderBy(x => x.CourseSelectionRound.AcademicTerm.StartDate)
             .ThenBy(x => x.TeachingTask.TaskNumber)
             .Select(x => new { x.Id, x.TeachingTask.Course.Code, x.TeachingTask.TaskNumber, Term = x.CourseSelectionRound.AcademicTerm.Name })

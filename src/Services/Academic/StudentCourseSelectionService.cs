@@ -43,6 +43,17 @@ public sealed class StudentCourseSelectionService(
     /// </summary>
     public static string OfferingLockName(Guid offeringId) => $"course-selection-offering:{offeringId}";
 
+    /// <summary>
+    /// The offerings the student may select: of published tasks in open rounds for the grade of the
+    /// student's class, open to all or taught to that class.
+    /// </summary>
+    public IQueryable<CourseSelectionOffering> SelectableOfferings(Guid studentId) => dbContext.CourseSelectionOfferings
+        .Where(x => x.CourseSelectionRound.Status == CourseSelectionRoundStatus.Open
+                    && x.TeachingTask.Status == TeachingTaskStatus.Published
+                    && dbContext.Students.Any(student => student.Id == studentId
+                        && x.CourseSelectionRound.EligibleGrades.Any(item => item.Grade == student.AdministrativeClass.Grade)
+                        && (x.IsOpenToAll || x.TeachingTask.Classes.Any(item => item.AdministrativeClassId == student.AdministrativeClassId))));
+
     public async Task<StudentCourseSelectionMutationResultDto> ApplyAsync(
         Guid studentId,
         StudentCourseSelectionMutationRequest request,
