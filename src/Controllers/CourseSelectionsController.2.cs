@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using Jiaowu.Api.Contracts;
-using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Infrastructure;
 using Jiaowu.Api.Security;
 using Jiaowu.Api.Services.Academic;
 using Microsoft.AspNetCore.Authorization;

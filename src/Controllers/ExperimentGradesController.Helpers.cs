@@ -1,5 +1,4 @@
 using Jiaowu.Api.Domain.Academic;
-using Jiaowu.Api.Domain.Identity;
 using Jiaowu.Api.Infrastructure.Auth;
 using Jiaowu.Api.Infrastructure.Teaching;
 using Microsoft.AspNetCore.Mvc;

@@ -1,6 +1,4 @@
-using System.Text.Json;
 using Jiaowu.Api.Domain.Academic;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

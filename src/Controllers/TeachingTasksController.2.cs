@@ -1,4 +1,3 @@
-using Jiaowu.Api.Contracts;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Services;
 using Microsoft.AspNetCore.Mvc;

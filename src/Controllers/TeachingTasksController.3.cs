@@ -1,4 +1,3 @@
-using Jiaowu.Api.Application;
 using Jiaowu.Api.Domain.Academic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
