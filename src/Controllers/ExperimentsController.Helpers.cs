@@ -8,7 +8,7 @@ namespace Jiaowu.Api.Controllers;
 
 public sealed partial class ExperimentsController
 {
-    private CurrentUserScope CurrentUser => HttpContext.RequestServices.GetRequiredService<CurrentUserScope>();
+    private CurrentUserScope CurrentUser => campus.User;
 
     private IQueryable<ExperimentProject> ScopedProjects() => TeachingTaskScope.ManagedProjects(db, CurrentUser);
 
