@@ -11,7 +11,7 @@ namespace Jiaowu.Api.Application;
 /// <summary>
 /// The review of declarations by their teachers and the school-level admins: the pending ones of
 /// the projects in the reviewer's scope (a teacher's own tasks), the review form of a student's
-/// declaration for a course (the newest, or the one with the given id), and the review itself,
+/// declaration for a course in that scope (the newest, or the one with the given id), and the review itself,
 /// which writes its result, score and comment back to the declaration once.
 /// </summary>
 public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus campus)
@@ -29,7 +29,9 @@ public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus ca
 
     public async Task<TeacherReviewDetailDto> GetTeacherReviewAsync(
         Guid? id, string studentNumber, string courseNo, CancellationToken cancellationToken) =>
-        ToReview(await FindAsync(ExperimentDeclarationQueries.Declarations(db), id, studentNumber, courseNo, cancellationToken));
+        ToReview(await FindAsync(ExperimentDeclarationQueries.Declarations(db).Where(x =>
+            TeachingTaskScope.ManagedProjects(db, campus.User).Select(project => project.Id).Contains(x.ExperimentProjectId)),
+            id, studentNumber, courseNo, cancellationToken));
 
     public async Task<TeacherReviewDetailDto> ReviewAsync(
         Guid? userId, string studentNumber, string courseNo, ReviewExperimentDto dto, CancellationToken cancellationToken)

@@ -60,6 +60,8 @@ public sealed class ExperimentCatalogQueryService(AppDbContext db, ICurrentCampu
     public async Task<PageResult<ExperimentCatalogDto>> QueryPageAsync(
         Guid? academicTermId, Guid? periodId, string? name, Guid? userId, int page, int pageSize, CancellationToken cancellationToken)
     {
+        page = Math.Max(1, page);
+        pageSize = Math.Clamp(pageSize, 10, 100);
         var query = TeachingTaskScope.ManagedProjects(db, campus.User);
         if (academicTermId.HasValue) query = query.Where(x => x.TeachingTask.AcademicTermId == academicTermId);
         if (periodId.HasValue)

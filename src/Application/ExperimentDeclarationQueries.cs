@@ -32,6 +32,8 @@ internal static class ExperimentDeclarationQueries
     public static async Task<PageResult<ExperimentRequestListItemDto>> PageAsync(
         IQueryable<ExperimentDeclaration> query, int page, int pageSize, CancellationToken cancellationToken)
     {
+        page = Math.Max(1, page);
+        pageSize = Math.Clamp(pageSize, 10, 100);
         var rows = await query.OrderByDescending(x => x.CreatedAt).Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(cancellationToken);
         return new(rows.Select(ToListItem).ToList(), await query.CountAsync(cancellationToken), page, pageSize);
     }

@@ -131,10 +131,13 @@ public sealed class ExperimentDeclarationTests(ApiFactory api) : IClassFixture<A
             (await teacher.GetFromJsonAsync<Page<Row>>("api/experiments/pending?" + query))!.Items.Select(x => x.Id).ToList();
         Assert.Equal([id], await Pending("classNo=V1&experimentCategory=1"));
         Assert.Empty(await Pending("experimentCategory=2"));
+        Assert.Equal([id], await Pending("page=0&pageSize=-1"));
         Assert.Single((await api.Client("AcademicAdmin").GetFromJsonAsync<Page<Row>>("api/experiments/pending?classNo=V1"))!.Items);
         var form = (await teacher.GetFromJsonAsync<Review>($"api/experiments/students/SV1/V1?id={id}"))!;
         Assert.Equal((80m, 80m), (form.FormScore, form.ReviewScore));
         Assert.Equal(HttpStatusCode.NotFound, (await teacher.GetAsync("api/experiments/students/SV1/X9")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await student.GetAsync("api/experiments/students/SV1/V1")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Client("Teacher").GetAsync("api/experiments/students/SV1/V1")).StatusCode);
 
         object body = new { result = ApprovalStatus.Approved, score = 90, comment = "good" };
         var url = "api/experiments/students/SV1/V1/review";

@@ -62,6 +62,24 @@ public sealed class SchedulePublishJobWorkerTests(ApiFactory api) : IClassFixtur
     }
 
     [Fact]
+    public async Task Two_queued_jobs_of_one_term_are_both_processed_in_their_order()
+    {
+        var term = await api.Term();
+        var first = await api.Add(new SchedulePlan { AcademicTermId = term.Id, Status = SchedulePlanStatus.Draft });
+        var second = await api.Add(new SchedulePlan { AcademicTermId = term.Id, Status = SchedulePlanStatus.Draft });
+        var firstJob = await api.Add(new SchedulePublishJob
+        {
+            SchedulePlanId = first.Id, AcademicTermId = term.Id, ActiveAcademicTermId = term.Id, Status = SchedulePublishJobStatus.Queued
+        });
+
+        var (job, plans) = await RunAsync(second);
+
+        firstJob = await api.Db(db => db.SchedulePublishJobs.AsNoTracking().SingleAsync(x => x.Id == firstJob.Id));
+        Assert.Equal((SchedulePublishJobStatus.Succeeded, SchedulePublishJobStatus.Succeeded), (firstJob.Status, job.Status));
+        Assert.Equal((SchedulePlanStatus.Archived, SchedulePlanStatus.Published), (plans[first.Id], plans[second.Id]));
+    }
+
+    [Fact]
     public async Task A_class_clash_fails_the_job_at_its_step_but_odd_and_even_weeks_of_one_teacher_pass()
     {
         var college = await api.College();

@@ -2,8 +2,8 @@ namespace Jiaowu.Api.Domain.Academic;
 
 /// <summary>
 /// A background run of the automatic scheduler that places a term's published teaching tasks into
-/// one draft SchedulePlan. ActiveSchedulePlanId is set while the job is queued or running (one such
-/// job a plan) and cleared when it ends; CreatedAt and UpdatedAt are stamped by AppDbContext.
+/// one draft SchedulePlan. ActiveSchedulePlanId is set while the job is queued or running
+/// and cleared when it ends; CreatedAt and UpdatedAt are stamped by AppDbContext.
 /// </summary>
 public sealed class AutomaticScheduleJob
 {

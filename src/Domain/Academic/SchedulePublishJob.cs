@@ -2,7 +2,7 @@ namespace Jiaowu.Api.Domain.Academic;
 
 /// <summary>
 /// A background check and publication of one draft SchedulePlan, reported step by step.
-/// ActiveAcademicTermId is set while the job is queued or running (one such job a term) and
+/// ActiveAcademicTermId is set while the job is queued or running and
 /// cleared when it ends; CreatedAt and UpdatedAt are stamped by AppDbContext.
 /// </summary>
 public sealed class SchedulePublishJob

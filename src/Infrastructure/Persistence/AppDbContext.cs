@@ -101,10 +101,6 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<lq<string, string, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lr<int, int, int, int>>().HasNoKey().ToView(null);
         modelBuilder.Entity<lr<int, decimal, decimal>>().HasNoKey().ToView(null);
-        // The Active… columns are set only while a job is queued or running: one such job a plan
-        // (scheduling) or a term (publishing).
-        modelBuilder.Entity<AutomaticScheduleJob>().HasIndex(x => x.ActiveSchedulePlanId).IsUnique();
-        modelBuilder.Entity<SchedulePublishJob>().HasIndex(x => x.ActiveAcademicTermId).IsUnique();
     }
 
     /// <summary>
