@@ -11,17 +11,15 @@ namespace Jiaowu.Api.Application;
 /// <summary>
 /// The review of declarations by their teachers and the school-level admins: the pending ones of
 /// the projects in the reviewer's scope (a teacher's own tasks), the review form of a student's
-/// declaration for a course in that scope (the newest, or the one with the given id), and the review itself,
-/// which writes its result, score and comment back to the declaration once.
+/// declaration for a course in that scope (the newest, or the one with the given id), and the
+/// review itself, which writes its result, score and comment back to the declaration once.
 /// </summary>
 public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus campus)
 {
     public Task<PageResult<ExperimentRequestListItemDto>> GetPendingAsync(
         Guid? userId, string? classNo, int? experimentCategory, int page, int pageSize, CancellationToken cancellationToken)
     {
-        var projectIds = TeachingTaskScope.ManagedProjects(db, campus.User).Select(x => x.Id);
-        var query = ExperimentDeclarationQueries.Declarations(db).Where(x =>
-            x.Status == ApprovalStatus.Submitted && projectIds.Contains(x.ExperimentProjectId));
+        var query = ScopedDeclarations().Where(x => x.Status == ApprovalStatus.Submitted);
         if (!string.IsNullOrWhiteSpace(classNo)) query = query.Where(x => x.Student.AdministrativeClass.Code == classNo);
         if (experimentCategory.HasValue) query = query.Where(x => x.Category == (CurriculumCourseType)experimentCategory.Value);
         return ExperimentDeclarationQueries.PageAsync(query, page, pageSize, cancellationToken);
@@ -29,9 +27,7 @@ public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus ca
 
     public async Task<TeacherReviewDetailDto> GetTeacherReviewAsync(
         Guid? id, string studentNumber, string courseNo, CancellationToken cancellationToken) =>
-        ToReview(await FindAsync(ExperimentDeclarationQueries.Declarations(db).Where(x =>
-            TeachingTaskScope.ManagedProjects(db, campus.User).Select(project => project.Id).Contains(x.ExperimentProjectId)),
-            id, studentNumber, courseNo, cancellationToken));
+        ToReview(await FindAsync(ScopedDeclarations(), id, studentNumber, courseNo, cancellationToken));
 
     public async Task<TeacherReviewDetailDto> ReviewAsync(
         Guid? userId, string studentNumber, string courseNo, ReviewExperimentDto dto, CancellationToken cancellationToken)
@@ -59,6 +55,12 @@ public sealed class ExperimentApprovalService(AppDbContext db, ICurrentCampus ca
         declaration.ReviewedAt = DateTimeOffset.UtcNow;
         await db.SaveChangesAsync(cancellationToken);
         return ToReview(declaration);
+    }
+
+    private IQueryable<ExperimentDeclaration> ScopedDeclarations()
+    {
+        var projectIds = TeachingTaskScope.ManagedProjects(db, campus.User).Select(x => x.Id);
+        return ExperimentDeclarationQueries.Declarations(db).Where(x => projectIds.Contains(x.ExperimentProjectId));
     }
 
     private static async Task<ExperimentDeclaration> FindAsync(
