@@ -167,7 +167,7 @@ public sealed partial class AttendanceController : ControllerBase
         var canManageTask = await CanManageTaskAsync(sheet.TeachingTaskId, cancellationToken);
 
         // Only a task manager viewing a Draft sheet gets true. The audit fields are returned
-        // either way; this flag is passed to the client.
+        // only then; this flag is passed to the client.
         var showAttemptDetails = sheet.Status == AttendanceSheetStatus.Draft
 
             && canManageTask;
@@ -338,7 +338,7 @@ public sealed partial class AttendanceController : ControllerBase
 
                 HasDevice = deviceIdentifierHash is not null,
 
-                CheckInAudit = new
+                CheckInAudit = showAttemptDetails ? new
 
                 {
 
@@ -352,7 +352,7 @@ public sealed partial class AttendanceController : ControllerBase
 
                     SuccessfulAttemptCount = studentAttempts.Count(x => x.IsSuccessful)
 
-                },
+                } : null,
 
                 AttemptCount = studentAttempts.Count,
 

@@ -195,7 +195,7 @@ public sealed class CourseController(AppDbContext db) : ControllerBase
 public sealed record CourseRequest(
     [Required, MaxLength(40)] string Code,
     [Required, MaxLength(100)] string Name,
-    [MaxLength(150)] string EnglishName,
+    [MaxLength(150)] string? EnglishName,
     Guid CollegeId,
     Guid CourseCategoryId,
     [Range(typeof(decimal), "0.1", "99")] decimal Credits,
@@ -204,7 +204,7 @@ public sealed record CourseRequest(
     [Range(0, 1000)] int PracticeHours,
     CourseNature Nature,
     AssessmentMethod AssessmentMethod,
-    [MaxLength(1000)] string Description,
+    [MaxLength(1000)] string? Description,
     bool IsEnabled,
     int SortOrder,
     IReadOnlyCollection<Guid>? PrerequisiteCourseIds = null);

@@ -108,6 +108,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     }
 
     /// <summary>申报详情（教师审核用 · §9.4.4.1 ByIdAndCourseNo 硬约束 · 含带入可选）。</summary>
+    [Authorize(Roles = "Teacher," + AppRoles.Admin)]
     [HttpGet("students/{studentNumber}/{courseNo}")]
     public async Task<ActionResult<TeacherReviewDetailDto>> ResolveTeacherDetail(
         string studentNumber, string courseNo, [FromQuery] Guid? id, CancellationToken cancellationToken)

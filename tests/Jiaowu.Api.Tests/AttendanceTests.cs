@@ -54,7 +54,9 @@ public sealed class AttendanceTests(ApiFactory api) : IClassFixture<ApiFactory>
         Assert.Equal(["SharedDevice"], records[1].RiskFlags);
         Assert.Equal((2, 1, null, 2), (records[0].AttemptCount, records[0].FailedAttemptCount, records[0].CheckInAudit.LastFailureCode, records[0].CheckInAudit.DeviceStudentCount));
         Assert.Equal((2, new Stats(2, 2, 1)), (result.CheckedInCount, result.CheckInStats));
-        Assert.False((await api.Client("Student", userId: students[0].UserId).GetFromJsonAsync<Response>($"api/attendance/sheets/{sheet.Id}"))!.ShowAttemptDetails);
+        var studentView = (await api.Client("Student", userId: students[0].UserId).GetFromJsonAsync<Response>($"api/attendance/sheets/{sheet.Id}"))!;
+        Assert.False(studentView.ShowAttemptDetails);
+        Assert.All(studentView.Sheet.Records, x => Assert.Null(x.CheckInAudit));
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client("Teacher").GetAsync($"api/attendance/sheets/{sheet.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client("CollegeAdmin", Guid.NewGuid()).GetAsync($"api/attendance/sheets/{sheet.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client("AcademicAdmin").GetAsync($"api/attendance/sheets/{Guid.NewGuid()}")).StatusCode);

@@ -63,7 +63,7 @@ public sealed class CourseTests(ApiFactory api) : IClassFixture<ApiFactory>
         var client = api.Client("AcademicAdmin");
 
         var response = await client.PostAsJsonAsync("api/v1/courses",
-            Request(college.Id, prerequisite.CourseCategoryId, "N-1", prerequisite.Id));
+            Request(college.Id, prerequisite.CourseCategoryId, "N-1", prerequisite.Id) with { EnglishName = null, Description = null });
 
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         var created = await client.GetFromJsonAsync<CourseResponse>(response.Headers.Location);

@@ -136,7 +136,7 @@ public sealed class ExperimentDeclarationTests(ApiFactory api) : IClassFixture<A
         var form = (await teacher.GetFromJsonAsync<Review>($"api/experiments/students/SV1/V1?id={id}"))!;
         Assert.Equal((80m, 80m), (form.FormScore, form.ReviewScore));
         Assert.Equal(HttpStatusCode.NotFound, (await teacher.GetAsync("api/experiments/students/SV1/X9")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await student.GetAsync("api/experiments/students/SV1/V1")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await student.GetAsync("api/experiments/students/SV1/V1")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client("Teacher").GetAsync("api/experiments/students/SV1/V1")).StatusCode);
 
         object body = new { result = ApprovalStatus.Approved, score = 90, comment = "good" };
