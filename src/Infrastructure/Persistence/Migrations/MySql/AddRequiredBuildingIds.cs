@@ -1,12 +1,9 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace Jiaowu.Api.Infrastructure.Persistence.Migrations.MySql
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260727135142_AddRequiredBuildingIds")]
     public partial class AddRequiredBuildingIds : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

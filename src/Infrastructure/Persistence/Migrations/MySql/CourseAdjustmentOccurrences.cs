@@ -1,11 +1,8 @@
 namespace Jiaowu.Api.Infrastructure.Persistence.Migrations.MySql;
 
 using System;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
-[DbContext (typeof (AppDbContext))]
-[Migration ("20260727002230_CourseAdjustmentOccurrences")]
 public partial class CourseAdjustmentOccurrences : Migration {
   protected override void Up ( MigrationBuilder migrationBuilder ) {
     // All source columns are nullable, so existing adjustment rows stay valid with nulls and need

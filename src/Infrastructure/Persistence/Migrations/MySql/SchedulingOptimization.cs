@@ -104,6 +104,19 @@ public partial class SchedulingOptimization : global::Microsoft.EntityFrameworkC
             },
             constraints: table =>
             {
+                table.PrimaryKey("PK_TeachingTaskAllowedClassrooms", x => new { x.TeachingTaskId, x.ClassroomId });
+                table.ForeignKey(
+                    name: "FK_TeachingTaskAllowedClassrooms_Classrooms_ClassroomId",
+                    column: x => x.ClassroomId,
+                    principalTable: "Classrooms",
+                    principalColumn: "Id",
+                    onDelete: global::Microsoft.EntityFrameworkCore.Migrations.ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_TeachingTaskAllowedClassrooms_TeachingTasks_TeachingTaskId",
+                    column: x => x.TeachingTaskId,
+                    principalTable: "TeachingTasks",
+                    principalColumn: "Id",
+                    onDelete: global::Microsoft.EntityFrameworkCore.Migrations.ReferentialAction.Cascade);
             })
             .Annotation("MySQL:Charset", "utf8mb4");
 
