@@ -127,13 +127,9 @@ public sealed partial class TeachingTasksController : ControllerBase
                     .ToListAsync(cancellationToken));
             var isCurrentTerm = activeTerm is not null && activeTerm.Id == request.AcademicTermId;
             var nowUtc = DateTime.UtcNow;
-            // Both term conditions together cover every case, so publishing depends on
-            // PublishToStudents alone. isCurrentTerm only changes the resultType reported at the
-            // end.
-            var shouldPublish = request.PublishToStudents &&
-                                (activeTerm is null ||
-                                 isCurrentTerm ||
-                                 request.AcademicTermId != activeTerm.Id);
+            // Tasks are published only in the active term; another term gets drafts, as the
+            // "planning" resultType reported at the end says.
+            var shouldPublish = request.PublishToStudents && isCurrentTerm;
             // ToHashSet runs this query synchronously, once per request. The comparer is
             // case-insensitive, so a number that differs only in letter case still counts as
             // taken.
@@ -158,17 +154,16 @@ public sealed partial class TeachingTasksController : ControllerBase
                 // ReuseExistingTasks is set.
                 if (generateExisting || request.ReuseExistingTasks)
                 {
-                    // One query per class. A match must be Published, in the same term and course,
-                    // snapshotted as GeneralRequired, have a copied flag equal to
+                    // One query per class. A match must be a draft or Published, in the same term and
+                    // course, snapshotted as GeneralRequired, have a copied flag equal to
                     // generateExisting, and already contain this class as a member. The first
                     // match is taken.
                     existing = await db.TeachingTasks
                         .Include(x => x.Schedules)
                         .Include(x => x.Classes)
-                        .Where(x => x.Status == TeachingTaskStatus.Published &&
+                        .Where(x => (x.Status == TeachingTaskStatus.Draft || x.Status == TeachingTaskStatus.Published) &&
                                     x.AcademicTermId == request.AcademicTermId &&
                                     x.CourseId == request.CourseId &&
-                                    (!generateExisting || !x.IsCopiedPublicCourseTask) &&
                                     x.IsCopiedPublicCourseTask == generateExisting &&
                                     x.Course.Nature == CourseNature.GeneralRequired &&
                                     x.Classes.Any(member => member.AdministrativeClassId == classItem.Id))
@@ -204,7 +199,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                                     classCount = 1,
                                     classIds = new[] { classItem.Id },
                                     classNames = new[] { classItem.Name },
-                                    status = TeachingTaskStatus.Published.ToStableValue(),
+                                    status = existing.Status.ToStableValue(),
                                     resultType = "reused",
                                     resultTypeLabel = "已存在",
                                     reason = "该班级已存在同课程、同学期的公共选修课教学任务，已按规则复用。",
@@ -317,9 +312,10 @@ public sealed partial class TeachingTasksController : ControllerBase
                         }
                         else
                         {
-                            // Publishing stamps the current user and the single timestamp taken
-                            // for the whole request, so every task published by one call carries
-                            // the same time.
+                            // Publishing sets the status and stamps the current user and the single
+                            // timestamp taken for the whole request, so every task published by one
+                            // call carries the same time.
+                            existing.Status = TeachingTaskStatus.Published;
                             existing.PublishedBy = GetUserId();
                             existing.PublishedAt = nowUtc;
                             reusedOutcomes.Add(new

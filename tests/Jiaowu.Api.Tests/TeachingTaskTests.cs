@@ -22,11 +22,12 @@ public sealed class TeachingTaskTests(ApiFactory api) : IClassFixture<ApiFactory
     }
 
     /// <summary>
-    /// An enabled term and an enabled GeneralRequired course of 32 regular hours (2 a week over 16 weeks).
+    /// An enabled term, the only current one, and an enabled GeneralRequired course of 32 regular hours (2 a week over 16 weeks).
     /// </summary>
     private async Task<(AcademicTerm Term, Course Course)> TermAndCourseAsync(Guid collegeId, CourseNature nature = CourseNature.GeneralRequired)
     {
         var term = await api.Term();
+        await api.Db(db => db.AcademicTerms.Where(x => x.Id != term.Id).ExecuteUpdateAsync(x => x.SetProperty(t => t.IsCurrent, false)));
         var course = await api.Course(collegeId, "GE-" + Guid.NewGuid().ToString("N")[..6]);
         await api.Db(db => db.Courses.Where(x => x.Id == course.Id).ExecuteUpdateAsync(x => x.SetProperty(c => c.Nature, nature)));
         return (term, course);
@@ -125,6 +126,56 @@ public sealed class TeachingTaskTests(ApiFactory api) : IClassFixture<ApiFactory
         var task = Assert.Single(await TasksAsync(course.Id));
         Assert.True(task.IsCopiedPublicCourseTask);
         Assert.Equal(task.Id, json.GetProperty("generatedTasks").EnumerateArray().Single().GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task Generate_with_copies_reuses_the_copy_a_former_run_made()
+    {
+        var college = await api.College();
+        var (term, course) = await TermAndCourseAsync(college.Id);
+        var administrativeClass = await ClassAsync(college.Id, "K1");
+        var client = api.Client("AcademicAdmin");
+        var request = Request(term, course, [administrativeClass.Id], publish: true, reuse: true, editMode: PublicCourseCopiedTaskEditMode.AllowEdits);
+        await client.PostAsJsonAsync(Generate, request);
+
+        var json = await (await client.PostAsJsonAsync(Generate, request)).Content.ReadFromJsonAsync<JsonElement>();
+
+        var task = Assert.Single(await TasksAsync(course.Id));
+        Assert.Equal(task.Id, json.GetProperty("reusedTasks").EnumerateArray().Single().GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task Generate_reuses_the_draft_of_the_class_as_a_draft_and_publishes_it_when_asked()
+    {
+        var college = await api.College();
+        var (term, course) = await TermAndCourseAsync(college.Id);
+        var administrativeClass = await ClassAsync(college.Id, "D1");
+        var userId = Guid.NewGuid();
+        var client = api.Client("AcademicAdmin", userId: userId);
+        await client.PostAsJsonAsync(Generate, Request(term, course, [administrativeClass.Id]));
+
+        var kept = await (await client.PostAsJsonAsync(Generate, Request(term, course, [administrativeClass.Id], reuse: true)))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        await client.PostAsJsonAsync(Generate, Request(term, course, [administrativeClass.Id], publish: true, reuse: true));
+
+        Assert.Equal("draft", kept.GetProperty("reusedTasks")[0].GetProperty("status").GetString());
+        var task = Assert.Single(await TasksAsync(course.Id));
+        Assert.Equal((TeachingTaskStatus.Published, userId), (task.Status, task.PublishedBy));
+    }
+
+    [Fact]
+    public async Task Generate_for_a_term_that_is_not_active_makes_drafts_though_publishing_is_asked()
+    {
+        var college = await api.College();
+        var (_, course) = await TermAndCourseAsync(college.Id);
+        var nextTerm = await api.Term(isCurrent: false);
+        var administrativeClass = await ClassAsync(college.Id, "N1");
+
+        var json = await (await api.Client("AcademicAdmin").PostAsJsonAsync(Generate, Request(nextTerm, course, [administrativeClass.Id], publish: true)))
+            .Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("planning", json.GetProperty("resultType").GetString());
+        Assert.Equal(TeachingTaskStatus.Draft, Assert.Single(await TasksAsync(course.Id)).Status);
     }
 
     [Fact]
