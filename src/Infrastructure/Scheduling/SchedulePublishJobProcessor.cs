@@ -119,10 +119,10 @@ public sealed class SchedulePublishJobProcessor
     private async Task MarkFailedAsync(Guid jobId, Exception exception)
     {
         // Clear pending changes from the failed attempt so only the failure fields below are
-        // saved.
+        // saved. A job already Succeeded was published before the failure and stays so.
         db.ChangeTracker.Clear();
         var job = await db.SchedulePublishJobs.FirstOrDefaultAsync(x => x.Id == jobId);
-        if (job == null)
+        if (job == null || job.Status == SchedulePublishJobStatus.Succeeded)
         {
             return;
         }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Domain.Education;
 using Jiaowu.Api.Infrastructure.DataPermissions;
@@ -99,7 +98,7 @@ public sealed partial class TimetableDataService
             student = null;
         }
 
-        var flexibleCourses = shouldMergePublishedIntents ? (await flexibleCourseService.GetPublishedCoursesAsync(term.Id, resolvedPlanId, resourceId, cancellationToken)).Select(x => new FlexibleCourseDto { StableKey = x.StableKey, Title = x.Title, Subtitle = x.Subtitle, Kind = x.Kind, Status = x.Status, Source = x.Source, DayOfWeek = x.DayOfWeek, SlotPeriodNumber = x.SlotPeriodNumber, PeriodCount = x.PeriodCount, Backend = x.Backend, BindingStatus = x.BindingStatus, ExperimentRequired = x.ExperimentRequired, AssetRequirementCodes = x.AssetRequirementCodes, ActivityType = x.ActivityType, ApprovalStatus = x.ApprovalStatus, PublicationStatus = x.PublicationStatus, InputFingerprint = x.InputFingerprint, ConfigSnapshotHash = x.ConfigSnapshotHash, DraftVersion = x.DraftVersion, RequestTraceId = x.RequestTraceId, PublicTickGridVersion = x.PublicTickGridVersion, LessonId = x.LastPublishedTarget.LessonId.ToString(), ExperimentSessionId = x.LastPublishedTarget.ExperimentSessionId.ToString() }).ToList() : [];
+        var flexibleCourses = shouldMergePublishedIntents ? (await flexibleCourseService.GetPublishedCoursesAsync(term.Id, resolvedPlanId, resourceId, cancellationToken)).Select(x => new FlexibleCourseDto { StableKey = x.StableKey, Title = x.Title, Subtitle = x.Subtitle, Kind = x.Kind, Status = x.Status, Source = x.Source, DayOfWeek = x.DayOfWeek, SlotPeriodNumber = x.SlotPeriodNumber, PeriodCount = x.PeriodCount, Backend = x.Backend, BindingStatus = x.BindingStatus, ExperimentRequired = x.ExperimentRequired, AssetRequirementCodes = x.AssetRequirementCodes, ActivityType = x.ActivityType, ApprovalStatus = x.ApprovalStatus, PublicationStatus = x.PublicationStatus, InputFingerprint = x.InputFingerprint, ConfigSnapshotHash = x.ConfigSnapshotHash, DraftVersion = x.DraftVersion, RequestTraceId = x.RequestTraceId, PublicTickGridVersion = x.PublicTickGridVersion, LessonId = x.LastPublishedTarget.LessonId?.ToString(), ExperimentSessionId = x.LastPublishedTarget.ExperimentSessionId.ToString() }).ToList() : [];
         // The key is LessonId, or ExperimentSessionId only when LessonId is null. Blank keys are
         // dropped.
         var publishedIntentKeys = flexibleCourses.Select(x => x.LessonId ?? x.ExperimentSessionId).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x!).ToHashSet();
@@ -118,7 +117,7 @@ public sealed partial class TimetableDataService
                                               join teachingTask in dbContext.TeachingTasks on teachingTaskId equals teachingTask.Id
                                               orderby project.ArrangementMode, lesson != null ? lesson.WeekNumber : 0, lesson != null ? (int)lesson.DayOfWeek : 99, lesson != null ? lesson.PeriodNumber : 99
                                               where teachingTaskId != Guid.Empty
-                                              let previewKey = "lesson:" + (lesson != null ? lesson.Id.ToString() : teachingTaskId.ToString()) + ":" + ((project.PlannedStartDate == null ? "" : project.PlannedStartDate.GetValueOrDefault().ToString("yyyyMMdd", CultureInfo.InvariantCulture)) ?? "manual")
+                                              let previewKey = "lesson:" + (lesson != null ? lesson.Id.ToString() : teachingTaskId.ToString()) + ":" + ((project.PlannedStartDate == null ? "" : (project.PlannedStartDate.Value.Year * 10000 + project.PlannedStartDate.Value.Month * 100 + project.PlannedStartDate.Value.Day).ToString()) ?? "manual")
                                               where !publishedIntentKeys.Contains(previewKey)
                                               select new ExperimentSessionProjection(
                                                   (lesson != null ? lesson.Id : previewKey.GetHashCode() > 0 ? Guid.Parse("ffffffff-0000-0000-0000-" + Math.Abs(previewKey.GetHashCode()).ToString("x12")) : session.Id),
@@ -175,7 +174,7 @@ public sealed partial class TimetableDataService
                                     from campus in dbContext.Campuses.Where(x => building != null && x.Id == building.CampusId).DefaultIfEmpty()
                                     select new ExamSessionProjection(
                                         session.Id,
-                                        session.TeachingTaskId ?? task!.Id,
+                                        session.TeachingTaskId ?? Guid.Empty,
                                         session.Mode == ExamSessionMode.ManualMakeup ? "EXAM-" + session.Id : task!.TaskNumber,
                                         session.Name + " 考试",
                                         session.Mode == ExamSessionMode.ManualMakeup ? session.Name + " · 补考" : task!.Course.Name,
@@ -215,7 +214,7 @@ public sealed partial class TimetableDataService
                         from campus in dbContext.Campuses.Where(x => building != null && x.Id == building.CampusId).DefaultIfEmpty()
                         select new ExamSessionProjection(
                             session.Id,
-                            session.TeachingTaskId ?? task!.Id,
+                            session.TeachingTaskId ?? Guid.Empty,
                             session.Mode == ExamSessionMode.ManualMakeup ? "EXAM-" + session.Id : task!.TaskNumber,
                             session.Name + " 考试",
                             session.Mode == ExamSessionMode.ManualMakeup ? session.Name + " · 补考" : task!.Course.Name,
