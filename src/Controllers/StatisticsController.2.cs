@@ -140,7 +140,7 @@ public sealed partial class StatisticsController : ControllerBase
 
         return new
         {
-            TotalFailCount = failRecords.Count,
+            TotalFailCount = await query.CountAsync(cancellationToken),
             Records = failRecords
         };
     }

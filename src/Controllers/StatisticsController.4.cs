@@ -139,21 +139,25 @@ public sealed partial class StatisticsController : ControllerBase
             {
                 ClassName = x.Student.AdministrativeClass.Name,
                 CourseName = x.GradeSheet.TeachingTask.Course.Name,
-                AcademicTermId = (Guid?)x.GradeSheet.TeachingTask.AcademicTermId
+                AcademicTermId = (Guid?)x.GradeSheet.TeachingTask.AcademicTermId,
+                x.GradeSheet.TeachingTask.AcademicTerm.StartDate
             })
             .Select(g => new
             {
                 g.Key.ClassName,
                 g.Key.CourseName,
                 g.Key.AcademicTermId,
+                g.Key.StartDate,
                 AverageScore = g.Average(x => x.TotalScore ?? 0)
             })
-            .OrderBy(x => x.AcademicTermId)
+            .OrderBy(x => x.StartDate)
             .ThenByDescending(x => x.AverageScore)
             .ToListAsync(cancellationToken);
 
         // The second grouping runs in memory and builds one series per class and course, with one
-        // point per term. Series are ordered by their highest rounded point, then by name.
+        // point per term. Series are ordered by their highest rounded point, then by name. A
+        // point's x is its term's place among the terms in the order they start, from 0.
+        var terms = rows.Select(x => x.AcademicTermId).Distinct().ToList();
         var grouped = rows
             .GroupBy(x => new { x.ClassName, x.CourseName })
             .Select(g => new
@@ -162,7 +166,7 @@ public sealed partial class StatisticsController : ControllerBase
                 courseName = g.Key.CourseName,
                 points = g.Select(p => new
                 {
-                    x = p.AcademicTermId == null ? 1.0 : p.AcademicTermId.Value.ToString().GetHashCode(),
+                    x = terms.IndexOf(p.AcademicTermId),
                     xLabel = p.AcademicTermId == null ? "Unknown" : p.AcademicTermId.Value.ToString(),
                     y = Math.Round(p.AverageScore, 2)
                 }).ToList()

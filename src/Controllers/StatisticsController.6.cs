@@ -18,7 +18,7 @@ public sealed partial class StatisticsController : ControllerBase
     /// <summary>
     /// 获取学生统计数据
     /// </summary>
-    [HttpGet("students")]
+    [NonAction]
     public async Task<ActionResult<object>> GetStudentStatistics(
         Guid? collegeId,
         Guid? majorId,

@@ -67,6 +67,9 @@ public sealed partial class StatisticsController(
             FROM "Courses" c
             LEFT JOIN "Colleges" col ON c."CollegeId" = col."Id"
             WHERE c."IsActive" = true
+              AND ({0}::uuid IS NULL OR c."CollegeId" = {0})
+              AND ({1}::uuid IS NULL OR c."CategoryId" = {1})
+              AND ({2}::int IS NULL OR c."Nature" = {2})
             GROUP BY c."CollegeId", col."Name"
             ORDER BY "TotalCount" DESC;
             """;
@@ -74,7 +77,7 @@ public sealed partial class StatisticsController(
         // The same local function serves both the cached and the uncached path, so both run
         // identical SQL.
         Task<List<lc<Guid, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lc<Guid, string, int>>(rowSql, ct);
+            FetchStatisticsRowsAsync<lc<Guid, string, int>>(rowSql, ct, collegeId, categoryId, (int?)nature);
 
         // The program has one tenant, so no tenant id is part of the key. Each
         // filter combination gets its own entry.
@@ -147,22 +150,21 @@ public sealed partial class StatisticsController(
             query = query.Where(C => C.CollegeId == collegeId.Value);
         }
 
-        // There is no COALESCE here, so courses without a college form a row with a null id and a
-        // null name. The nullable Guid argument allows for that.
+        // Every college (or the one asked for) gets a row, with 0 when it has no active course.
         const string rowSql = """
             SELECT
-                c."CollegeId" AS "CollegeId",
+                col."Id" AS "CollegeId",
                 col."Name" AS "CollegeName",
-                COUNT(*)::int AS "CourseCount"
-            FROM "Courses" c
-            LEFT JOIN "Colleges" col ON c."CollegeId" = col."Id"
-            WHERE c."IsActive" = true
-            GROUP BY c."CollegeId", col."Name"
+                COUNT(c."Id")::int AS "CourseCount"
+            FROM "Colleges" col
+            LEFT JOIN "Courses" c ON c."CollegeId" = col."Id" AND c."IsActive" = true
+            WHERE {0}::uuid IS NULL OR col."Id" = {0}
+            GROUP BY col."Id", col."Name"
             ORDER BY "CourseCount" DESC;
             """;
 
         Task<List<lo<Guid?, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lo<Guid?, string, int>>(rowSql, ct);
+            FetchStatisticsRowsAsync<lo<Guid?, string, int>>(rowSql, ct, collegeId);
 
         var rows = useCache
             ? await cache.GetOrCreateAsync(
@@ -173,8 +175,8 @@ public sealed partial class StatisticsController(
                   cancellationToken: cancellationToken)
             : await RowQuery(cancellationToken);
 
-        // Each row comes from GROUP BY, so its CourseCount is at least 1. With 5 rows the rate is
-        // 5 / 5 * 100 = 100.00, and with no rows it is 0.
+        // The rate is the share of the listed colleges that have an active course: 4 of 5 gives
+        // 80.00, and none gives 0.
         var totalCourses = rows.Sum(R => R.CourseCount);
         var collegesWithCourses = rows.Count(R => R.CourseCount > 0);
         var coverageRate = collegesWithCourses > 0 ? Math.Round((decimal)collegesWithCourses / Math.Max(rows.Count, 1) * 100, 2) : 0m;
@@ -226,12 +228,13 @@ public sealed partial class StatisticsController(
             INNER JOIN "Courses" c ON mic."CourseId" = c."Id"
             INNER JOIN "Categories" ct ON c."CategoryId" = ct."Id"
             WHERE c."IsActive" = true
+              AND ({0}::uuid IS NULL OR mic."CurriculumModuleId" IN (SELECT "Id" FROM "CurriculumModules" WHERE "CurriculumPlanId" = {0}))
             GROUP BY ct."Id", ct."Name", ct."Code"
             ORDER BY ct."DisplayOrder";
             """;
 
         Task<List<lp<string, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lp<string, string, int>>(rowSql, ct);
+            FetchStatisticsRowsAsync<lp<string, string, int>>(rowSql, ct, majorInfoId);
 
         var rows = useCache
             ? await cache.GetOrCreateAsync(
@@ -285,7 +288,7 @@ public sealed partial class StatisticsController(
                 ct."Id" AS "CategoryId",
                 ct."Name" AS "CategoryName",
                 ct."Code" AS "CategoryCode",
-                COUNT(*)::int AS "CourseCount",
+                COUNT(c."Id")::int AS "CourseCount",
                 SUM(CASE WHEN c."Nature" = 0 THEN 1 ELSE 0 END)::int AS "CoreCount",
                 SUM(CASE WHEN c."Nature" = 1 THEN 1 ELSE 0 END)::int AS "ElectiveCount",
                 COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
@@ -352,10 +355,10 @@ public sealed partial class StatisticsController(
         // CollegesWithCourses.
         const string courseSql = """
             SELECT
-                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true) AS "TotalCourses",
-                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND "Nature" = 0) AS "CoreCourses",
-                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND "Nature" = 1) AS "ElectiveCourses",
-                (SELECT COUNT(DISTINCT "CollegeId")::int FROM "Courses" WHERE "IsActive" = true AND "CollegeId" IS NOT NULL) AS "CollegesWithCourses";
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0})) AS "TotalCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" = 0) AS "CoreCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" = 1) AS "ElectiveCourses",
+                (SELECT COUNT(DISTINCT "CollegeId")::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "CollegeId" IS NOT NULL) AS "CollegesWithCourses";
         """;
 
         // An aggregate without GROUP BY returns one row even when no plan link exists. COALESCE
@@ -367,14 +370,15 @@ public sealed partial class StatisticsController(
                 COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
             FROM "MajorInfoCourses" mic
             INNER JOIN "Courses" c ON mic."CourseId" = c."Id"
-            WHERE c."IsActive" = true;
+            WHERE c."IsActive" = true
+              AND ({0}::uuid IS NULL OR mic."CurriculumModuleId" IN (SELECT "Id" FROM "CurriculumModules" WHERE "CurriculumPlanId" = {0}));
         """;
 
         Task<List<lr<int, int, int, int>>> CourseRowsQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lr<int, int, int, int>>(courseSql, ct);
+            FetchStatisticsRowsAsync<lr<int, int, int, int>>(courseSql, ct, collegeId);
 
         Task<List<lr<int, decimal, decimal>>> CreditRowsQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lr<int, decimal, decimal>>(creditSql, ct);
+            FetchStatisticsRowsAsync<lr<int, decimal, decimal>>(creditSql, ct, majorInfoId);
 
         lr<int, int, int, int>[] courseRows;
         lr<int, decimal, decimal>[] creditRows;

@@ -3,13 +3,14 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Jiaowu.Api.Domain.Academic;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Tests;
 
 /// <summary>
-/// One data set for every report: Alpha (major Math, Class A: S1 95 and S2 55 in Calc) and Beta
-/// (Bio, Class B: S3 80 in Cells); active courses Calc, Algebra (Alpha) and Cells (Beta), Old
-/// inactive; the plan links Calc, Cells and Old.
+/// One data set for every report: Alpha (major Math, Class A: S1 95 and S2 55 in Calc), Beta
+/// (Bio, Class B: S3 80 in Cells) and Gamma (no course); active courses Calc, Algebra (Alpha) and
+/// Cells (Beta), Old inactive; the Math plan links Calc, Cells and Old, the Bio plan Cells.
 /// </summary>
 public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
 {
@@ -47,6 +48,8 @@ public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
             Record(calcSheet, "S1", classA, Gender.Male, 95, 4),
             Record(calcSheet, "S2", classA, Gender.Male, 55, 0),
             Record(Sheet(cells), "S3", classB, Gender.Female, 80, 3),
+            new College { Name = "Gamma" },
+            new CurriculumPlan { Major = classB.Major, Modules = [new CurriculumModule { Courses = [new() { Course = cells }] }] },
             new CurriculumPlan
             {
                 Major = classA.Major,
@@ -80,16 +83,34 @@ public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
         // The SQL counts Nature 0 as core and 1 (GeneralRequired) as elective.
         Assert.Equal("Alpha 2 0 1; Beta 1 0 0", Rows(ratio.GetProperty("items"), "collegeName", "totalCourses", "coreCourses", "electiveCourses"));
         Assert.Equal("3 0 3 0", Row(ratio.GetProperty("summary"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio"));
-        Assert.Equal("3 2 100", Row(coverage, "totalCourses", "collegesWithCourses", "coverageRate"));
-        Assert.Equal("Alpha 2; Beta 1", Rows(coverage.GetProperty("breakdown"), "collegeName", "courseCount"));
-        Assert.Equal("Core K1 1 4 4; Other K2 1 2 2",
+        Assert.Equal("3 2 66.67", Row(coverage, "totalCourses", "collegesWithCourses", "coverageRate"));
+        Assert.Equal("Alpha 2; Beta 1; Gamma 0", Rows(coverage.GetProperty("breakdown"), "collegeName", "courseCount"));
+        Assert.Equal("Core K1 1 4 4; Other K2 1 2 4",
             Rows((await Get("credit-completion")).GetProperty("items"), "categoryName", "categoryCode", "courseCount", "averageCredit", "totalCredits"));
         Assert.Equal("Core 2 0 1 7; Other 1 0 0 2",
             Rows(distribution.GetProperty("items"), "categoryName", "courseCount", "coreCourses", "electiveCourses", "totalCredits"));
         Assert.Equal("3 0 1 0 2", Row(aggregate.GetProperty("courseStats"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio", "collegesWithCourses"));
-        Assert.Equal("2 3 6", Row(aggregate.GetProperty("creditStats"), "coursesInPlan", "averageCredit", "totalCredits"));
+        Assert.Equal("2 2.67 8", Row(aggregate.GetProperty("creditStats"), "coursesInPlan", "averageCredit", "totalCredits"));
         Assert.Equal(aggregate.GetRawText(), (await Get("aggregate")).GetRawText());
         Assert.Equal(aggregate.GetRawText(), (await Get("aggregate")).GetRawText());
+    }
+
+    [Fact]
+    public async Task Course_reports_keep_to_their_filters()
+    {
+        var (alpha, beta) = await Seed();
+        var bioPlan = await api.Db(db => db.CurriculumPlans.Where(x => x.Major.Name == "Bio").Select(x => x.Id).SingleAsync());
+        var coverage = await Get($"course-coverage?collegeId={beta}");
+        var aggregate = await Get($"aggregate?collegeId={beta}&majorInfoId={bioPlan}");
+
+        Assert.Equal("Alpha 1", Rows((await Get($"course-nature-ratio?collegeId={alpha}&nature=2")).GetProperty("items"), "collegeName", "totalCourses"));
+        Assert.Equal("1 1 100", Row(coverage, "totalCourses", "collegesWithCourses", "coverageRate"));
+        Assert.Equal("Beta 1", Rows(coverage.GetProperty("breakdown"), "collegeName", "courseCount"));
+        Assert.Equal("Other 1 2 2", Rows((await Get($"credit-completion?majorInfoId={bioPlan}")).GetProperty("items"), "categoryName", "courseCount", "averageCredit", "totalCredits"));
+        // A category with no course of the college counts 0.
+        Assert.Equal("Core 0; Other 1", Rows((await Get($"category-distribution?collegeId={beta}")).GetProperty("items"), "categoryName", "courseCount"));
+        Assert.Equal("1 1", Row(aggregate.GetProperty("courseStats"), "totalCourses", "collegesWithCourses"));
+        Assert.Equal("1 2 2", Row(aggregate.GetProperty("creditStats"), "coursesInPlan", "averageCredit", "totalCredits"));
     }
 
     [Fact]
@@ -111,6 +132,23 @@ public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
         Assert.Equal("3 66.7 1 5.11", Row(dashboard.GetProperty("kpis"), "totalStudents", "passRate", "failCount", "avgGpa"));
         Assert.Equal("Bio 80 1; Math 75 2", Rows(dashboard.GetProperty("majors"), "name", "rate", "students"));
         Assert.Equal(dashboard.GetRawText(), (await Get("dashboard?useCache=false")).GetRawText());
+    }
+
+    [Fact]
+    public async Task Fail_distribution_counts_every_failing_record_and_lists_100()
+    {
+        await using var other = new ApiFactory();
+        var college = await other.College();
+        var student = await other.Student(college.Id);
+        var sheet = await other.Add(new GradeSheet { TeachingTaskId = (await other.TeachingTask((await other.Course(college.Id)).Id, (await other.Term()).Id)).Id });
+        await other.Db(db =>
+        {
+            db.AddRange(Enumerable.Range(0, 101).Select(_ => new GradeRecord { GradeSheetId = sheet.Id, StudentId = student.Id, TotalScore = 50 }));
+            return db.SaveChangesAsync();
+        });
+
+        var fails = await other.Client("AcademicAdmin").GetFromJsonAsync<JsonElement>("api/statistics/fail-distribution");
+        Assert.Equal((101, 100), (fails.GetProperty("totalFailCount").GetInt32(), fails.GetProperty("records").GetArrayLength()));
     }
 
     [Fact]
@@ -181,7 +219,7 @@ public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
         // Only passing records enter college-course.
         Assert.Equal("Alpha Calc 1 95; Beta Cells 1 80", Rows(collegeCourse.GetProperty("data"), "collegeName", "courseName", "studentCount", "averageScore"));
         Assert.Equal("Class B Cells; Class A Calc", Rows(trend, "className", "courseName"));
-        Assert.Equal("80; 75", string.Join("; ", trend.EnumerateArray().Select(x => Rows(x.GetProperty("points"), "y"))));
+        Assert.Equal("0 80; 0 75", string.Join("; ", trend.EnumerateArray().Select(x => Rows(x.GetProperty("points"), "x", "y"))));
         Assert.Equal("Class A Calc; Class B Cells", Rows(distribution.GetProperty("series"), "className", "courseName"));
         Assert.Equal("1; 0; 0; 0; 1", Rows(distribution.GetProperty("series")[0].GetProperty("points"), "y"));
         Assert.Equal(JsonValueKind.Null, overview.GetProperty("classTrend").ValueKind);
