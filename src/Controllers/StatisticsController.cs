@@ -24,7 +24,7 @@ public sealed partial class StatisticsController(
 {
     /// <summary>
     /// 按学院/专业分组统计课程性质比例（专业课占比）。
-    /// "CoreRatio" 指 <see cref="CourseNature.Required"/> 占比 — 教务统计习惯把必修课
+    /// "CoreRatio" 指必修课（<see cref="CourseNature.GeneralRequired"/>、<see cref="CourseNature.MajorRequired"/>）占比 — 教务统计习惯把必修课
     /// 命名为“核心专业课”，因此本接口字段名沿用历史 wire 契约（与前端对齐）。
     /// </summary>
     [HttpGet("course-nature-ratio")]
@@ -55,15 +55,15 @@ public sealed partial class StatisticsController(
         }
 
         // Courses without a college survive the LEFT JOIN and are merged into one row under a
-        // fixed placeholder id and name. Nature is compared with the stored integers 0 and 1, so
-        // these counts depend on the enum keeping those values.
+        // fixed placeholder id and name. Core counts the required natures (1, 2) and elective the
+        // elective ones (3, 4), as CourseNature stores them.
         const string rowSql = """
             SELECT
                 COALESCE(c."CollegeId", '00000000-0000-0000-0000-000000000000'::uuid) AS "CollegeId",
                 COALESCE(col."Name", '未分配学院') AS "CollegeName",
                 COUNT(*)::int AS "TotalCount",
-                SUM(CASE WHEN c."Nature" = 0 THEN 1 ELSE 0 END)::int AS "CoreCount",
-                SUM(CASE WHEN c."Nature" = 1 THEN 1 ELSE 0 END)::int AS "ElectiveCount"
+                SUM(CASE WHEN c."Nature" IN (1, 2) THEN 1 ELSE 0 END)::int AS "CoreCount",
+                SUM(CASE WHEN c."Nature" IN (3, 4) THEN 1 ELSE 0 END)::int AS "ElectiveCount"
             FROM "Courses" c
             LEFT JOIN "Colleges" col ON c."CollegeId" = col."Id"
             WHERE c."IsActive" = true
@@ -113,7 +113,7 @@ public sealed partial class StatisticsController(
         }).ToList();
 
         // The summary's electiveCourses is total minus core, so it counts every non-core course.
-        // Each row's electiveCourses counts only Nature 1.
+        // Each row's electiveCourses counts only the elective natures (3, 4).
         var overallTotal = items.Sum(I => I.totalCourses);
         var overallCore = items.Sum(I => I.coreCourses);
         // For example, 12 core out of 40 overall gives 30.00.
@@ -289,8 +289,8 @@ public sealed partial class StatisticsController(
                 ct."Name" AS "CategoryName",
                 ct."Code" AS "CategoryCode",
                 COUNT(c."Id")::int AS "CourseCount",
-                SUM(CASE WHEN c."Nature" = 0 THEN 1 ELSE 0 END)::int AS "CoreCount",
-                SUM(CASE WHEN c."Nature" = 1 THEN 1 ELSE 0 END)::int AS "ElectiveCount",
+                SUM(CASE WHEN c."Nature" IN (1, 2) THEN 1 ELSE 0 END)::int AS "CoreCount",
+                SUM(CASE WHEN c."Nature" IN (3, 4) THEN 1 ELSE 0 END)::int AS "ElectiveCount",
                 COALESCE(SUM(c."Credits"), 0)::numeric(10,2) AS "TotalCredits"
             FROM "Categories" ct
             LEFT JOIN "Courses" c ON ct."Id" = c."CategoryId" AND c."IsActive" = true
@@ -356,8 +356,8 @@ public sealed partial class StatisticsController(
         const string courseSql = """
             SELECT
                 (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0})) AS "TotalCourses",
-                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" = 0) AS "CoreCourses",
-                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" = 1) AS "ElectiveCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" IN (1, 2)) AS "CoreCourses",
+                (SELECT COUNT(*)::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "Nature" IN (3, 4)) AS "ElectiveCourses",
                 (SELECT COUNT(DISTINCT "CollegeId")::int FROM "Courses" WHERE "IsActive" = true AND ({0}::uuid IS NULL OR "CollegeId" = {0}) AND "CollegeId" IS NOT NULL) AS "CollegesWithCourses";
         """;
 

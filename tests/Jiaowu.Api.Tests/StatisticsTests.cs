@@ -80,16 +80,16 @@ public sealed class StatisticsTests(ApiFactory api) : IClassFixture<ApiFactory>
         var distribution = await Get("category-distribution");
         var aggregate = await Get("aggregate?useCache=false");
 
-        // The SQL counts Nature 0 as core and 1 (GeneralRequired) as elective.
-        Assert.Equal("Alpha 2 0 1; Beta 1 0 0", Rows(ratio.GetProperty("items"), "collegeName", "totalCourses", "coreCourses", "electiveCourses"));
-        Assert.Equal("3 0 3 0", Row(ratio.GetProperty("summary"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio"));
+        // Core is the required natures (Calc, Algebra), elective the elective ones (Cells).
+        Assert.Equal("Alpha 2 2 0; Beta 1 0 1", Rows(ratio.GetProperty("items"), "collegeName", "totalCourses", "coreCourses", "electiveCourses"));
+        Assert.Equal("3 2 1 66.67", Row(ratio.GetProperty("summary"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio"));
         Assert.Equal("3 2 66.67", Row(coverage, "totalCourses", "collegesWithCourses", "coverageRate"));
         Assert.Equal("Alpha 2; Beta 1; Gamma 0", Rows(coverage.GetProperty("breakdown"), "collegeName", "courseCount"));
         Assert.Equal("Core K1 1 4 4; Other K2 1 2 4",
             Rows((await Get("credit-completion")).GetProperty("items"), "categoryName", "categoryCode", "courseCount", "averageCredit", "totalCredits"));
-        Assert.Equal("Core 2 0 1 7; Other 1 0 0 2",
+        Assert.Equal("Core 2 2 0 7; Other 1 0 1 2",
             Rows(distribution.GetProperty("items"), "categoryName", "courseCount", "coreCourses", "electiveCourses", "totalCredits"));
-        Assert.Equal("3 0 1 0 2", Row(aggregate.GetProperty("courseStats"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio", "collegesWithCourses"));
+        Assert.Equal("3 2 1 66.67 2", Row(aggregate.GetProperty("courseStats"), "totalCourses", "coreCourses", "electiveCourses", "coreRatio", "collegesWithCourses"));
         Assert.Equal("2 2.67 8", Row(aggregate.GetProperty("creditStats"), "coursesInPlan", "averageCredit", "totalCredits"));
         Assert.Equal(aggregate.GetRawText(), (await Get("aggregate")).GetRawText());
         Assert.Equal(aggregate.GetRawText(), (await Get("aggregate")).GetRawText());
