@@ -79,7 +79,7 @@ public sealed class CurriculumController(CurriculumService curriculumService) : 
 
     [HttpPost("{id:guid}/freeze")]
     public async Task<ActionResult<CurriculumPlanDto>> Freeze(Guid id, CancellationToken cancellationToken)
-        => await curriculumService.FrozenAsync(id, cancellationToken);
+        => await curriculumService.FreezeAsync(id, cancellationToken);
 }
 
 public sealed record CloneCurriculumPlanRequest(

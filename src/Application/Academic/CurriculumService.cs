@@ -95,7 +95,7 @@ public sealed class CurriculumService(AppDbContext db)
         return (await GetAsync(plan.Id, cancellationToken))!;
     }
 
-    public async Task<CurriculumPlanDto> FrozenAsync(Guid id, CancellationToken cancellationToken)
+    public async Task<CurriculumPlanDto> FreezeAsync(Guid id, CancellationToken cancellationToken)
     {
         var plan = await FindDraftAsync(id, cancellationToken);
         plan.Status = CurriculumPlanStatus.Published;
