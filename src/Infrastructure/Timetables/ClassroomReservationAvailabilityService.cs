@@ -30,7 +30,7 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
         var scheduleEntries = await db.ScheduleEntries.AsNoTracking()
             .Where(entry => entry.ClassroomId.HasValue
                 && entry.SchedulePlan!.AcademicTermId == term.Id
-                && (int)entry.SchedulePlan.Status == 2
+                && entry.SchedulePlan.Status == SchedulePlanStatus.Published
                 && entry.DayOfWeek == dayOfWeek
                 && entry.StartWeek <= week
                 && entry.EndWeek >= week
@@ -50,7 +50,7 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
         var examSessionClassroomIds = await db.ExamSessions.AsNoTracking()
             .Where(session => session.ClassroomId.HasValue
                 && session.ExamPlan!.AcademicTermId == term.Id
-                && (int)session.ExamPlan.Status == 2
+                && session.ExamPlan.Status == ExamPlanStatus.Published
                 && session.ExamDate == reservationDate
                 && session.StartPeriod < startPeriod + periodCount
                 && startPeriod < session.StartPeriod + session.PeriodCount)
@@ -60,7 +60,7 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
 
         var examRoomClassroomIds = await db.ExamRooms.AsNoTracking()
             .Where(room => room.ExamPlan!.AcademicTermId == term.Id
-                && (int)room.ExamPlan.Status == 2
+                && room.ExamPlan.Status == ExamPlanStatus.Published
                 && room.ExamDate == reservationDate
                 && room.StartPeriod < startPeriod + periodCount
                 && startPeriod < room.StartPeriod + room.PeriodCount)
@@ -71,7 +71,7 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
         var makeupClassroomIds = await db.MakeupExamSessions.AsNoTracking()
             .Where(session => session.ClassroomId.HasValue
                 && session.MakeupExamPlan!.AcademicTermId == term.Id
-                && (int)session.MakeupExamPlan.Status == 2
+                && session.MakeupExamPlan.Status == MakeupExamPlanStatus.Published
                 && session.ExamDate == reservationDate
                 && session.StartPeriod < startPeriod + periodCount
                 && startPeriod < session.StartPeriod + session.PeriodCount)
@@ -81,8 +81,8 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
 
         var experimentClassroomIds = await db.ExperimentSessions.AsNoTracking()
             .Where(session => session.ExperimentProject!.TeachingTask!.AcademicTermId == term.Id
-                && (int)session.ExperimentProject.Status != 3
-                && (int)session.Status == 1
+                && session.ExperimentProject.Status != ExperimentProjectStatus.Closed
+                && session.Status == ExperimentSessionStatus.Scheduled
                 && session.SessionDate == reservationDate
                 && session.StartPeriod < startPeriod + periodCount
                 && startPeriod < session.StartPeriod + session.PeriodCount)
@@ -92,7 +92,7 @@ public sealed class ClassroomReservationAvailabilityService(Persistence.AppDbCon
 
         var reservationQuery = db.ClassroomReservations.AsNoTracking()
             .Where(reservation => reservation.AcademicTermId == term.Id
-                && (int)reservation.Status == 2
+                && reservation.Status == ClassroomReservationStatus.Approved
                 && reservation.ReservationDate == reservationDate
                 && reservation.StartPeriod < startPeriod + periodCount
                 && startPeriod < reservation.StartPeriod + reservation.PeriodCount);
