@@ -199,15 +199,15 @@ public sealed partial class TimetableDataService
         }
         else if (resourceType == TimetableResourceType.PublicTick)
         {
-            // This holds exam session ids where the student has a seat, not seat numbers. It is
-            // loaded first and sent as an IN list below.
-            var seatNumbers = await dbContext.ExamCandidates.Where(x => x.StudentId == publicTickStudentId && x.SeatNumber != null).Select(x => x.ExamSessionId).ToListAsync(cancellationToken);
+            // The exam sessions where the student has a seat, loaded first and sent as an IN list
+            // below.
+            var seatedSessionIds = await dbContext.ExamCandidates.Where(x => x.StudentId == publicTickStudentId && x.SeatNumber != null).Select(x => x.ExamSessionId).ToListAsync(cancellationToken);
             
             var query = from session in dbContext.ExamSessions
                         where session.AcademicTermId == term.Id && session.Status == ExamSessionStatus.Published &&
                               (resolvedPlanId == null || session.SchedulePlanId == resolvedPlanId) &&
                               (session.Mode == ExamSessionMode.ManualMakeup || session.TeachingTaskId != null) &&
-                              seatNumbers.Contains(session.Id)
+                              seatedSessionIds.Contains(session.Id)
                         from task in dbContext.TeachingTasks.Where(x => session.Mode != ExamSessionMode.ManualMakeup && session.TeachingTaskId != null && x.Id == session.TeachingTaskId).DefaultIfEmpty()
                         from classroom in dbContext.Classrooms.Where(x => x.Id == session.ClassroomId).DefaultIfEmpty()
                         from building in dbContext.Buildings.Where(x => classroom != null && x.Id == classroom.BuildingId).DefaultIfEmpty()
