@@ -10,7 +10,7 @@ namespace Jiaowu.Api.Infrastructure.Persistence.Migrations.MySql;
 /// </summary>
 [DbContext(typeof(AppDbContext))]
 [Migration("20260726210000_ClassroomReservations")]
-public class ClassroomReservations : Migration
+public partial class ClassroomReservations : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
