@@ -76,8 +76,8 @@ public sealed partial class StatisticsController(
 
         // The same local function serves both the cached and the uncached path, so both run
         // identical SQL.
-        Task<List<lc<Guid, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lc<Guid, string, int>>(rowSql, ct, collegeId, categoryId, (int?)nature);
+        Task<List<CourseNatureRatioRow<Guid, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<CourseNatureRatioRow<Guid, string, int>>(rowSql, ct, collegeId, categoryId, (int?)nature);
 
         // The program has one tenant, so no tenant id is part of the key. Each
         // filter combination gets its own entry.
@@ -163,8 +163,8 @@ public sealed partial class StatisticsController(
             ORDER BY "CourseCount" DESC;
             """;
 
-        Task<List<lo<Guid?, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lo<Guid?, string, int>>(rowSql, ct, collegeId);
+        Task<List<CourseCoverageRow<Guid?, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<CourseCoverageRow<Guid?, string, int>>(rowSql, ct, collegeId);
 
         var rows = useCache
             ? await cache.GetOrCreateAsync(
@@ -233,8 +233,8 @@ public sealed partial class StatisticsController(
             ORDER BY ct."DisplayOrder";
             """;
 
-        Task<List<lp<string, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lp<string, string, int>>(rowSql, ct, majorInfoId);
+        Task<List<CreditCompletionRow<string, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<CreditCompletionRow<string, string, int>>(rowSql, ct, majorInfoId);
 
         var rows = useCache
             ? await cache.GetOrCreateAsync(
@@ -313,8 +313,8 @@ public sealed partial class StatisticsController(
             ORDER BY ct."DisplayOrder";
         """;
 
-        Task<List<lq<string, string, int>>> RowQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lq<string, string, int>>(rowSql, ct, sqlParameters);
+        Task<List<CategoryDistributionRow<string, string, int>>> RowQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<CategoryDistributionRow<string, string, int>>(rowSql, ct, sqlParameters);
 
         var rows = useCache
             ? await cache.GetOrCreateAsync(
@@ -374,14 +374,14 @@ public sealed partial class StatisticsController(
               AND ({0}::uuid IS NULL OR mic."CurriculumModuleId" IN (SELECT "Id" FROM "CurriculumModules" WHERE "CurriculumPlanId" = {0}));
         """;
 
-        Task<List<lr<int, int, int, int>>> CourseRowsQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lr<int, int, int, int>>(courseSql, ct, collegeId);
+        Task<List<AggregateCourseRow<int, int, int, int>>> CourseRowsQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<AggregateCourseRow<int, int, int, int>>(courseSql, ct, collegeId);
 
-        Task<List<lr<int, decimal, decimal>>> CreditRowsQuery(CancellationToken ct) =>
-            FetchStatisticsRowsAsync<lr<int, decimal, decimal>>(creditSql, ct, majorInfoId);
+        Task<List<AggregateCreditRow<int, decimal, decimal>>> CreditRowsQuery(CancellationToken ct) =>
+            FetchStatisticsRowsAsync<AggregateCreditRow<int, decimal, decimal>>(creditSql, ct, majorInfoId);
 
-        lr<int, int, int, int>[] courseRows;
-        lr<int, decimal, decimal>[] creditRows;
+        AggregateCourseRow<int, int, int, int>[] courseRows;
+        AggregateCreditRow<int, decimal, decimal>[] creditRows;
         if (useCache)
         {
             // The ":courses" and ":credits" suffixes give the two result lists separate entries

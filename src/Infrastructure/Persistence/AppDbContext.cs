@@ -95,12 +95,12 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options) : DbCon
         modelBuilder.Entity<ExperimentGradeItem>().Property(x => x.Id).ValueGeneratedNever();
         // An import session keeps its workbook's rows, and their outcome, in one JSON column.
         modelBuilder.Entity<PlannedCourseImportSession>().ComplexCollection(x => x.Rows, x => x.ToJson());
-        modelBuilder.Entity<lc<Guid, string, int>>().HasNoKey().ToView(null);
-        modelBuilder.Entity<lo<Guid?, string, int>>().HasNoKey().ToView(null);
-        modelBuilder.Entity<lp<string, string, int>>().HasNoKey().ToView(null);
-        modelBuilder.Entity<lq<string, string, int>>().HasNoKey().ToView(null);
-        modelBuilder.Entity<lr<int, int, int, int>>().HasNoKey().ToView(null);
-        modelBuilder.Entity<lr<int, decimal, decimal>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<CourseNatureRatioRow<Guid, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<CourseCoverageRow<Guid?, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<CreditCompletionRow<string, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<CategoryDistributionRow<string, string, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<AggregateCourseRow<int, int, int, int>>().HasNoKey().ToView(null);
+        modelBuilder.Entity<AggregateCreditRow<int, decimal, decimal>>().HasNoKey().ToView(null);
     }
 
     /// <summary>

@@ -1,14 +1,12 @@
 namespace Jiaowu.Api.Infrastructure.Persistence;
 
 // The rows that the statistics SQL of StatisticsController.cs returns: keyless types registered in
-// AppDbContext, each property named as a column alias of that SQL. The type names are the ones
-// that file uses.
-#pragma warning disable CS8981
+// AppDbContext, each property named as a column alias of that SQL.
 
 /// <summary>
 /// course-nature-ratio: one college's active courses and how many are core or elective.
 /// </summary>
-public sealed class lc<TId, TName, TCount>
+public sealed class CourseNatureRatioRow<TId, TName, TCount>
 {
     public TId CollegeId { get; set; } = default!;
     public TName CollegeName { get; set; } = default!;
@@ -20,7 +18,7 @@ public sealed class lc<TId, TName, TCount>
 /// <summary>
 /// course-coverage: one college's active courses.
 /// </summary>
-public sealed class lo<TId, TName, TCount>
+public sealed class CourseCoverageRow<TId, TName, TCount>
 {
     public TId CollegeId { get; set; } = default!;
     public TName CollegeName { get; set; } = default!;
@@ -30,7 +28,7 @@ public sealed class lo<TId, TName, TCount>
 /// <summary>
 /// credit-completion: one course category's courses in the curriculum plans and their credits.
 /// </summary>
-public sealed class lp<TName, TCode, TCount>
+public sealed class CreditCompletionRow<TName, TCode, TCount>
 {
     public Guid CategoryId { get; set; }
     public TName CategoryName { get; set; } = default!;
@@ -43,7 +41,7 @@ public sealed class lp<TName, TCode, TCount>
 /// <summary>
 /// category-distribution: one course category's active courses and their credits.
 /// </summary>
-public sealed class lq<TName, TCode, TCount>
+public sealed class CategoryDistributionRow<TName, TCode, TCount>
 {
     public Guid CategoryId { get; set; }
     public TName CategoryName { get; set; } = default!;
@@ -57,7 +55,7 @@ public sealed class lq<TName, TCode, TCount>
 /// <summary>
 /// aggregate: the counts of all active courses.
 /// </summary>
-public sealed class lr<TTotal, TCore, TElective, TColleges>
+public sealed class AggregateCourseRow<TTotal, TCore, TElective, TColleges>
 {
     public TTotal TotalCourses { get; set; } = default!;
     public TCore CoreCourses { get; set; } = default!;
@@ -68,7 +66,7 @@ public sealed class lr<TTotal, TCore, TElective, TColleges>
 /// <summary>
 /// aggregate: the active courses in the curriculum plans and their credits.
 /// </summary>
-public sealed class lr<TCount, TAverage, TTotal>
+public sealed class AggregateCreditRow<TCount, TAverage, TTotal>
 {
     public TCount CoursesInPlan { get; set; } = default!;
     public TAverage AverageCredit { get; set; } = default!;
