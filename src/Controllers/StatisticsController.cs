@@ -37,21 +37,21 @@ public sealed partial class StatisticsController(
     {
         var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsEnabled);
+            .Where(c => c.IsEnabled);
 
         if (collegeId.HasValue)
         {
-            query = query.Where(C => C.CollegeId == collegeId.Value);
+            query = query.Where(c => c.CollegeId == collegeId.Value);
         }
 
         if (categoryId.HasValue)
         {
-            query = query.Where(C => C.CourseCategoryId == categoryId.Value);
+            query = query.Where(c => c.CourseCategoryId == categoryId.Value);
         }
 
         if (nature.HasValue)
         {
-            query = query.Where(C => C.Nature == nature.Value);
+            query = query.Where(c => c.Nature == nature.Value);
         }
 
         // Courses without a college survive the LEFT JOIN and are merged into one row under a
@@ -95,27 +95,27 @@ public sealed partial class StatisticsController(
                   cancellationToken: cancellationToken)
             : await RowQuery(cancellationToken);
 
-        var items = rows.Select(R =>
+        var items = rows.Select(r =>
         {
-            var total = R.TotalCount;
+            var total = r.TotalCount;
             // A zero total yields 0 and avoids dividing by zero. For example, 3 core out of 8
             // gives 0.375, which is returned as 37.50.
-            var coreRatio = total > 0 ? (decimal)R.CoreCount / total : 0m;
+            var coreRatio = total > 0 ? (decimal)r.CoreCount / total : 0m;
             return new
             {
-                collegeId = R.CollegeId,
-                collegeName = R.CollegeName,
+                collegeId = r.CollegeId,
+                collegeName = r.CollegeName,
                 totalCourses = total,
-                coreCourses = R.CoreCount,
-                electiveCourses = R.ElectiveCount,
+                coreCourses = r.CoreCount,
+                electiveCourses = r.ElectiveCount,
                 coreRatio = Math.Round(coreRatio * 100, 2)
             };
         }).ToList();
 
         // The summary's electiveCourses is total minus core, so it counts every non-core course.
         // Each row's electiveCourses counts only the elective natures (3, 4).
-        var overallTotal = items.Sum(I => I.totalCourses);
-        var overallCore = items.Sum(I => I.coreCourses);
+        var overallTotal = items.Sum(i => i.totalCourses);
+        var overallCore = items.Sum(i => i.coreCourses);
         // For example, 12 core out of 40 overall gives 30.00.
         var overallRatio = overallTotal > 0 ? Math.Round((decimal)overallCore / overallTotal * 100, 2) : 0m;
 
@@ -143,11 +143,11 @@ public sealed partial class StatisticsController(
     {
         var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsEnabled);
+            .Where(c => c.IsEnabled);
 
         if (collegeId.HasValue)
         {
-            query = query.Where(C => C.CollegeId == collegeId.Value);
+            query = query.Where(c => c.CollegeId == collegeId.Value);
         }
 
         // Every college (or the one asked for) gets a row, with 0 when it has no active course.
@@ -177,8 +177,8 @@ public sealed partial class StatisticsController(
 
         // The rate is the share of the listed colleges that have an active course: 4 of 5 gives
         // 80.00, and none gives 0.
-        var totalCourses = rows.Sum(R => R.CourseCount);
-        var collegesWithCourses = rows.Count(R => R.CourseCount > 0);
+        var totalCourses = rows.Sum(r => r.CourseCount);
+        var collegesWithCourses = rows.Count(r => r.CourseCount > 0);
         var coverageRate = collegesWithCourses > 0 ? Math.Round((decimal)collegesWithCourses / Math.Max(rows.Count, 1) * 100, 2) : 0m;
 
         return Ok(new
@@ -186,11 +186,11 @@ public sealed partial class StatisticsController(
             totalCourses,
             collegesWithCourses,
             coverageRate,
-            breakdown = rows.Select(R => new
+            breakdown = rows.Select(r => new
             {
-                collegeId = R.CollegeId,
-                collegeName = R.CollegeName,
-                courseCount = R.CourseCount
+                collegeId = r.CollegeId,
+                collegeName = r.CollegeName,
+                courseCount = r.CourseCount
             }).ToList()
         });
     }
@@ -210,7 +210,7 @@ public sealed partial class StatisticsController(
 
         if (majorInfoId.HasValue)
         {
-            query = query.Where(Mic => Mic.CurriculumModule.CurriculumPlanId == majorInfoId.Value);
+            query = query.Where(mic => mic.CurriculumModule.CurriculumPlanId == majorInfoId.Value);
         }
 
         // CourseCount uses DISTINCT, but AVG and SUM run over every plan link. A 4-credit course
@@ -250,14 +250,14 @@ public sealed partial class StatisticsController(
 
         return Ok(new
         {
-            items = rows.Select(R => new
+            items = rows.Select(r => new
             {
-                categoryId = R.CategoryId,
-                categoryName = R.CategoryName,
-                categoryCode = R.CategoryCode,
-                courseCount = R.CourseCount,
-                averageCredit = R.AverageCredit,
-                totalCredits = R.TotalCredits
+                categoryId = r.CategoryId,
+                categoryName = r.CategoryName,
+                categoryCode = r.CategoryCode,
+                courseCount = r.CourseCount,
+                averageCredit = r.AverageCredit,
+                totalCredits = r.TotalCredits
             }).ToList()
         });
     }
@@ -273,11 +273,11 @@ public sealed partial class StatisticsController(
     {
         var query = db.Courses
             .AsNoTracking()
-            .Where(C => C.IsEnabled);
+            .Where(c => c.IsEnabled);
 
         if (collegeId.HasValue)
         {
-            query = query.Where(C => C.CollegeId == collegeId.Value);
+            query = query.Where(c => c.CollegeId == collegeId.Value);
         }
 
         // The IsActive test sits in the ON clause rather than WHERE. This keeps categories with no
@@ -327,15 +327,15 @@ public sealed partial class StatisticsController(
 
         return Ok(new
         {
-            items = rows.Select(R => new
+            items = rows.Select(r => new
             {
-                categoryId = R.CategoryId,
-                categoryName = R.CategoryName,
-                categoryCode = R.CategoryCode,
-                courseCount = R.CourseCount,
-                coreCourses = R.CoreCount,
-                electiveCourses = R.ElectiveCount,
-                totalCredits = R.TotalCredits
+                categoryId = r.CategoryId,
+                categoryName = r.CategoryName,
+                categoryCode = r.CategoryCode,
+                courseCount = r.CourseCount,
+                coreCourses = r.CoreCount,
+                electiveCourses = r.ElectiveCount,
+                totalCredits = r.TotalCredits
             }).ToList()
         });
     }
