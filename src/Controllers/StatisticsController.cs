@@ -406,18 +406,14 @@ public sealed partial class StatisticsController(
                 slidingExpiration: CacheDefaults.List.Sliding,
                 absoluteExpiration: CacheDefaults.List.Absolute,
                 cancellationToken: cancellationToken);
-            var courseResults = await courseRowsTask;
-            var creditResults = await creditRowsTask;
-            courseRows = courseResults.ToArray();
-            creditRows = creditResults.ToArray();
+            courseRows = (await courseRowsTask).ToArray();
+            creditRows = (await creditRowsTask).ToArray();
         }
         else
         {
             // On the uncached path the two queries run one after the other on the same context.
-            var courseResults = await CourseRowsQuery(cancellationToken);
-            var creditResults = await CreditRowsQuery(cancellationToken);
-            courseRows = courseResults.ToArray();
-            creditRows = creditResults.ToArray();
+            courseRows = (await CourseRowsQuery(cancellationToken)).ToArray();
+            creditRows = (await CreditRowsQuery(cancellationToken)).ToArray();
         }
         // Both SQL texts always produce one row, so FirstOrDefault returns a row here.
         var courseRow = courseRows.FirstOrDefault();
