@@ -115,10 +115,10 @@ public sealed class DashboardController(AppDbContext db, ICurrentUserDataScope c
     {
         // SuperAdmin and AcademicAdmin take precedence. CollegeAdmin counts as a college manager
         // only when the user holds neither of those roles.
-        var isCollegeAdmin = scope.IsInRole("SuperAdmin") || scope.IsInRole("AcademicAdmin");
-        var isCollegeManager = !isCollegeAdmin && scope.IsInRole("CollegeAdmin");
+        var isSchoolAdmin = scope.IsInRole("SuperAdmin") || scope.IsInRole("AcademicAdmin");
+        var isCollegeManager = !isSchoolAdmin && scope.IsInRole("CollegeAdmin");
         // Every other role gets all-zero pending counts, and no approval queries run.
-        if (!isCollegeAdmin && !isCollegeManager)
+        if (!isSchoolAdmin && !isCollegeManager)
         {
             return new DashboardPending(0, 0, 0, 0, 0, 0, 0);
         }

@@ -93,8 +93,8 @@ public sealed partial class GradesController
         // already stored as Submitted.
         await db.SaveChangesAsync(cancellationToken);
         var courseName = sheet.TeachingTask.Course.Name;
-        var courseDepartmentId = sheet.TeachingTask.Course.CollegeId;
-        await NotificationService.SendToRoleAsync(db, "CollegeAdmin", "成绩单待审核", $"《{courseName}》成绩已提交，请及时审核。", courseDepartmentId, "/grades", cancellationToken, NotificationCategory.Grade);
+        var courseCollegeId = sheet.TeachingTask.Course.CollegeId;
+        await NotificationService.SendToRoleAsync(db, "CollegeAdmin", "成绩单待审核", $"《{courseName}》成绩已提交，请及时审核。", courseCollegeId, "/grades", cancellationToken, NotificationCategory.Grade);
         return NoContent();
     }
 

@@ -203,13 +203,13 @@ public sealed partial class StatisticsController : ControllerBase
         {
             // PERF: 仅对无复杂筛选的请求启用 Redis 缓存
             var cacheKey = $"dashboard_{academicTermId?.ToString() ?? "all"}";
-            return await cache.GetOrCreateAsync(cacheKey, _ => _loadDashboardData(academicTermId, cancellationToken), 
+            return await cache.GetOrCreateAsync(cacheKey, _ => LoadDashboardDataAsync(academicTermId, cancellationToken), 
                 CacheEntryOptions.From(TimeSpan.FromMinutes(30)));
         }
-        return await _loadDashboardData(academicTermId, cancellationToken);
+        return await LoadDashboardDataAsync(academicTermId, cancellationToken);
     }
 
-    private async Task<object> _loadDashboardData(Guid? academicTermId, CancellationToken cancellationToken)
+    private async Task<object> LoadDashboardDataAsync(Guid? academicTermId, CancellationToken cancellationToken)
     {
         var query = db.GradeRecords.Where(x => x.TotalScore != null);
 
