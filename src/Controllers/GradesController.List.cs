@@ -56,7 +56,7 @@ public sealed partial class GradesController(AppDbContext db, ICurrentUser curre
                     Items = sheet.Items.OrderBy(item => item.SortOrder).Select(item => new { item.Id, item.Name, item.Weight, item.SourceType, item.SourceSnapshotAt }),
                     StudentCount = sheet.Records.Count,
                     CompletedCount = sheet.Records.Count(record => record.TotalScore != null || record.ExamStatus != GradeExamStatus.Normal),
-                    PassedCount = sheet.Records.Count(record => record.TotalScore >= (decimal)60),
+                    PassedCount = sheet.Records.Count(record => record.TotalScore >= 60),
                     sheet.SubmittedAt, sheet.ReviewedAt, sheet.PublishedAt, sheet.UpdatedAt
                 }).FirstOrDefault()
             }).ToListAsync(cancellationToken);

@@ -41,7 +41,7 @@ public sealed partial class StatisticsController : ControllerBase
                     KeyPart(majorId),
                     KeyPart(classId),
                     KeyPart(courseId)),
-                async ct => (ActionResult<object>)Ok(await BuildGradeStatisticsAsync(
+                async ct => Ok(await BuildGradeStatisticsAsync(
                     academicTermId,
                     collegeId,
                     majorId,

@@ -50,7 +50,7 @@ public sealed partial class StatisticsController
                 // Only non-null scores enter the average; a term with none shows 0. Terms sort by
                 // name as text, not by date.
                 var trend = averageTrend.GroupBy(r => r.TermName)
-                    .Select(g => new { termName = g.Key, averageScore = Math.Round((double)(g.Where(r => r.Score is not null).Average(r => (decimal?)r.Score) ?? 0), 4) })
+                    .Select(g => new { termName = g.Key, averageScore = Math.Round((double)(g.Where(r => r.Score is not null).Average(r => r.Score) ?? 0), 4) })
                     .OrderBy(r => r.termName).ToList();
                 var byNature = await records.GroupBy(r => r.GradeSheet.TeachingTask.Course!.Nature)
                     .Select(g => new { nature = g.Key.ToString(), total = g.Count(), passed = g.Count(r => r.TotalScore != null && r.TotalScore >= 60m) })
@@ -91,7 +91,7 @@ public sealed partial class StatisticsController
         // Only non-null scores enter the average; a term with none shows 0. Terms sort by name as
         // text, not by date.
         var trend = averageTrend.GroupBy(r => r.TermName)
-            .Select(g => new { termName = g.Key, averageScore = Math.Round((double)(g.Where(r => r.Score is not null).Average(r => (decimal?)r.Score) ?? 0), 4) })
+            .Select(g => new { termName = g.Key, averageScore = Math.Round((double)(g.Where(r => r.Score is not null).Average(r => r.Score) ?? 0), 4) })
             .OrderBy(r => r.termName).ToList();
         var byNature = await requestedRecords.GroupBy(r => r.GradeSheet.TeachingTask.Course!.Nature)
             .Select(g => new { nature = g.Key.ToString(), total = g.Count(), passed = g.Count(r => r.TotalScore != null && r.TotalScore >= 60m) })
