@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Jiaowu.Api.Controllers;
 
 /// <summary>
-/// 实验管理（§9.4）：必开/选开实验目录、学生申报、教师批阅课表、结果回写。
+/// 实验管理：必开/选开实验目录、学生申报、教师批阅课表、结果回写。
 /// </summary>
 public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampus campus) : ControllerBase
 {
@@ -17,9 +17,9 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     private readonly ExperimentSubmissionService submissions = new(db, campus);
     /// <summary>实验目录（学生前台列表 / 管理端分页）。</summary>
     private readonly ExperimentCatalogQueryService catalog = new(db, campus);
-    /// <summary>教师批阅（§9.4.4 分页 · §9.4.5 通过/驳回 · §9.4.6 结果回写）。</summary>
+    /// <summary>教师批阅（分页 · 通过/驳回 · 结果回写）。</summary>
     private readonly ExperimentApprovalService approvals = new(db, campus);
-    /// <summary>申报记录查询（§9.4.7 个人记录校验）。</summary>
+    /// <summary>申报记录查询（个人记录校验）。</summary>
     private readonly ExperimentPersonalQueryService personalQueries = new(db);
 
     /// <summary>可申报课程期号下拉（可按学期过滤，本期有本人带实验课的教学任务，带出班级/人数），供申报表单选择。</summary>
@@ -37,7 +37,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     }
 
     /// <summary>
-    /// 实验目录 · 分页（§9.4）。
+    /// 实验目录 · 分页。
     /// 数据范围硬隔离；按学期/可申报课程期号/项目名称模糊匹配。
     /// </summary>
     [HttpGet("catalog-page")]
@@ -48,14 +48,14 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
         return Ok(await catalog.QueryPageAsync(academicTermId, periodId, name, User.UserId(), page, pageSize, cancellationToken));
     }
 
-    /// <summary>平台规则设置（§9.4.7 外部规则配置）。</summary>
+    /// <summary>平台规则设置（外部规则配置）。</summary>
     [HttpGet("rule")]
     public async Task<ActionResult<ExperimentRuleDto>> Rule(CancellationToken cancellationToken)
     {
         return Ok(await submissions.GetRuleAsync(cancellationToken));
     }
 
-    /// <summary>申报记录（当前用户）+ 可选按实验名称模糊搜索（§9.4.7）。</summary>
+    /// <summary>申报记录（当前用户）+ 可选按实验名称模糊搜索。</summary>
     [HttpGet("my-requests")]
     public async Task<ActionResult<List<ExperimentRequestListItemDto>>> MyRequests(
         [FromQuery] string? keyword, CancellationToken cancellationToken)
@@ -63,7 +63,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
         return Ok(await personalQueries.GetMyRequestsAsync(User.UserId(), keyword, cancellationToken));
     }
 
-    /// <summary>申报记录 · 实验类型可选字典（§9.4.7 标记实验类型下拉）。</summary>
+    /// <summary>申报记录 · 实验类型可选字典（标记实验类型下拉）。</summary>
     [HttpGet("experiment-types")]
     public async Task<ActionResult> ExperimentTypes(CancellationToken cancellationToken)
     {
@@ -71,7 +71,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     }
 
     /// <summary>
-    /// 个人实验记录校验（§9.4.7）：按日期区间分页查询本人申报记录。
+    /// 个人实验记录校验：按日期区间分页查询本人申报记录。
     /// </summary>
     [HttpGet("personal-record")]
     public async Task<ActionResult> PersonalRecord(
@@ -81,7 +81,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
         return Ok(await personalQueries.GetPersonalRecordAsync(User.UserId(), User.IsTeacher(), from, to, page, pageSize, cancellationToken));
     }
 
-    /// <summary>教师待批阅分页（班级 × 必开/选开 过滤 · §9.4.4）。</summary>
+    /// <summary>教师待批阅分页（班级 × 必开/选开 过滤）。</summary>
     [Authorize(Roles = "Teacher," + AppRoles.Admin)]
     [HttpGet("pending")]
     public async Task<ActionResult<PageResult<ExperimentRequestListItemDto>>> Pending(
@@ -91,7 +91,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
         return Ok(await approvals.GetPendingAsync(User.UserId(), classNo, experimentCategory, page, pageSize, cancellationToken));
     }
 
-    /// <summary>学生申报（§9.4.2 原子：重复预约 → 同课查重 → 形式分区间 → 课程卡 → 流水号 → 快照 → 提交）。</summary>
+    /// <summary>学生申报（原子：重复预约 → 同课查重 → 形式分区间 → 课程卡 → 流水号 → 快照 → 提交）。</summary>
     [HttpPost]
     public async Task<ActionResult<ExperimentRequestDetailDto>> Submit(
         [FromBody] SubmitExperimentDto dto, CancellationToken cancellationToken)
@@ -107,7 +107,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
         return Ok(await catalog.ResolveRequestDetailAsync(id, User.UserId(), cancellationToken));
     }
 
-    /// <summary>申报详情（教师审核用 · §9.4.4.1 ByIdAndCourseNo 硬约束 · 含带入可选）。</summary>
+    /// <summary>申报详情（教师审核用 · ByIdAndCourseNo 硬约束 · 含带入可选）。</summary>
     [Authorize(Roles = "Teacher," + AppRoles.Admin)]
     [HttpGet("students/{studentNumber}/{courseNo}")]
     public async Task<ActionResult<TeacherReviewDetailDto>> ResolveTeacherDetail(
