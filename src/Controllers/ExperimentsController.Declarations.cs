@@ -67,7 +67,7 @@ public sealed partial class ExperimentsController(AppDbContext db, ICurrentCampu
     [HttpGet("experiment-types")]
     public async Task<ActionResult> ExperimentTypes(CancellationToken cancellationToken)
     {
-        return Ok(await Jiaowu.Api.Application.ExperimentTypeOptionsService.ListAsync(db, cancellationToken));
+        return Ok(await ExperimentTypeOptionsService.ListAsync(db, cancellationToken));
     }
 
     /// <summary>
