@@ -201,7 +201,7 @@ public sealed partial class StatisticsController : ControllerBase
     {
         if (useCache && !academicTermId.HasValue)
         {
-            // PERF: 仅对无复杂筛选的请求启用 Redis 缓存
+            // 仅对无复杂筛选的请求启用缓存
             var cacheKey = $"dashboard_{academicTermId?.ToString() ?? "all"}";
             return await cache.GetOrCreateAsync(cacheKey, _ => LoadDashboardDataAsync(academicTermId, cancellationToken), 
                 CacheEntryOptions.From(TimeSpan.FromMinutes(30)));
