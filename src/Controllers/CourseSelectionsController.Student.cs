@@ -8,9 +8,9 @@ using Microsoft.EntityFrameworkCore;
 namespace Jiaowu.Api.Controllers;
 
 /// <summary>
-/// The helpers of the student's own selection (CourseSelectionsController.2.cs). Selections and
-/// withdrawals go through StudentCourseSelectionService; refusals of a whole request are thrown as
-/// ProblemException.
+/// The helpers of the student's own selection (CourseSelectionsController.StudentSelection.cs).
+/// Selections and withdrawals go through StudentCourseSelectionService; refusals of a whole
+/// request are thrown as ProblemException.
 /// </summary>
 public sealed partial class CourseSelectionsController
 {
