@@ -6,18 +6,18 @@ namespace Jiaowu.Api.Controllers;
 
 public sealed partial class ExamsController : ControllerBase
 {
-    /// <summary>F18 考试安排列表。登录即可看（已发布），管理者可看草稿。</summary>
+    /// <summary>考试安排列表。登录即可看（已发布），管理者可看草稿。</summary>
     [HttpGet]
     public async Task<ActionResult> List(
         [FromQuery] Guid? academicTermId,
         CancellationToken cancellationToken)
     {
-        var q = db.ExamPlans.AsNoTracking().AsQueryable();
+        var q = db.ExamPlans.AsNoTracking();
         // A null term id lists plans from every term.
         if (academicTermId is not null)
             q = q.Where(x => x.AcademicTermId == academicTermId.Value);
         // Non-managers only see plans whose status is Published.
-        if (!this.IsManager()) q = q.Where(x => x.Status == ExamPlanStatus.Published);
+        if (!IsManager()) q = q.Where(x => x.Status == ExamPlanStatus.Published);
 
         // Newest term first, with CreatedAt ordering plans within the same term. The projection
         // runs as SQL, so SessionCount is counted in the database without loading sessions.
