@@ -17,7 +17,7 @@ public sealed partial class CourseSelectionsController
     /// <summary>
     /// The terms, earliest first, with an open round for the student's grade.
     /// </summary>
-    private Task<List<Guid>> resolveStudentCanSelectsAcademicTermIdsAsync(Student student, CancellationToken cancellationToken) =>
+    private Task<List<Guid>> ResolveSelectableAcademicTermIdsAsync(Student student, CancellationToken cancellationToken) =>
         dbContext.AcademicTerms
             .Where(term => dbContext.CourseSelectionRounds.Any(x =>
                 x.AcademicTermId == term.Id &&
@@ -32,7 +32,7 @@ public sealed partial class CourseSelectionsController
     /// term the student may select in (selection for the next term opens during the current one),
     /// else the current term.
     /// </summary>
-    private async Task<Guid?> resolveRequestedOrActiveAcademicTermIdAsync(
+    private async Task<Guid?> ResolveRequestedOrActiveAcademicTermIdAsync(
         Guid? academicTermId,
         List<Guid> authorizedAcademicTermIds,
         CancellationToken cancellationToken)
@@ -52,7 +52,7 @@ public sealed partial class CourseSelectionsController
     /// The offerings of the term's open rounds for the student's grade, as the round's offerings
     /// list them: published tasks open to all or taught to the student's class. None with no term.
     /// </summary>
-    private async Task<List<StudentAvailableOfferingDto>> loadAvailableCourseOfferingsForStudentAsync(
+    private async Task<List<StudentAvailableOfferingDto>> LoadAvailableCourseOfferingsForStudentAsync(
         Guid studentId,
         Guid? academicTermId,
         CancellationToken cancellationToken)
@@ -84,7 +84,7 @@ public sealed partial class CourseSelectionsController
     /// <summary>
     /// Every row of the student in an offering, newest first, with its times.
     /// </summary>
-    private Task<List<StudentCourseSelectionHistoryItemDto>> loadStudentCourseSelectionHistoryAsync(
+    private Task<List<StudentCourseSelectionHistoryItemDto>> LoadStudentCourseSelectionHistoryAsync(
         Guid studentId,
         CancellationToken cancellationToken) =>
         dbContext.CourseEnrollments
@@ -106,7 +106,7 @@ public sealed partial class CourseSelectionsController
                 x.WithdrawnAt))
             .ToListAsync(cancellationToken);
 
-    private Task<StudentCourseSelectionMutationResultDto> applyStudentSelectionMutationAsync(
+    private Task<StudentCourseSelectionMutationResultDto> ApplyStudentSelectionMutationAsync(
         Guid studentId,
         StudentCourseSelectionMutationRequest request,
         CancellationToken cancellationToken) =>
@@ -117,7 +117,7 @@ public sealed partial class CourseSelectionsController
     /// reach in queue order; declining leaves the waitlist. 404 without a waitlist row, 409 when
     /// refused or when no seat is the student's yet.
     /// </summary>
-    private async Task<PromotedCandidateConfirmationResultDto> applyStudentPromotedCandidateConfirmationAsync(
+    private async Task<PromotedCandidateConfirmationResultDto> ApplyStudentPromotedCandidateConfirmationAsync(
         Guid studentId,
         PromotedCandidateConfirmationRequest request,
         CancellationToken cancellationToken)
@@ -146,7 +146,7 @@ public sealed partial class CourseSelectionsController
     /// Finishes the student's selection in every round of the student's grade that is open now;
     /// 409 when there is none left to finish.
     /// </summary>
-    private async Task<StudentCourseSelectionMutationResultDto> finishStudentCourseSelectionAsync(
+    private async Task<StudentCourseSelectionMutationResultDto> FinishStudentCourseSelectionAsync(
         Guid studentId,
         CancellationToken cancellationToken)
     {
@@ -176,7 +176,7 @@ public sealed partial class CourseSelectionsController
     /// offering the student may select in the term (by task number). 404 when the student's major
     /// and grade have no plan.
     /// </summary>
-    private async Task<CourseSchemeImportAppliedResultDto> applyStudentCourseSchemeImportAsync(
+    private async Task<CourseSchemeImportAppliedResultDto> ApplyStudentCourseSchemeImportAsync(
         Guid studentId,
         CourseSchemeImportAppliedRequest request,
         CancellationToken cancellationToken)
@@ -187,7 +187,7 @@ public sealed partial class CourseSelectionsController
             .Select(x => new { x.Id, CourseIds = x.Modules.SelectMany(module => module.Courses).Select(course => course.CourseId).ToList() })
             .FirstOrDefaultAsync(cancellationToken)
             ?? throw new ProblemException(StatusCodes.Status404NotFound, "该学生的专业和年级没有培养方案。");
-        var offerings = await loadAvailableCourseOfferingsForStudentAsync(studentId, request.AcademicTermId, cancellationToken);
+        var offerings = await LoadAvailableCourseOfferingsForStudentAsync(studentId, request.AcademicTermId, cancellationToken);
         var items = new List<CourseSchemeImportItemDto>();
         foreach (var courseId in (request.CourseIds ?? []).Distinct())
         {

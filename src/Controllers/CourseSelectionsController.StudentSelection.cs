@@ -22,8 +22,8 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        var authorizedAcademicTermIds = await resolveStudentCanSelectsAcademicTermIdsAsync(student, cancellationToken);
-        var resolvedAcademicTermId = await resolveRequestedOrActiveAcademicTermIdAsync(
+        var authorizedAcademicTermIds = await ResolveSelectableAcademicTermIdsAsync(student, cancellationToken);
+        var resolvedAcademicTermId = await ResolveRequestedOrActiveAcademicTermIdAsync(
             academicTermId,
             authorizedAcademicTermIds,
             cancellationToken);
@@ -37,7 +37,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
             new
             {
                 isCourseSelectionInProgress = await courseSelectionInProgressService.IsRoundInProgressAsync(currentAcademicTermId),
-                offerings = await loadAvailableCourseOfferingsForStudentAsync(student.Id, currentAcademicTermId, cancellationToken),
+                offerings = await LoadAvailableCourseOfferingsForStudentAsync(student.Id, currentAcademicTermId, cancellationToken),
             });
     }
 
@@ -52,7 +52,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        return Ok(await loadStudentCourseSelectionHistoryAsync(student.Id, cancellationToken));
+        return Ok(await LoadStudentCourseSelectionHistoryAsync(student.Id, cancellationToken));
     }
 
     [HttpPost]
@@ -67,7 +67,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        return Ok(await applyStudentSelectionMutationAsync(student.Id, request, cancellationToken));
+        return Ok(await ApplyStudentSelectionMutationAsync(student.Id, request, cancellationToken));
     }
 
     [HttpPost("promoted-candidate-confirmations")]
@@ -82,7 +82,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        return Ok(await applyStudentPromotedCandidateConfirmationAsync(student.Id, request, cancellationToken));
+        return Ok(await ApplyStudentPromotedCandidateConfirmationAsync(student.Id, request, cancellationToken));
     }
 
     [HttpPost("finish")]
@@ -95,7 +95,7 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        return Ok(await finishStudentCourseSelectionAsync(student.Id, cancellationToken));
+        return Ok(await FinishStudentCourseSelectionAsync(student.Id, cancellationToken));
     }
 
     [HttpPost("scheme-import-sessions")]
@@ -230,6 +230,6 @@ public sealed partial class CourseSelectionsController : ControllerBase
             return NoContent();
         }
 
-        return Ok(await applyStudentCourseSchemeImportAsync(student.Id, request, cancellationToken));
+        return Ok(await ApplyStudentCourseSchemeImportAsync(student.Id, request, cancellationToken));
     }
 }
