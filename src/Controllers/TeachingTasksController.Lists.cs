@@ -111,7 +111,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                         ? TeachingTaskStaffingMatchStatus.Missing
                         : TeachingTaskStaffingMatchStatus.Assigned) != parsedTeacherStatus.Value)
                     return false;
-                // Same rule as for teachers, applied to DefaultClassroomIds.
+                // Same rule as for teachers, applied to AllowedClassrooms.
                 if (parsedClassRoomStatus != null
                     && (teachingTask.AllowedClassrooms == null || teachingTask.AllowedClassrooms.Count == 0
                         ? TeachingTaskStaffingMatchStatus.Missing

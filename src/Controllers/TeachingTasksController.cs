@@ -146,7 +146,7 @@ public sealed partial class TeachingTasksController : ControllerBase
             TeachingTask? createdTask = null;
             foreach (var classItem in classes)
             {
-                // Only Enrolled students count. The same number goes into ExpectedStudentCount and
+                // Only Active students count. The same number goes into ExpectedStudentCount and
                 // the class member snapshot.
                 var studentCount = classItem.Students.Count(x => x.Status == StudentStatus.Active);
                 TeachingTask? existing = null;
@@ -155,7 +155,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                 if (generateExisting || request.ReuseExistingTasks)
                 {
                     // One query per class. A match must be a draft or Published, in the same term and
-                    // course, snapshotted as GeneralRequired, have a copied flag equal to
+                    // course, of GeneralRequired nature, have a copied flag equal to
                     // generateExisting, and already contain this class as a member. The first
                     // match is taken.
                     existing = await db.TeachingTasks
@@ -242,7 +242,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                             continue;
                         }
 
-                        // Any other found task is reported with its current stage and no new task
+                        // Any other found task is reported with its current status and no new task
                         // is created for the class.
                         if (!shouldPublishExisting || existing.Status != TeachingTaskStatus.Draft)
                         {
@@ -387,7 +387,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                     }
                 }
 
-                // One task per class, so ConcurrentClassCount is 1 and ClassMembers holds just
+                // One task per class, so ConcurrentClassCount is 1 and Classes holds just
                 // this class.
                 var task = new TeachingTask
                 {
