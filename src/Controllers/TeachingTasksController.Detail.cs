@@ -5,6 +5,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
+/// <summary>
+/// A comma-separated role list admits a user holding any one of these roles.
+/// </summary>
 [ApiController]
 [Authorize(Roles = "SuperAdmin,AcademicAdmin,CollegeAdmin")]
 [Route("api/teaching-tasks")]

@@ -5,9 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-/// <summary>
-/// A comma-separated role list admits a user holding any one of these roles.
-/// </summary>
 public sealed partial class TeachingTasksController : ControllerBase
 {
     [HttpGet]
