@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Jiaowu.Api.Domain.Academic;
 using Jiaowu.Api.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 

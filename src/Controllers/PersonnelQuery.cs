@@ -1,5 +1,4 @@
 using Jiaowu.Api.Domain.Academic;
-using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
 
 namespace Jiaowu.Api.Controllers;
