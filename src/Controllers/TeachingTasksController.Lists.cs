@@ -5,9 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jiaowu.Api.Controllers;
 
-/// <summary>
-/// A comma-separated role list admits a user holding any one of these roles.
-/// </summary>
 public sealed partial class TeachingTasksController : ControllerBase
 {
     [HttpGet]
@@ -111,7 +108,7 @@ public sealed partial class TeachingTasksController : ControllerBase
                         ? TeachingTaskStaffingMatchStatus.Missing
                         : TeachingTaskStaffingMatchStatus.Assigned) != parsedTeacherStatus.Value)
                     return false;
-                // Same rule as for teachers, applied to DefaultClassroomIds.
+                // Same rule as for teachers, applied to AllowedClassrooms.
                 if (parsedClassRoomStatus != null
                     && (teachingTask.AllowedClassrooms == null || teachingTask.AllowedClassrooms.Count == 0
                         ? TeachingTaskStaffingMatchStatus.Missing
