@@ -35,25 +35,6 @@ public sealed partial class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.Courses
-            .AsNoTracking()
-            .Where(c => c.IsEnabled);
-
-        if (collegeId.HasValue)
-        {
-            query = query.Where(c => c.CollegeId == collegeId.Value);
-        }
-
-        if (categoryId.HasValue)
-        {
-            query = query.Where(c => c.CourseCategoryId == categoryId.Value);
-        }
-
-        if (nature.HasValue)
-        {
-            query = query.Where(c => c.Nature == nature.Value);
-        }
-
         // Courses without a college survive the LEFT JOIN and are merged into one row under a
         // fixed placeholder id and name. Core counts the required natures (1, 2) and elective the
         // elective ones (3, 4), as CourseNature stores them.
@@ -141,15 +122,6 @@ public sealed partial class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.Courses
-            .AsNoTracking()
-            .Where(c => c.IsEnabled);
-
-        if (collegeId.HasValue)
-        {
-            query = query.Where(c => c.CollegeId == collegeId.Value);
-        }
-
         // Every college (or the one asked for) gets a row, with 0 when it has no active course.
         const string rowSql = """
             SELECT
@@ -204,15 +176,6 @@ public sealed partial class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.CurriculumCourses
-            .AsNoTracking()
-            .AsQueryable();
-
-        if (majorInfoId.HasValue)
-        {
-            query = query.Where(mic => mic.CurriculumModule.CurriculumPlanId == majorInfoId.Value);
-        }
-
         // CourseCount uses DISTINCT, but AVG and SUM run over every plan link. A 4-credit course
         // in two plans counts once, yet it adds 8 to TotalCredits. The INNER JOIN drops courses
         // that have no category.
@@ -271,15 +234,6 @@ public sealed partial class StatisticsController(
         [FromQuery] bool useCache = true,
         CancellationToken cancellationToken = default)
     {
-        var query = db.Courses
-            .AsNoTracking()
-            .Where(c => c.IsEnabled);
-
-        if (collegeId.HasValue)
-        {
-            query = query.Where(c => c.CollegeId == collegeId.Value);
-        }
-
         // The IsActive test sits in the ON clause rather than WHERE. This keeps categories with no
         // active course in the result, because a WHERE test on c would turn the LEFT JOIN into an
         // inner join.
